@@ -10,47 +10,16 @@ using System.Linq;
 using Unity.Mathematics;
 
 namespace Syrolor.Boats;
-[BepInPlugin("Syrolor.Boats", "Syrolor.Boats", "1.0.11")]
 public sealed partial class Plugin : BaseUnityPlugin
 {
-    private const int MaximumBoats = 10;
-    private Component? _boostTextComponent;
-    private float _nextBoostHudRefresh;
-    private bool _palette1024Dirty;
-    private const float Palette1024SaveDebounceSeconds = 0.75f;
-    private float _palette1024SaveNotBefore;
-    private bool _boatColorEditorHueInputFocused;
-    private int _boatColorEditorSliderMode;
-    private bool _boatColorEditorHexInputFocused;
-    private bool _boatColorEditorMaterialDropdownOpen;
-    private Rect _boatColorEditorMaterialButtonRect;
-    private GUIStyle? _boatColorEditorSelectedTabStyle;
-    private GUIStyle? _boatColorEditorButtonStyle;
-    private GUIStyle? _boatColorEditorOrangeModeStyle;
-    private GUIStyle? _boatColorEditorOrangeSelectedModeStyle;
-    private GUIStyle? _boatColorEditorSmallStyle;
-    private GUIStyle? _boatColorEditorHueInputStyle;
-    private Texture2D? _boatColorEditorBlackSelectionTexture;
-    private const int HsbHueMaximum = 360;
-    private const int HsbAxisSize = 101;
-    private const int RgbChannelSize = 256;
-    private BoatNativeEditorUi? _boatNativeEditorUi;
-    private readonly Dictionary<string, int> _palette1024Selections = new(StringComparer.Ordinal);
-    private string _boatColorEditorHueInput = "0";
-    private int _boatColorEditorHueInputSelection = -1;
-    private int _boatColorEditorRandomMode;
-    private string _boatColorEditorHexInput = "000000";
-    private int _boatColorEditorHexInputSelection = -1;
-    private readonly Dictionary<string, string> _boatColorEditorColorSourceModes = new(StringComparer.Ordinal);
-    private Rect _boatColorEditorRect;
-    private static readonly Color32[] ScreenshotPalette1024 =
+    private static readonly Color32[] ScreenshotPalette1024 = new[]
     {
         new Color32(216, 216, 216, 255), new Color32(191, 191, 191, 255), new Color32(166, 166, 166, 255), new Color32(127, 127, 127, 255), new Color32(64, 64, 64, 255), new Color32(0, 0, 0, 255),
         new Color32(227, 82, 63, 255), new Color32(217, 146, 55, 255), new Color32(212, 201, 59, 255), new Color32(168, 189, 63, 255), new Color32(80, 209, 65, 255), new Color32(65, 194, 94, 255),
         new Color32(56, 181, 126, 255), new Color32(57, 182, 153, 255), new Color32(49, 196, 191, 255), new Color32(55, 229, 247, 255), new Color32(58, 173, 214, 255), new Color32(50, 114, 207, 255),
         new Color32(55, 83, 181, 255), new Color32(52, 49, 191, 255), new Color32(56, 50, 208, 255), new Color32(97, 50, 207, 255), new Color32(124, 59, 207, 255), new Color32(201, 58, 189, 255),
         new Color32(204, 58, 143, 255), new Color32(196, 63, 94, 255), new Color32(213, 77, 73, 255), new Color32(216, 100, 84, 255), new Color32(217, 124, 72, 255), new Color32(230, 178, 62, 255),
-    };
+    }.Concat(Enumerable.Repeat(new Color32(255, 255, 255, 255), 1024 - 30)).ToArray(); // colours 30-1023: blank placeholders
     /// <summary>
     /// Draws the finish list as a popup above the material button. Each label maps by index to the
     /// mode byte at the same position, so the two arrays must stay the same length and order.

@@ -6,8 +6,6 @@ using System.Collections.Generic;
 using System.Collections;
 using System.IO;
 using UnityEngine;
-using static Syrolor.Boats.BoatNetworkPatches;
-using static Syrolor.Boats.PluginSerialization;
 
 namespace Syrolor.Boats;
 

@@ -1,0 +1,4 @@
+namespace FishNet.Connection
+{
+    public class NetworkConnection {}
+}

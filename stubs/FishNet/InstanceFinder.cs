@@ -1,0 +1,4 @@
+namespace FishNet
+{
+    public static class InstanceFinder {}
+}

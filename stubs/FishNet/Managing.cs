@@ -1,0 +1,5 @@
+namespace FishNet.Managing
+{
+    public sealed class NetworkManager : UnityEngine.MonoBehaviour {}
+    public sealed class ServerManager : UnityEngine.MonoBehaviour {}
+}

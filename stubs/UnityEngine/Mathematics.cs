@@ -1,0 +1,4 @@
+namespace Unity.Mathematics
+{
+    public struct half {}
+}
