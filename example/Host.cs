@@ -1,0 +1,118 @@
+using System;
+using System.Collections.Generic;
+using System.Globalization;
+using System.IO;
+using System.Linq;
+using System.Text;
+using BepInEx;
+using BepInEx.Bootstrap;
+using UnityEngine;
+
+namespace Syrolor.Boats.Example
+{
+    /// <summary>
+    /// The game's part around the plug-in: the scene, the frame loop, the devices and the commands of
+    /// DESIGN.md's table. Each command is echoed as "> command" before it runs.
+    /// </summary>
+    public sealed class Host
+    {
+        private readonly TextWriter _output;
+        private readonly string _configPath;
+        private bool _started;
+
+        public Host(TextWriter output, string configPath)
+        {
+            _output = output;
+            _configPath = configPath;
+        }
+
+        public void Start()
+        {
+            Directory.CreateDirectory(_configPath);
+            Paths.ConfigPath = _configPath;
+            GameScene.Build("first");
+            Chainloader.LoadPlugins(typeof(Plugin).Assembly);
+            Engine.Step();
+            _started = true;
+        }
+
+        /// <summary>Runs one command line; false once the host should stop.</summary>
+        public bool Execute(string line)
+        {
+            line = line.Trim();
+            if (line.Length == 0 || line.StartsWith("#", StringComparison.Ordinal)) return true;
+            _output.WriteLine("> " + line);
+            string[] words = line.Split((char[])null, StringSplitOptions.RemoveEmptyEntries);
+            string rest = line.Length > words[0].Length ? line.Substring(words[0].Length).Trim() : string.Empty;
+            try
+            {
+                return Run(words[0].ToLowerInvariant(), words, rest);
+            }
+            catch (Exception e) when (e is FormatException || e is IndexOutOfRangeException || e is ArgumentException)
+            {
+                _output.WriteLine("error: " + e.Message);
+                return true;
+            }
+        }
+
+        private bool Run(string command, string[] words, string rest)
+        {
+            switch (command)
+            {
+                case "wait":
+                    Engine.Run(Float(words[1]));
+                    return true;
+                case "frames":
+                    Frames(int.Parse(words[1], CultureInfo.InvariantCulture));
+                    return true;
+                case "press":
+                    Input.Press(Key(words[1]));
+                    Frames(1);
+                    return true;
+                case "release":
+                    Input.Release(Key(words[1]));
+                    Frames(1);
+                    return true;
+                case "tap":
+                    Input.Press(Key(words[1]));
+                    Frames(1);
+                    Input.Release(Key(words[1]));
+                    Frames(1);
+                    return true;
+                case "hold":
+                    Input.Press(Key(words[1]));
+                    Engine.Run(Float(words[2]));
+                    Input.Release(Key(words[1]));
+                    Frames(1);
+                    return true;
+                case "state":
+                    foreach (string item in GameScene.State()) _output.WriteLine(item);
+                    return true;
+                case "quit":
+                    return false;
+                default:
+                    _output.WriteLine("unknown command: " + command);
+                    return true;
+            }
+        }
+
+        /// <summary>The game saves, the plug-in is unloaded (OnDestroy) and the scene goes.</summary>
+        public void Quit()
+        {
+            if (!_started) return;
+            _started = false;
+            GameScene.Save();
+            Chainloader.UnloadPlugins();
+            Engine.Step();
+        }
+
+        private static void Frames(int count)
+        {
+            for (int i = 0; i < count; i++) Engine.Step();
+        }
+
+        private static float Float(string text) => float.Parse(text, CultureInfo.InvariantCulture);
+
+        private static KeyCode Key(string name) => (KeyCode)Enum.Parse(typeof(KeyCode), name, true);
+    }
+}
