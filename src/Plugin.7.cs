@@ -354,6 +354,113 @@ public sealed partial class Plugin : BaseUnityPlugin
         return args;
     }
 
+    /// <summary>
+    /// Coroutine behind the F8 hold. Spawns one extra boat beside the driven boat (else the nearby
+    /// one, else the original) on the side chosen, waits for its network spawn, and only then
+    /// charges the price, registers the boat and saves. Refuses when the boat limit is reached or
+    /// the price cannot be paid.
+    /// </summary>
+    private System.Collections.IEnumerator TryPurchaseBoat(int spawnXDirection)
+    {
+        _purchaseInProgress = true;
+        try
+        {
+            if (!FishNet.InstanceFinder.IsServerStarted || BoatManager.Instance == null)
+            {
+                Logger.LogWarning("A boat can only be bought while hosting a loaded map.");
+                yield break;
+            }
+
+            // Every Boat in the scene counts, the original included, as in RestoreSavedBoats.
+            if (UnityEngine.Object.FindObjectsByType<Boat>(FindObjectsSortMode.None).Length >= MaximumBoats)
+            {
+                Logger.LogInfo(string.Format("You already have the maximum of {0} boats.", MaximumBoats));
+                yield break;
+            }
+
+            if (MoneyManager.Instance == null || !MoneyManager.CanAfford(BoatCost))
+            {
+                Logger.LogInfo(string.Format("You need {0:N0} game money to buy a boat.", BoatCost));
+                yield break;
+            }
+
+            if (!(GetBoatPrefab() is Boat boatPrefab))
+            {
+                Logger.LogWarning("A boat could not be bought yet because the map/server boat prefab was not ready.");
+                yield break;
+            }
+
+            Boat steeringBoat = GetLocallyDrivenBoat();
+            if (steeringBoat == null) steeringBoat = GetCachedNearbyBoat();
+            if (steeringBoat == null) steeringBoat = GetCachedOriginalBoat();
+
+            Vector3 spawnPosition = SeparateFromExistingBoats(GetBoatSpawnPosition(steeringBoat, spawnXDirection));
+            Boat boat = TrySpawnExtraBoat(boatPrefab, spawnPosition);
+            if (boat == null)
+            {
+                Logger.LogWarning("The boat could not be spawned. No money was charged.");
+                yield break;
+            }
+
+            // Held as a custom boat being set up, so the original boat's selections and lookups
+            // never land on it while it waits.
+            _restoringCustomBoats.Add(boat);
+            // The boat waits up to 180 frames to become network-spawned. If it never does, the
+            // local object is destroyed and nothing is charged.
+            for (int frame = 0; frame < 180 && !IsNetworkSpawned(boat); frame++)
+            {
+                yield return null;
+            }
+
+            if (!IsNetworkSpawned(boat))
+            {
+                _restoringCustomBoats.Remove(boat);
+                if (boat != null) UnityEngine.Object.Destroy(boat.gameObject);
+                Logger.LogWarning("The boat did not finish spawning on the network and was removed. No money was charged.");
+                yield break;
+            }
+
+            if (_cachedOriginalBoat == boat)
+            {
+                _cachedOriginalBoat = null;
+                _nextOriginalBoatRefresh = 0f;
+            }
+
+            // Same charge as the repair: if more than the price was taken, the difference is
+            // added back so exactly the price is charged.
+            int moneyBefore = MoneyManager.Money;
+            MoneyManager.RemoveMoney(BoatCost, Player.LocalPlayer);
+            int expectedMoneyAfterCost = moneyBefore - BoatCost;
+            if (MoneyManager.Money < expectedMoneyAfterCost)
+            {
+                MoneyManager.AddMoney(expectedMoneyAfterCost - MoneyManager.Money, null);
+            }
+
+            EnsureBoatUnlocked(boat);
+            RegisterPurchasedBoat(boat);
+            _restoringCustomBoats.Remove(boat);
+            // The new record is last, so it is the one renamed if its number was already taken.
+            EnsureUniqueCustomBoatNames();
+            BoatSaveRecord record = _save.boats[_save.boats.Count - 1];
+            boat.name = record.boatName;
+            _nextBoatName = GetNextCustomBoatName();
+            SaveBoats();
+
+            // As with restored boats, the driven boat is never changed by a purchase; the new
+            // boat is selected only when none is driven.
+            if (GetLocallyDrivenBoat() == null)
+            {
+                ActivateBoat(boat);
+            }
+
+            Logger.LogInfo(string.Format("Bought {0} for {1:N0} game money.", boat.name, BoatCost));
+        }
+        finally
+        {
+            _purchaseInProgress = false;
+        }
+    }
+
     private void ActivateBoat(Boat boat)
     {
         if (boat == null) return;

@@ -30,7 +30,7 @@ namespace Syrolor.Boats
                     continue;
                 }
 
-                prefabObject = GetBoatPrefab();
+                prefabObject = (UnityEngine.Object)GetBoatPrefab();
                 if (prefabObject is Boat)
                     break;
 

@@ -112,6 +112,8 @@ namespace Syrolor.Boats
 
 		private static Boat _cachedLocallyDrivenBoat;
 
+		private static int _drivenBoatCacheFrame = -1;
+
 		private bool _interactionRecoveryTriggered;
 
 		private string _palette1024SavePath;
@@ -319,7 +321,7 @@ namespace Syrolor.Boats
 			}
 			_harmony = new Harmony("Syrolor.Boats");
 			_harmony.PatchAll();
-			BoatF10GameMouse1CallerBlockBridge.Install(_harmony, ((BaseUnityPlugin)this).Logger);
+			BoatNativeAttackBridge.Install(_harmony, ((BaseUnityPlugin)this).Logger);
 			BoatF10Mouse1BlockBridge.Install(_harmony, ((BaseUnityPlugin)this).Logger);
 			BoatAdditionalDamageBridge.Install(_harmony, ((BaseUnityPlugin)this).Logger);
 			BoatExactMeleeHitBridge.Install(_harmony, ((BaseUnityPlugin)this).Logger);
