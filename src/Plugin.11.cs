@@ -430,6 +430,7 @@ public sealed partial class Plugin : BaseUnityPlugin
     private float _boatColorEditorRequiredHeight = 850f;
     private readonly Dictionary<int, Texture2D> _boatColorEditorColorTextures = new Dictionary<int, Texture2D>();
     private readonly Dictionary<string, int> _boatColorEditorResetPalette = new Dictionary<string, int>(StringComparer.Ordinal);
+    private readonly Dictionary<string, string> _boatColorEditorResetSourceModes = new Dictionary<string, string>(StringComparer.Ordinal);
     private float _purchaseKeyHoldStart = -1f;
     private float _removeAllKeyHoldStart = -1f;
     private float _deleteKeyHoldStart = -1f;

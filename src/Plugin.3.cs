@@ -693,6 +693,163 @@ public sealed partial class Plugin : BaseUnityPlugin
         SaveBoats();
     }
 
+    /// <summary>
+    /// Taken when the editor opens: the boat's skins, finishes and motor-mount mode, and its
+    /// palette selections and color source modes, so Reset can put them back.
+    /// </summary>
+    private void CaptureBoatColorEditorResetSnapshot(Boat boat)
+    {
+        _boatColorEditorResetSnapshotValid = false;
+        _boatColorEditorResetSnapshotBoat = null;
+        _boatColorEditorResetPalette.Clear();
+        _boatColorEditorResetSourceModes.Clear();
+        if (boat == null)
+        {
+            return;
+        }
+
+        _boatColorEditorResetHullSkin = BoatSkinRouting.GetSkinIndex(boat);
+        _boatColorEditorResetHullFinish = BoatSkinRouting.GetStyleMode(boat);
+        _boatColorEditorResetStripeSecondarySkin = BoatSkinRouting.GetStripeSecondarySkinIndex(boat);
+        _boatColorEditorResetControlSkin = BoatControlSkinRouting.GetSkinIndex(boat);
+        _boatColorEditorResetMotorSkin = BoatMotorSkinRouting.GetSkinIndex(boat);
+        _boatColorEditorResetRadarSkin = BoatRadarSkinRouting.GetSkinIndex(boat);
+        _boatColorEditorResetMotorFinish = BoatMotorSkinRouting.GetFinishMode(boat);
+        _boatColorEditorResetRadarFinish = BoatRadarSkinRouting.GetFinishMode(boat);
+        _boatColorEditorResetSteeringFinish = BoatControlSkinRouting.GetSteeringWheelFinishMode(boat);
+        _boatColorEditorResetThrottleFinish = BoatControlSkinRouting.GetThrottleFinishMode(boat);
+        _boatColorEditorResetMotorMountFinish = BoatControlSkinRouting.GetMotorMountFinishMode(boat);
+        _boatColorEditorResetMotorMountUsesControls = BoatControlSkinRouting.IsMotorMountUsingControls(boat);
+
+        // The palette entries are copied under their full "boatKey|target" keys.
+        string boatKey = GetPalette1024BoatKey(boat);
+        if (!string.IsNullOrEmpty(boatKey))
+        {
+            string prefix = boatKey + "|";
+            foreach (KeyValuePair<string, int> entry in _palette1024Selections)
+            {
+                if (entry.Key.StartsWith(prefix, System.StringComparison.Ordinal))
+                {
+                    _boatColorEditorResetPalette[entry.Key] = entry.Value;
+                }
+            }
+            foreach (KeyValuePair<string, string> entry in _boatColorEditorColorSourceModes)
+            {
+                if (entry.Key.StartsWith(prefix, System.StringComparison.Ordinal))
+                {
+                    _boatColorEditorResetSourceModes[entry.Key] = entry.Value;
+                }
+            }
+        }
+
+        _boatColorEditorResetSnapshotBoat = boat;
+        _boatColorEditorResetSnapshotValid = true;
+    }
+
+    /// <summary>
+    /// Reset: the edited boat goes back to the snapshot taken when the editor opened, in the order
+    /// RestoreSavedBoats uses (finishes, skins, palette, finishes again), and is then saved.
+    /// </summary>
+    private void RestoreBoatColorEditorResetSnapshot()
+    {
+        Boat boat = _boatColorEditorBoat;
+        if (!_boatColorEditorResetSnapshotValid || boat == null || boat != _boatColorEditorResetSnapshotBoat)
+        {
+            return;
+        }
+
+        _boatColorEditorEditingSecondaryColor = false;
+        string boatKey = GetPalette1024BoatKey(boat);
+        string prefix = boatKey + "|";
+        if (!string.IsNullOrEmpty(boatKey))
+        {
+            // Targets picked since the editor opened go back to their defaults.
+            List<string> addedTargets = new List<string>();
+            foreach (string key in _palette1024Selections.Keys)
+            {
+                if (key.StartsWith(prefix, System.StringComparison.Ordinal) && !_boatColorEditorResetPalette.ContainsKey(key))
+                {
+                    addedTargets.Add(key.Substring(prefix.Length));
+                }
+            }
+            for (int i = 0; i < addedTargets.Count; i++)
+            {
+                SelectDefaultPaletteTarget(boat, boatKey, addedTargets[i]);
+            }
+        }
+
+        // Palette-set hull and pearlescent colors are dropped here; the snapshot's own entries
+        // are applied again below.
+        BoatSkinRouting.ClearScreenshotPaletteColor(boat);
+        BoatPearlescentRouting.ClearBoat(boat);
+        BoatSkinRouting.SetSavedFinish(boat, _boatColorEditorResetHullFinish);
+        BoatSkinRouting.SetSavedStripeSecondarySkin(boat, _boatColorEditorResetStripeSecondarySkin);
+        BoatSkinRouting.ApplySkin(boat, _boatColorEditorResetHullSkin);
+        BoatMotorSkinRouting.SetFinishMode(boat, _boatColorEditorResetMotorFinish, false);
+        BoatMotorSkinRouting.ApplySkin(boat, _boatColorEditorResetMotorSkin);
+        BoatRadarSkinRouting.SetFinishMode(boat, _boatColorEditorResetRadarFinish, false);
+        BoatRadarSkinRouting.ApplySkin(boat, _boatColorEditorResetRadarSkin);
+        BoatControlSkinRouting.SetMotorMountMode(boat, _boatColorEditorResetMotorMountUsesControls, false);
+        BoatControlSkinRouting.SetSteeringWheelFinishMode(boat, _boatColorEditorResetSteeringFinish, false);
+        BoatControlSkinRouting.SetThrottleFinishMode(boat, _boatColorEditorResetThrottleFinish, false);
+        BoatControlSkinRouting.SetMotorMountFinishMode(boat, _boatColorEditorResetMotorMountFinish, false);
+        BoatControlSkinRouting.ApplySkin(boat, _boatColorEditorResetControlSkin);
+
+        if (!string.IsNullOrEmpty(boatKey))
+        {
+            foreach (KeyValuePair<string, int> entry in _boatColorEditorResetPalette)
+            {
+                _palette1024Selections[entry.Key] = entry.Value;
+            }
+            List<string> modeKeys = new List<string>();
+            foreach (string key in _boatColorEditorColorSourceModes.Keys)
+            {
+                if (key.StartsWith(prefix, System.StringComparison.Ordinal))
+                {
+                    modeKeys.Add(key);
+                }
+            }
+            for (int i = 0; i < modeKeys.Count; i++)
+            {
+                _boatColorEditorColorSourceModes.Remove(modeKeys[i]);
+            }
+            foreach (KeyValuePair<string, string> entry in _boatColorEditorResetSourceModes)
+            {
+                _boatColorEditorColorSourceModes[entry.Key] = entry.Value;
+            }
+            ApplyPalette1024ForBoatKey(boat, boatKey);
+        }
+
+        BoatMotorSkinRouting.SetFinishMode(boat, _boatColorEditorResetMotorFinish, true);
+        BoatControlSkinRouting.SetSteeringWheelFinishMode(boat, _boatColorEditorResetSteeringFinish, true);
+        BoatControlSkinRouting.SetThrottleFinishMode(boat, _boatColorEditorResetThrottleFinish, true);
+        BoatControlSkinRouting.SetMotorMountFinishMode(boat, _boatColorEditorResetMotorMountFinish, true);
+        BoatRadarSkinRouting.SetFinishMode(boat, _boatColorEditorResetRadarFinish, true);
+        BoatSkinRouting.EnsureSavedFinishMaterialState(boat);
+
+        // The original boat's global selections follow the restored state; a custom boat's
+        // record is refreshed from the live boat by SaveBoats.
+        RememberSelectedSkin(boat);
+        RememberSelectedMotorSkin(boat);
+        RememberMotorFinish(boat);
+        RememberSelectedRadarSkin(boat);
+        RememberSelectedControlSkin(boat);
+        RememberMotorMountMode(boat);
+        RememberAccessoryFinish(boat, "STEERING_WHEEL", _boatColorEditorResetSteeringFinish);
+        RememberAccessoryFinish(boat, "THROTTLE", _boatColorEditorResetThrottleFinish);
+        RememberAccessoryFinish(boat, "MOTOR_MOUNT", _boatColorEditorResetMotorMountFinish);
+        RememberAccessoryFinish(boat, "RADAR", _boatColorEditorResetRadarFinish);
+        _nextBoostHudRefresh = 0f;
+        if (_boostTextComponent != null)
+        {
+            SetBoostHudText(boat);
+        }
+        _palette1024Dirty = true;
+        SavePalette1024(true);
+        SaveBoats();
+        Logger.LogInfo("Boat Color Editor: colors reset to how they were when the editor opened.");
+    }
+
     void BeginBoatNativeEditorUi()
     {
         if (_boatNativeEditorUi == null && Time.unscaledTime >= _boatNativeEditorRetryAt)

@@ -301,6 +301,49 @@ namespace Syrolor.Boats
             return atlas;
         }
 
+        /// <summary>
+        /// Draws the 32x32 palette atlas as a grid of 12 px tiles (384 px square). A left click on
+        /// a tile selects that palette index, and the selected tile gets a black frame with a white
+        /// ring inside it so it shows on light and dark swatches alike.
+        /// </summary>
+        private void DrawBoatColorEditorGrid(int selectedIndex)
+        {
+            const float tileSize = 12f;
+            const float gridSize = tileSize * 32f;
+
+            GUILayout.BeginHorizontal();
+            GUILayout.FlexibleSpace();
+            Rect gridRect = GUILayoutUtility.GetRect(gridSize, gridSize, GUILayout.Width(gridSize), GUILayout.Height(gridSize));
+            GUILayout.FlexibleSpace();
+            GUILayout.EndHorizontal();
+
+            // GUI.enabled is false while the material dropdown is open, so a click meant for the
+            // dropdown does not also pick a color underneath it.
+            Event current = Event.current;
+            if (GUI.enabled && current.type == EventType.MouseDown && current.button == 0 && gridRect.Contains(current.mousePosition))
+            {
+                int column = Mathf.Clamp((int)((current.mousePosition.x - gridRect.x) / tileSize), 0, 31);
+                int row = Mathf.Clamp((int)((current.mousePosition.y - gridRect.y) / tileSize), 0, 31);
+                SelectBoatColorEditorActiveIndex((row * 32) + column, "1024");
+                current.Use();
+            }
+
+            GUI.DrawTexture(gridRect, GetBoatColorEditorPaletteAtlasTexture());
+            if (selectedIndex < 0 || selectedIndex >= ScreenshotPalette1024.Length)
+                return;
+
+            // Palette row 0 is the top row of the atlas, so index / 32 counts rows downward.
+            Rect tileRect = new Rect(gridRect.x + ((selectedIndex % 32) * tileSize), gridRect.y + ((selectedIndex / 32) * tileSize), tileSize, tileSize);
+            if (_boatColorEditorBlackSelectionTexture != null)
+            {
+                GUI.DrawTexture(new Rect(tileRect.x - 1f, tileRect.y - 1f, tileRect.width + 2f, 2f), _boatColorEditorBlackSelectionTexture);
+                GUI.DrawTexture(new Rect(tileRect.x - 1f, tileRect.yMax - 1f, tileRect.width + 2f, 2f), _boatColorEditorBlackSelectionTexture);
+                GUI.DrawTexture(new Rect(tileRect.x - 1f, tileRect.y - 1f, 2f, tileRect.height + 2f), _boatColorEditorBlackSelectionTexture);
+                GUI.DrawTexture(new Rect(tileRect.xMax - 1f, tileRect.y - 1f, 2f, tileRect.height + 2f), _boatColorEditorBlackSelectionTexture);
+            }
+            DrawBoatColorEditorInspectBorder(new Rect(tileRect.x + 1f, tileRect.y + 1f, tileRect.width - 2f, tileRect.height - 2f), 1f);
+        }
+
 
 
         private void DrawBoatColorEditorWindow(int windowId)
@@ -521,6 +564,57 @@ namespace Syrolor.Boats
             if (IsBoatColorEditorPearlescentSelected(boat, target))
                 return target + "_PEARLSECONDARY";
             return null;
+        }
+
+        /// <summary>
+        /// Hull Stripes and Stripes Metallic (finish modes 4 and 5).
+        /// </summary>
+        private static bool IsBoatColorEditorStripesSelected(Boat boat, string target)
+        {
+            return boat != null && target == "HULL" && BoatSkinRouting.IsStripesFinish(boat);
+        }
+
+        /// <summary>
+        /// Hull Dual Fade and Dual Fade Chrome (finish modes 18 and 19).
+        /// </summary>
+        private static bool IsBoatColorEditorDualFadeSelected(Boat boat, string target)
+        {
+            if (boat == null || target != "HULL")
+                return false;
+            byte mode = BoatSkinRouting.GetStyleMode(boat);
+            return mode == 18 || mode == 19;
+        }
+
+        /// <summary>
+        /// Motor Dual LED Grid and Dual LED Grid Metallic (finish modes 18 and 19).
+        /// </summary>
+        private static bool IsBoatColorEditorDualLedGridSelected(Boat boat, string target)
+        {
+            if (boat == null || target != "MOTOR")
+                return false;
+            byte mode = BoatMotorSkinRouting.GetFinishMode(boat);
+            return mode == 18 || mode == 19;
+        }
+
+        /// <summary>
+        /// Pearlescent is finish mode 14 on every part that has a _PEARLSECONDARY slot; the hull
+        /// has none.
+        /// </summary>
+        private static bool IsBoatColorEditorPearlescentSelected(Boat boat, string target)
+        {
+            if (boat == null)
+                return false;
+            if (target == "MOTOR")
+                return BoatMotorSkinRouting.GetFinishMode(boat) == 14;
+            if (target == "RADAR")
+                return BoatRadarSkinRouting.GetFinishMode(boat) == 14;
+            if (target == "STEERING_WHEEL")
+                return BoatControlSkinRouting.GetSteeringWheelFinishMode(boat) == 14;
+            if (target == "THROTTLE")
+                return BoatControlSkinRouting.GetThrottleFinishMode(boat) == 14;
+            if (target == "MOTOR_MOUNT")
+                return BoatControlSkinRouting.GetMotorMountFinishMode(boat) == 14;
+            return false;
         }
 
         /// <summary>

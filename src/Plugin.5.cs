@@ -580,6 +580,21 @@ public sealed partial class Plugin : BaseUnityPlugin
             UnityEngine.Random.Range(0, HsbAxisSize),
             UnityEngine.Random.Range(0, HsbAxisSize));
     }
+    /// <summary>
+    /// Randomize All: each of the six main parts gets its own CreateBoatColorEditorRandomSelection
+    /// pick in the current random mode. The edited target is switched for each pick and put back.
+    /// </summary>
+    private void RandomizeBoatColorEditorMainColors()
+    {
+        var previousTarget = _boatColorEditorTarget;
+        var targets = new[] { "HULL", "STEERING_WHEEL", "THROTTLE", "MOTOR", "MOTOR_MOUNT", "RADAR" };
+        for (var i = 0; i < targets.Length; i++)
+        {
+            _boatColorEditorTarget = targets[i];
+            SelectBoatColorEditorIndex(CreateBoatColorEditorRandomSelection(), GetBoatColorEditorRandomSourceMode());
+        }
+        _boatColorEditorTarget = previousTarget;
+    }
     private void DrawBoatColorEditorHsbControls(int selectedSelection)
     {
         // Selections not stored as HSB are converted from their colour; a missing colour falls

@@ -53,6 +53,54 @@ namespace Syrolor.Boats
         }
 
         /// <summary>
+        /// The selection the HSB, RGB and HEX controls edit: the stored secondary while the
+        /// secondary colour is being edited, otherwise the target's own selection.
+        /// </summary>
+        private int GetBoatColorEditorActiveSelection(int selectedIndex)
+        {
+            if (!_boatColorEditorEditingSecondaryColor)
+                return selectedIndex;
+
+            string secondaryTarget = GetBoatEditorSecondaryTarget();
+            int secondarySelection;
+            if (secondaryTarget != null && TryGetPalette1024Selection(_boatColorEditorBoat, secondaryTarget, out secondarySelection))
+                return secondarySelection;
+            return selectedIndex;
+        }
+
+        /// <summary>
+        /// While the secondary colour is being edited the pick goes to the finish's secondary slot,
+        /// the same way a pasted secondary is stored; otherwise it goes through
+        /// SelectBoatColorEditorIndex.
+        /// </summary>
+        private void SelectBoatColorEditorActiveIndex(int index, string sourceMode)
+        {
+            string secondaryTarget = _boatColorEditorEditingSecondaryColor ? GetBoatEditorSecondaryTarget() : null;
+            if (secondaryTarget == null)
+            {
+                SelectBoatColorEditorIndex(index, sourceMode);
+                return;
+            }
+
+            if (_boatColorEditorBoat == null || !IsValidColorSelection(index))
+                return;
+            string key = GetPalette1024BoatKey(_boatColorEditorBoat);
+            if (string.IsNullOrEmpty(key))
+                return;
+
+            _palette1024Selections[key + "|" + secondaryTarget] = index;
+            SetBoatColorEditorColorSourceMode(_boatColorEditorBoat, secondaryTarget, sourceMode);
+            ApplyPalette1024ToTarget(_boatColorEditorBoat, secondaryTarget, index);
+            _nextBoostHudRefresh = 0f;
+            if (_boostTextComponent != null)
+            {
+                SetBoostHudText(_boatColorEditorBoat);
+            }
+            _palette1024Dirty = true;
+            _palette1024SaveNotBefore = Time.unscaledTime + Palette1024SaveDebounceSeconds;
+        }
+
+        /// <summary>
         /// Fires once per hold. It returns true on the first frame the key has been held for
         /// requiredSeconds, then stays false until the key is released, which resets the state. The
         /// first pressed frame only records the start time. Unscaled time is used, so a paused or
