@@ -421,14 +421,14 @@ namespace Syrolor.Boats
                         control.Object.SetActive(false);
             }
 
-            public void Button(Rect rect, string text, bool selected, bool enabled, int size)
+            public void Button(Rect rect, string label, bool selected, bool enabled, int size)
             {
                 // The sequence is advanced before the Repaint check, so every event type numbers
                 // controls the same way.
                 string key = "button:" + _sequence++;
                 if (Event.current.type != EventType.Repaint) return;
                 NativeControl c = Clone(key, _buttonTemplate, false);
-                Write(c.Text, "text", text);
+                Write(c.Text, "text", label);
                 // A size of zero or less falls back to 14.
                 WhiteText(c.Text, size > 0 ? size : 14);
                 // The text is reparented and stretched to fill the button with a 4-pixel inset on
@@ -452,7 +452,7 @@ namespace Syrolor.Boats
                 _buttonRects.Add(rect);
             }
 
-            public void Label(Rect rect, string text, int size, bool enabled)
+            public void Label(Rect rect, string label, int size, bool enabled)
             {
                 string key = "label:" + _sequence++;
                 if (Event.current.type != EventType.Repaint) return;
@@ -471,7 +471,7 @@ namespace Syrolor.Boats
                     c = new NativeControl { Object = holder, Text = text };
                     _controls.Add(key, c);
                 }
-                Write(c.Text, "text", text);
+                Write(c.Text, "text", label);
                 WhiteText(c.Text, size);
                 // fontSize is written again with the type the template uses, an int for legacy
                 // Text and a float for TMP.
