@@ -455,6 +455,7 @@ namespace UnityEngine
             finally
             {
                 s_Recording = null;
+                GUI.ForgetPendingFocus();
             }
         }
 
@@ -690,6 +691,12 @@ namespace UnityEngine
                 }
             }
             s_PendingFocusName = name;
+        }
+
+        /// <summary>A FocusControl name that no control had by the end of the frame is dropped.</summary>
+        internal static void ForgetPendingFocus()
+        {
+            s_PendingFocusName = null;
         }
 
         /// <summary>Each new control id takes the name set just before it.</summary>
