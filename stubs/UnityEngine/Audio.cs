@@ -88,9 +88,14 @@ namespace UnityEngine
     /// </summary>
     public sealed class AudioSource : Behaviour
     {
+        // What is playing is not copied by Instantiate: a copy starts silent.
+        [NonSerialized]
         private bool _playing;
+        [NonSerialized]
         private double _startTime;
+        [NonSerialized]
         private double _scheduledEnd = double.PositiveInfinity;
+        [NonSerialized]
         private double _oneShotsEnd = double.NegativeInfinity;
 
         public AudioClip clip { get; set; }
@@ -226,6 +231,7 @@ namespace UnityEngine
     /// </summary>
     public sealed class ParticleSystem : Component
     {
+        [NonSerialized]
         private bool _playing;
 
         public bool isPlaying
