@@ -578,9 +578,9 @@ namespace UnityEngine
             {
                 if (_enabled == value) return;
                 _enabled = value;
-                if (this is MonoBehaviour behaviour && gameObject != null && gameObject.activeInHierarchy && behaviour._awoken)
+                if (gameObject != null && gameObject.activeInHierarchy && (!(this is MonoBehaviour behaviour) || behaviour._awoken))
                 {
-                    Engine.Invoke(behaviour, value ? "OnEnable" : "OnDisable", null);
+                    Engine.Invoke(this, value ? "OnEnable" : "OnDisable", null);
                 }
             }
         }
@@ -810,7 +810,7 @@ namespace UnityEngine
         }
 
         /// <summary>Calls a MonoBehaviour message; an exception is logged, as Unity does, and the loop goes on.</summary>
-        internal static object Invoke(MonoBehaviour behaviour, string name, object argument)
+        internal static object Invoke(Component behaviour, string name, object argument)
         {
             MethodInfo method = FindMessage(behaviour.GetType(), name);
             if (method == null) return null;
@@ -818,7 +818,7 @@ namespace UnityEngine
             {
                 object[] args = method.GetParameters().Length == 1 ? new[] { argument } : Array.Empty<object>();
                 object result = method.Invoke(behaviour, args);
-                if (result is IEnumerator routine && method.ReturnType == typeof(IEnumerator)) StartCoroutine(behaviour, routine);
+                if (result is IEnumerator routine && behaviour is MonoBehaviour owner) StartCoroutine(owner, routine);
                 return result;
             }
             catch (TargetInvocationException e)
@@ -832,10 +832,15 @@ namespace UnityEngine
 
         internal static void ComponentAdded(Component component)
         {
-            if (component is MonoBehaviour behaviour && component.gameObject.activeInHierarchy && !component.gameObject._isPrefabTemplate)
+            if (!component.gameObject.activeInHierarchy) return;
+            if (component is MonoBehaviour behaviour)
             {
                 Awaken(behaviour);
+                return;
             }
+            // Built-in components of the stand-in set themselves up the same way (a TextMesh adds its MeshRenderer).
+            Invoke(component, "Awake", null);
+            if (component is Behaviour builtIn && builtIn.enabled) Invoke(component, "OnEnable", null);
         }
 
         private static void Awaken(MonoBehaviour behaviour)
