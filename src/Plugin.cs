@@ -361,7 +361,7 @@ namespace Syrolor.Boats
 			catch
 			{
 			}
-			_harmony?.UnpatchSelf();
+			_harmony?.UnpatchAll(_harmony.Id);
 		}
 
 		private void Update()

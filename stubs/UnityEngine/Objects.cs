@@ -443,6 +443,13 @@ namespace UnityEngine
         public Vector3 InverseTransformDirection(Vector3 direction) => Quaternion.Inverse(rotation) * direction;
         public Vector3 TransformVector(Vector3 vector) => rotation * Vector3.Scale(lossyScale, vector);
 
+        public Vector3 InverseTransformVector(Vector3 vector)
+        {
+            Vector3 local = Quaternion.Inverse(rotation) * vector;
+            Vector3 scale = lossyScale;
+            return new Vector3(Divide(local.x, scale.x), Divide(local.y, scale.y), Divide(local.z, scale.z));
+        }
+
         public void Translate(Vector3 translation) => position += rotation * translation;
 
         public void Rotate(Vector3 eulers) => localRotation = _localRotation * Quaternion.Euler(eulers);
