@@ -65,6 +65,12 @@ namespace FishNet.Object
         /// </summary>
         public static void SendServerRpc(PooledWriter writer, ServerRpcDelegate reader, Channel channel = Channel.Reliable)
         {
+            SendServerRpc(Sender, writer, reader, channel);
+        }
+
+        /// <summary>Client to server from the given connection (e.g. a remote client's).</summary>
+        public static void SendServerRpc(NetworkConnection sender, PooledWriter writer, ServerRpcDelegate reader, Channel channel = Channel.Reliable)
+        {
             if (writer == null) throw new ArgumentNullException(nameof(writer));
             if (reader == null) throw new ArgumentNullException(nameof(reader));
             NetworkManager manager = InstanceFinder.NetworkManager;
@@ -73,7 +79,6 @@ namespace FishNet.Object
                 Debug.LogWarning("Cannot send ServerRpc because the server is not active.");
                 return;
             }
-            NetworkConnection sender = Sender;
             if (sender == null || !sender.IsActive)
             {
                 Debug.LogWarning("Cannot send ServerRpc because the sending client is not connected.");
