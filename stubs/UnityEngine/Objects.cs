@@ -182,7 +182,7 @@ namespace UnityEngine
             }
         }
 
-        public SceneManagement.Scene scene => new SceneManagement.Scene();
+        public SceneManagement.Scene scene => new SceneManagement.Scene(!_isPrefabTemplate);
 
         public bool CompareTag(string tag) => this.tag == tag;
 
@@ -1219,9 +1219,16 @@ namespace UnityEngine
 
 namespace UnityEngine.SceneManagement
 {
+    /// <summary>The one loaded scene; a prefab's objects are in none (default(Scene) is not valid).</summary>
     public struct Scene
     {
-        public string name => "Main";
-        public bool isLoaded => true;
+        private readonly bool _valid;
+
+        internal Scene(bool valid)
+        {
+            _valid = valid;
+        }
+
+        public bool IsValid() => _valid;
     }
 }
