@@ -1,0 +1,57 @@
+using System;
+using System.IO;
+using System.Text;
+using Syrolor.Boats.Example;
+using Xunit;
+
+[assembly: CollectionBehavior(DisableTestParallelization = true)]
+
+namespace Syrolor.Boats.Tests
+{
+    /// <summary>
+    /// Each test runs the plug-in in the example host, as a player does: a fresh scene, the plug-in
+    /// loaded through the chainloader with its config in a temporary folder, then host commands.
+    /// Tests share one process-wide engine and Harmony, so they run one at a time.
+    /// </summary>
+    public abstract class GameTest : IDisposable
+    {
+        private readonly StringWriter _output = new StringWriter();
+        private readonly TextWriter _previousOut = Console.Out;
+
+        protected GameTest()
+        {
+            ConfigPath = Path.Combine(Path.GetTempPath(), "syrolor-boats-tests", Guid.NewGuid().ToString("N"));
+            Console.SetOut(_output);
+            Host = new Host(_output, ConfigPath);
+            Host.Start();
+        }
+
+        protected Host Host { get; }
+
+        protected string ConfigPath { get; }
+
+        /// <summary>Everything the host and the plug-in printed so far.</summary>
+        protected string Output => _output.ToString();
+
+        /// <summary>Runs host commands and returns what they printed.</summary>
+        protected string Run(params string[] commands)
+        {
+            int start = _output.GetStringBuilder().Length;
+            foreach (string command in commands) Host.Execute(command);
+            return _output.ToString().Substring(start);
+        }
+
+        public void Dispose()
+        {
+            Host.Quit();
+            Console.SetOut(_previousOut);
+            try
+            {
+                Directory.Delete(ConfigPath, true);
+            }
+            catch (IOException)
+            {
+            }
+        }
+    }
+}
