@@ -80,6 +80,17 @@ public class Boat : NetworkBehaviour
 
     internal bool IsInWater => _isInWater;
 
+    /// <summary>The motor object fitted now.</summary>
+    internal GameObject CurrentMotor => _curMotor;
+
+    /// <summary>The loaded save's motor: the SyncVar and the motor shown.</summary>
+    internal void SetMotorFromSave(byte motorIndex)
+    {
+        byte previous = MotorIndex;
+        _motorIndex.Value = motorIndex;
+        OnMotorChange(previous, motorIndex, true);
+    }
+
     private void Awake()
     {
         BindParts();
@@ -247,7 +258,10 @@ public class Boat : NetworkBehaviour
     private void FixedUpdate()
     {
         float dt = Time.fixedDeltaTime;
-        _curSmoothedInput = Vector2.MoveTowards(_curSmoothedInput, _targetInput, InputSmoothing * dt * Mathf.Max(1f, _targetInput.magnitude));
+        float step = InputSmoothing * dt * Mathf.Max(1f, _targetInput.magnitude);
+        _curSmoothedInput = new Vector2(
+            Mathf.MoveTowards(_curSmoothedInput.x, _targetInput.x, step),
+            Mathf.MoveTowards(_curSmoothedInput.y, _targetInput.y, step));
 
         if (_rig == null || _rig.isKinematic || !_isInWater)
         {

@@ -80,7 +80,7 @@ public class Player : NetworkBehaviour
             transform.SetPositionAndRotation(seat.position, _drivenBoat.transform.rotation);
         }
 
-        if (this == LocalPlayer && Camera.main != null && !GameScene.CameraAimOverride)
+        if (this == LocalPlayer && Camera.main != null)
         {
             Camera.main.transform.SetPositionAndRotation(EyePosition, transform.rotation);
         }

@@ -627,7 +627,7 @@ public class AudioManager : MonoBehaviour
         source.volume = volume;
         source.spatialBlend = is3D ? 1f : 0f;
         source.Play();
-        UnityEngine.Object.Destroy(holder, clip.length + 0.1f);
+        UnityEngine.Object.Destroy(holder, 1f);
     }
 }
 
