@@ -182,7 +182,7 @@ namespace UnityEngine
             }
         }
 
-        public SceneManagement.Scene scene => new SceneManagement.Scene();
+        public SceneManagement.Scene scene => new SceneManagement.Scene(!_isPrefabTemplate);
 
         public bool CompareTag(string tag) => this.tag == tag;
 
@@ -352,6 +352,8 @@ namespace UnityEngine
 
         public void SetAsLastSibling() => SetSiblingIndex(int.MaxValue);
 
+        public void SetAsFirstSibling() => SetSiblingIndex(0);
+
         public void SetParent(Transform parent) => SetParent(parent, true);
 
         public void SetParent(Transform parent, bool worldPositionStays)
@@ -440,6 +442,13 @@ namespace UnityEngine
         public Vector3 TransformDirection(Vector3 direction) => rotation * direction;
         public Vector3 InverseTransformDirection(Vector3 direction) => Quaternion.Inverse(rotation) * direction;
         public Vector3 TransformVector(Vector3 vector) => rotation * Vector3.Scale(lossyScale, vector);
+
+        public Vector3 InverseTransformVector(Vector3 vector)
+        {
+            Vector3 local = Quaternion.Inverse(rotation) * vector;
+            Vector3 scale = lossyScale;
+            return new Vector3(Divide(local.x, scale.x), Divide(local.y, scale.y), Divide(local.z, scale.z));
+        }
 
         public void Translate(Vector3 translation) => position += rotation * translation;
 
@@ -576,9 +585,9 @@ namespace UnityEngine
             {
                 if (_enabled == value) return;
                 _enabled = value;
-                if (this is MonoBehaviour behaviour && gameObject != null && gameObject.activeInHierarchy && behaviour._awoken)
+                if (gameObject != null && gameObject.activeInHierarchy && (!(this is MonoBehaviour behaviour) || behaviour._awoken))
                 {
-                    Engine.Invoke(behaviour, value ? "OnEnable" : "OnDisable", null);
+                    Engine.Invoke(this, value ? "OnEnable" : "OnDisable", null);
                 }
             }
         }
@@ -808,7 +817,7 @@ namespace UnityEngine
         }
 
         /// <summary>Calls a MonoBehaviour message; an exception is logged, as Unity does, and the loop goes on.</summary>
-        internal static object Invoke(MonoBehaviour behaviour, string name, object argument)
+        internal static object Invoke(Component behaviour, string name, object argument)
         {
             MethodInfo method = FindMessage(behaviour.GetType(), name);
             if (method == null) return null;
@@ -816,7 +825,7 @@ namespace UnityEngine
             {
                 object[] args = method.GetParameters().Length == 1 ? new[] { argument } : Array.Empty<object>();
                 object result = method.Invoke(behaviour, args);
-                if (result is IEnumerator routine && method.ReturnType == typeof(IEnumerator)) StartCoroutine(behaviour, routine);
+                if (result is IEnumerator routine && behaviour is MonoBehaviour owner) StartCoroutine(owner, routine);
                 return result;
             }
             catch (TargetInvocationException e)
@@ -830,10 +839,15 @@ namespace UnityEngine
 
         internal static void ComponentAdded(Component component)
         {
-            if (component is MonoBehaviour behaviour && component.gameObject.activeInHierarchy && !component.gameObject._isPrefabTemplate)
+            if (!component.gameObject.activeInHierarchy) return;
+            if (component is MonoBehaviour behaviour)
             {
                 Awaken(behaviour);
+                return;
             }
+            // Built-in components of the stand-in set themselves up the same way (a TextMesh adds its MeshRenderer).
+            Invoke(component, "Awake", null);
+            if (component is Behaviour builtIn && builtIn.enabled) Invoke(component, "OnEnable", null);
         }
 
         private static void Awaken(MonoBehaviour behaviour)
@@ -1205,9 +1219,16 @@ namespace UnityEngine
 
 namespace UnityEngine.SceneManagement
 {
+    /// <summary>The one loaded scene; a prefab's objects are in none (default(Scene) is not valid).</summary>
     public struct Scene
     {
-        public string name => "Main";
-        public bool isLoaded => true;
+        private readonly bool _valid;
+
+        internal Scene(bool valid)
+        {
+            _valid = valid;
+        }
+
+        public bool IsValid() => _valid;
     }
 }
