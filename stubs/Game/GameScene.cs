@@ -9,6 +9,7 @@ using System.Collections;
 using System.Collections.Generic;
 using FishNet;
 using FishNet.Connection;
+using FishNet.Managing;
 using FishNet.Object;
 using Unity.Mathematics;
 using UnityEngine;
@@ -41,6 +42,7 @@ public static class GameScene
     public static void Build(string saveName)
     {
         CurrentSaveName = saveName;
+        EnsureNetwork();
         ServerSave save = SaveManager.LoadSave(saveName);
         LayerMask.SetLayerName(GameInfo.BoatLayerIndex, "Boat");
         LayerMask.SetLayerName(GameInfo.CreatureLayerIndex, "Creature");
@@ -87,6 +89,21 @@ public static class GameScene
 
         _clientConnection = null;
         _clientPlayer = null;
+    }
+
+    /// <summary>The network root (kept across loads), started as host.</summary>
+    private static void EnsureNetwork()
+    {
+        NetworkManager manager = InstanceFinder.NetworkManager;
+        if (manager == null)
+        {
+            manager = new GameObject("NetworkManager").AddComponent<NetworkManager>();
+        }
+
+        if (!manager.IsServerStarted || !manager.IsClientStarted)
+        {
+            manager.StartHost();
+        }
     }
 
     /// <summary>Saves the current game, unloads its scene and builds the scene of another save.</summary>
@@ -525,7 +542,7 @@ public static class GameScene
 
         if (_clientPlayer == null)
         {
-            _clientConnection = new NetworkConnection(InstanceFinder.NetworkManager, 1, 0, true);
+            _clientConnection = InstanceFinder.ServerManager.ConnectRemoteClient();
             _clientPlayer = BuildPlayer("Client Player", boat.Seat.position);
             Spawn(_clientPlayer.gameObject, _clientConnection);
         }

@@ -49,7 +49,8 @@ public class Server : NetworkBehaviour
         PooledWriter writer = WriterPool.Retrieve();
         writer.WriteUInt16(move.value);
         writer.WriteUInt16(turn.value);
-        Deliver(writer, reader => RpcReader___SendBoatInput___1949707525(reader, Channel.Unreliable, LocalConnection()));
+        LocalRpc.SendServerRpc(writer, RpcReader___SendBoatInput___1949707525, Channel.Unreliable);
+        writer.Store();
     }
 
     public void RpcReader___SendBoatInput___1949707525(PooledReader reader, Channel channel, NetworkConnection conn)
@@ -83,7 +84,8 @@ public class Server : NetworkBehaviour
     {
         PooledWriter writer = WriterPool.Retrieve();
         writer.WriteUInt8Unpacked(skin);
-        Deliver(writer, reader => RpcReader___SetBoatSkin___1246646286(reader, Channel.Reliable, LocalConnection()));
+        LocalRpc.SendServerRpc(writer, RpcReader___SetBoatSkin___1246646286, Channel.Reliable);
+        writer.Store();
     }
 
     public void RpcReader___SetBoatSkin___1246646286(PooledReader reader, Channel channel, NetworkConnection conn)
@@ -118,7 +120,8 @@ public class Server : NetworkBehaviour
         PooledWriter writer = WriterPool.Retrieve();
         writer.WriteUInt16(horizontal.value);
         writer.WriteUInt16(vertical.value);
-        Deliver(writer, reader => RpcReader___SendBoatInput___1949707525(reader, Channel.Unreliable, client));
+        LocalRpc.SendServerRpc(client, writer, RpcReader___SendBoatInput___1949707525, Channel.Unreliable);
+        writer.Store();
     }
 
     /// <summary>A client's SetBoatSkin request byte as it arrives at the server.</summary>
@@ -126,28 +129,8 @@ public class Server : NetworkBehaviour
     {
         PooledWriter writer = WriterPool.Retrieve();
         writer.WriteUInt8Unpacked(skin);
-        Deliver(writer, reader => RpcReader___SetBoatSkin___1246646286(reader, Channel.Reliable, client));
-    }
-
-    private static void Deliver(PooledWriter writer, Action<PooledReader> read)
-    {
-        ArraySegment<byte> bytes = writer.GetArraySegment();
-        PooledReader reader = ReaderPool.Retrieve(bytes, InstanceFinder.NetworkManager);
-        try
-        {
-            read(reader);
-        }
-        finally
-        {
-            reader.Store();
-            writer.Store();
-        }
-    }
-
-    /// <summary>The connection the host's own calls arrive on: the local player's owner.</summary>
-    private static NetworkConnection LocalConnection()
-    {
-        return Player.LocalPlayer != null ? Player.LocalPlayer.Owner : null;
+        LocalRpc.SendServerRpc(client, writer, RpcReader___SetBoatSkin___1246646286, Channel.Reliable);
+        writer.Store();
     }
 
     private static bool IsSender(Player player, NetworkConnection conn)
