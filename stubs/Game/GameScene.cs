@@ -7,6 +7,8 @@
 using System;
 using System.Collections;
 using System.Collections.Generic;
+using System.Globalization;
+using System.Text;
 using FishNet;
 using FishNet.Connection;
 using FishNet.Managing;
@@ -130,6 +132,89 @@ public static class GameScene
         {
             Debug.LogException(exception);
         }
+    }
+
+    /// <summary>The game saves as it does on quit (SaveManager.SaveServer(true)).</summary>
+    public static void Save()
+    {
+        SaveGame(true);
+    }
+
+    /// <summary>
+    /// What the player could see, one item a line: "money M"; one "boat I ..." line a boat (name
+    /// order); "text \"...\"" for each shown UI Text and TextMesh, newlines as \n.
+    /// </summary>
+    public static List<string> State()
+    {
+        CultureInfo c = CultureInfo.InvariantCulture;
+        List<string> lines = new List<string>();
+        lines.Add("money " + MoneyManager.Money.ToString(c));
+        Boat[] boats = GetBoats();
+        for (int i = 0; i < boats.Length; i++)
+        {
+            Boat boat = boats[i];
+            Vector3 p = boat.transform.position;
+            StringBuilder line = new StringBuilder();
+            line.Append("boat ").Append((i + 1).ToString(c)).Append(" \"").Append(boat.name).Append('"');
+            line.Append(" spawned=").Append(boat.IsSpawned ? '1' : '0');
+            line.Append(" active=").Append(boat.gameObject.activeInHierarchy ? '1' : '0');
+            line.Append(" pos=").Append(p.x.ToString("F2", c)).Append(',').Append(p.y.ToString("F2", c)).Append(',').Append(p.z.ToString("F2", c));
+            line.Append(" motorIndex=").Append(boat.MotorIndex.ToString(c));
+            line.Append(" skin=").Append(boat.CurSkin.ToString(c));
+            string[] parts = { "hull", "wheel", "throttle", "motor", "mount", "radar" };
+            for (int j = 0; j < parts.Length; j++)
+            {
+                line.Append(' ').Append(parts[j]).Append('=').Append(PartColour(GetPartRenderer(boat, parts[j])));
+            }
+
+            line.Append(" driver=").Append(boat.Driver != null ? boat.Driver.name : "-");
+            lines.Add(line.ToString());
+        }
+
+        foreach (Text text in UnityEngine.Object.FindObjectsByType<Text>(FindObjectsSortMode.None))
+        {
+            if (text.isActiveAndEnabled && !string.IsNullOrEmpty(text.text))
+            {
+                lines.Add("text \"" + text.text.Replace("\n", "\\n") + "\"");
+            }
+        }
+
+        foreach (TextMesh mesh in UnityEngine.Object.FindObjectsByType<TextMesh>(FindObjectsSortMode.None))
+        {
+            if (mesh.gameObject.activeInHierarchy && !string.IsNullOrEmpty(mesh.text))
+            {
+                lines.Add("text \"" + mesh.text.Replace("\n", "\\n") + "\"");
+            }
+        }
+
+        return lines;
+    }
+
+    /// <summary>The first material colour of a renderer as RRGGBB (_BaseColor, else _Color), or "-".</summary>
+    private static string PartColour(Renderer renderer)
+    {
+        Material[] materials = renderer != null ? renderer.sharedMaterials : null;
+        Material material = materials != null && materials.Length > 0 ? materials[0] : null;
+        if (material == null)
+        {
+            return "-";
+        }
+
+        Color colour;
+        if (material.HasProperty("_BaseColor"))
+        {
+            colour = material.GetColor("_BaseColor");
+        }
+        else if (material.HasProperty("_Color"))
+        {
+            colour = material.GetColor("_Color");
+        }
+        else
+        {
+            return "-";
+        }
+
+        return ColorUtility.ToHtmlStringRGB(colour);
     }
 
     /// <summary>The live boats in name order (the original "Boat" first).</summary>
