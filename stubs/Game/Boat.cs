@@ -8,6 +8,7 @@ using FishNet.Object;
 using FishNet.Object.Synchronizing;
 using Unity.Mathematics;
 using UnityEngine;
+using UnityEngine.Rendering;
 
 /// <summary>
 /// The game's boat. The scene builds it from code (GameScene.BuildBoatPrefab); its children carry
@@ -487,7 +488,7 @@ internal static class BoatSkins
         texture.SetPixels32(BuildPixels(index));
         texture.Apply();
 
-        Material material = new Material(Shader.Find(BoatShaderName));
+        Material material = new Material(GameShaders.Boat());
         material.name = "BoatSkin" + index;
         material.SetColor("_BaseColor", Color.white);
         material.SetTexture("_Colors", texture);
@@ -544,5 +545,36 @@ internal static class BoatSkins
         }
 
         return pixels;
+    }
+}
+
+/// <summary>The game's own shaders (shader graphs), registered with their property lists.</summary>
+internal static class GameShaders
+{
+    internal const string AccessoryShaderName = "Shader Graphs/Accessory";
+
+    internal static Shader Boat()
+    {
+        return Shader.Find(BoatSkins.BoatShaderName) ?? Shader.Create(
+            BoatSkins.BoatShaderName,
+            ("_BaseColor", ShaderPropertyType.Color),
+            ("_Colors", ShaderPropertyType.Texture),
+            ("_MainTex", ShaderPropertyType.Texture),
+            ("_Cookness", ShaderPropertyType.Float),
+            ("_MetallicMetallicness", ShaderPropertyType.Range),
+            ("_MetallicSmoothness", ShaderPropertyType.Range),
+            ("_PlasticSmoothness", ShaderPropertyType.Range),
+            ("_PlasticMetallicness", ShaderPropertyType.Range));
+    }
+
+    /// <summary>Controls, motors and the radar body: coloured, no texture (so no _MainTex).</summary>
+    internal static Shader Accessory()
+    {
+        return Shader.Find(AccessoryShaderName) ?? Shader.Create(
+            AccessoryShaderName,
+            ("_BaseColor", ShaderPropertyType.Color),
+            ("_Metallic", ShaderPropertyType.Range),
+            ("_Smoothness", ShaderPropertyType.Range),
+            ("_EmissionColor", ShaderPropertyType.Color));
     }
 }

@@ -22,7 +22,6 @@ public static class GameScene
     public static readonly Vector3 DefaultBoatSpawnPos = new Vector3(0f, 0f, 20f);
 
     internal const string BoatShaderName = BoatSkins.BoatShaderName;
-    internal const string AccessoryShaderName = "Shader Graphs/Accessory";
     internal const string ScreenShaderName = "Unlit/Texture";
     internal const string GlassShaderName = "Universal Render Pipeline/Lit";
 
@@ -819,8 +818,8 @@ public static class GameScene
 
         GameObject visual = Child(root.transform, Boat.VisualName, Vector3.zero);
         Material hull = BoatSkins.Get(0);
-        AddRenderer(visual.transform, "Boat", Vector3.zero, hull, ColoredMaterial("BoatGlass", GlassShaderName, new Color(0.8f, 0.9f, 1f, 0.3f)));
-        AddRenderer(visual.transform, "Boat.001", new Vector3(0f, 0.2f, 0f), hull, ColoredMaterial("BoatWater", GlassShaderName, new Color(0.1f, 0.3f, 0.5f, 0.6f)));
+        AddRenderer(visual.transform, "Boat", Vector3.zero, hull, ColoredMaterial("BoatGlass", Shader.Find(GlassShaderName), new Color(0.8f, 0.9f, 1f, 0.3f)));
+        AddRenderer(visual.transform, "Boat.001", new Vector3(0f, 0.2f, 0f), hull, ColoredMaterial("BoatWater", Shader.Find(GlassShaderName), new Color(0.1f, 0.3f, 0.5f, 0.6f)));
         AddRenderer(visual.transform, "Plank", new Vector3(0f, 0.45f, 0.5f), hull);
 
         GameObject steering = Child(visual.transform, Boat.SteeringWheelName, new Vector3(0f, 1f, -0.6f));
@@ -888,12 +887,12 @@ public static class GameScene
 
     private static Material Accessory(string name, Color32 color)
     {
-        return ColoredMaterial(name, AccessoryShaderName, color);
+        return ColoredMaterial(name, GameShaders.Accessory(), color);
     }
 
-    private static Material ColoredMaterial(string name, string shaderName, Color color)
+    private static Material ColoredMaterial(string name, Shader shader, Color color)
     {
-        Material material = new Material(Shader.Find(shaderName));
+        Material material = new Material(shader);
         material.name = name;
         material.SetColor("_BaseColor", color);
         return material;
