@@ -2,8 +2,6 @@ using System;
 using System.Collections.Generic;
 using System.Globalization;
 using System.IO;
-using System.Linq;
-using System.Text;
 using BepInEx;
 using BepInEx.Bootstrap;
 using UnityEngine;
@@ -85,8 +83,102 @@ namespace Syrolor.Boats.Example
                     Input.Release(Key(words[1]));
                     Frames(1);
                     return true;
+                case "scroll":
+                    Input.Scroll(Float(words[1]));
+                    Frames(1);
+                    return true;
                 case "state":
                     foreach (string item in GameScene.State()) _output.WriteLine(item);
+                    return true;
+                case "gui":
+                    foreach (GUIControlRecord control in GUIUtility.LastControls) _output.WriteLine(control.ToString());
+                    return true;
+                case "click":
+                    Click(rest);
+                    return true;
+                case "clickat":
+                    GUIUtility.QueueClick(new Vector2(Float(words[1]), Float(words[2])));
+                    Frames(2);
+                    return true;
+                case "type":
+                    GUIUtility.QueueType(rest);
+                    Frames(1);
+                    return true;
+                case "money":
+                    GameScene.SetMoney(int.Parse(words[1], CultureInfo.InvariantCulture));
+                    Frames(1);
+                    return true;
+                case "drive":
+                    Report(GameScene.Drive(Int(words[1])), command);
+                    Frames(1);
+                    return true;
+                case "leave":
+                    Report(GameScene.Leave(), command);
+                    Frames(1);
+                    return true;
+                case "walk":
+                    GameScene.Walk(Vector(words, 1));
+                    Frames(1);
+                    return true;
+                case "load":
+                    GameScene.Load(words[1]);
+                    Frames(1);
+                    return true;
+                case "island":
+                    GameScene.Island(Vector(words, 1));
+                    Frames(1);
+                    return true;
+                case "shoot":
+                    Report(GameScene.Shoot(Int(words[1]), Float(words[2])), command);
+                    Frames(1);
+                    return true;
+                case "fire":
+                    Report(GameScene.Fire(Int(words[1])), command);
+                    Frames(1);
+                    return true;
+                case "punch":
+                    Report(GameScene.Punch(Int(words[1])), command);
+                    Frames(1);
+                    return true;
+                case "melee":
+                    Report(GameScene.MeleeHit(Int(words[1]), Float(words[2])), command);
+                    Frames(1);
+                    return true;
+                case "disc":
+                    Report(GameScene.ThrowDisc(Int(words[1])), command);
+                    Frames(2);
+                    return true;
+                case "explode":
+                    GameScene.Explode(Vector(words, 1));
+                    Frames(1);
+                    return true;
+                case "bump":
+                    Report(GameScene.Bump(Int(words[1]), Float(words[2])), command);
+                    Frames(1);
+                    return true;
+                case "lava":
+                    Report(GameScene.Lava(Int(words[1])), command);
+                    Frames(1);
+                    return true;
+                case "grill":
+                    Report(GameScene.Grill(Int(words[1])), command);
+                    Frames(1);
+                    return true;
+                case "catch":
+                    Report(GameScene.Catch() != null, command);
+                    Frames(1);
+                    return true;
+                case "sellfish":
+                    GameScene.SellFish();
+                    Frames(1);
+                    return true;
+                case "client":
+                    Report(GameScene.ClientSkin(Int(words[1]), byte.Parse(words[2], CultureInfo.InvariantCulture)), command);
+                    Frames(2);
+                    return true;
+                case "clientinput":
+                    Report(GameScene.ClientInput(Int(words[1]), Float(words[2]), Float(words[3])), command);
+                    Frames(2);
                     return true;
                 case "quit":
                     return false;
@@ -106,12 +198,35 @@ namespace Syrolor.Boats.Example
             Engine.Step();
         }
 
+        /// <summary>Clicks the first control of the last GUI pass whose text is the one given.</summary>
+        private void Click(string text)
+        {
+            foreach (GUIControlRecord control in GUIUtility.LastControls)
+            {
+                if (control.Text != text) continue;
+                GUIUtility.QueueClick(control.ScreenRect.center);
+                Frames(2);
+                return;
+            }
+            _output.WriteLine("no control \"" + text + "\"");
+        }
+
+        private void Report(bool done, string command)
+        {
+            if (!done) _output.WriteLine(command + ": nothing happened");
+        }
+
         private static void Frames(int count)
         {
             for (int i = 0; i < count; i++) Engine.Step();
         }
 
         private static float Float(string text) => float.Parse(text, CultureInfo.InvariantCulture);
+
+        private static int Int(string text) => int.Parse(text, CultureInfo.InvariantCulture);
+
+        private static Vector3 Vector(string[] words, int start) =>
+            new Vector3(Float(words[start]), Float(words[start + 1]), Float(words[start + 2]));
 
         private static KeyCode Key(string name) => (KeyCode)Enum.Parse(typeof(KeyCode), name, true);
     }
