@@ -28,6 +28,7 @@ namespace Syrolor.Boats.Example
         {
             Directory.CreateDirectory(_configPath);
             Paths.ConfigPath = _configPath;
+            SaveManager.SaveFolder = Path.Combine(_configPath, "saves");
             GameScene.Build("first");
             Chainloader.LoadPlugins(typeof(Plugin).Assembly);
             Engine.Step();
@@ -196,6 +197,7 @@ namespace Syrolor.Boats.Example
             GameScene.Save();
             Chainloader.UnloadPlugins();
             Engine.Step();
+            Engine.UnloadScene();
         }
 
         /// <summary>Clicks the first control of the last GUI pass whose text is the one given.</summary>

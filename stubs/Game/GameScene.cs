@@ -112,6 +112,9 @@ public static class GameScene
     {
         SaveGame(false);
         Engine.UnloadScene();
+        // The loading screen: the chosen save is current for a frame before its scene is built.
+        SaveManager.LoadSave(saveName);
+        Engine.Step();
         Build(saveName);
     }
 

@@ -188,7 +188,8 @@ public class SaveManager : MonoBehaviour
     internal static ServerSave LoadSave(string saveName)
     {
         ServerSave save;
-        if (!Saves.TryGetValue(saveName, out save))
+        // With a save folder the saves on disk are the game's; without one, those kept in memory.
+        if (!string.IsNullOrEmpty(SaveFolder) || !Saves.TryGetValue(saveName, out save))
         {
             save = ReadFromFolder(saveName) ?? new ServerSave
             {

@@ -26,7 +26,7 @@ namespace Syrolor.Boats.Tests
             Host.Start();
         }
 
-        protected Host Host { get; }
+        protected Host Host { get; private set; }
 
         protected string ConfigPath { get; }
 
@@ -39,6 +39,14 @@ namespace Syrolor.Boats.Tests
             int start = _output.GetStringBuilder().Length;
             foreach (string command in commands) Host.Execute(command);
             return _output.ToString().Substring(start);
+        }
+
+        /// <summary>Quits and runs the game again on the same config folder.</summary>
+        protected void Restart()
+        {
+            Host.Quit();
+            Host = new Host(_output, ConfigPath);
+            Host.Start();
         }
 
         public void Dispose()
