@@ -28,6 +28,7 @@ namespace Syrolor.Boats.Example
         {
             Directory.CreateDirectory(_configPath);
             Paths.ConfigPath = _configPath;
+            SaveManager.SaveFolder = Path.Combine(_configPath, "saves");
             GameScene.Build("first");
             Chainloader.LoadPlugins(typeof(Plugin).Assembly);
             Engine.Step();
