@@ -223,6 +223,17 @@ public class Boat : NetworkBehaviour
             // The first slot of each hull part is its skin slot; glass and water slots stay.
             materials[0] = skin;
             renderer.sharedMaterials = materials;
+
+            // The skin's type keyword of the boat shader goes to every slot of the part (Unity
+            // refuses it, with an error, on slots of another shader).
+            LocalKeyword skinType = new LocalKeyword(skin.shader, BoatSkins.TypeKeyword(next));
+            for (int j = 0; j < materials.Length; j++)
+            {
+                if (materials[j] != null)
+                {
+                    materials[j].SetKeyword(skinType, true);
+                }
+            }
         }
     }
 
@@ -464,6 +475,12 @@ internal static class BoatSkins
         new Color32(40, 160, 150, 255),  // 12 teal
         new Color32(200, 165, 70, 255),  // 13 gold
     };
+
+    /// <summary>The boat shader's keyword of a skin's type: the patterned skins (5, 9, 10) or a plain colour.</summary>
+    internal static string TypeKeyword(byte skin)
+    {
+        return skin == 5 || skin == 9 || skin == 10 ? "_SKIN_TYPE_PATTERN" : "_SKIN_TYPE_PLAIN";
+    }
 
     internal static bool IsHullPart(string objectName)
     {

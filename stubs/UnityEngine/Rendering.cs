@@ -464,6 +464,28 @@ namespace UnityEngine
             return _keywords.Contains(keyword);
         }
 
+        /// <summary>
+        /// Sets a shader's local keyword on or off. As in Unity, a keyword made for another shader
+        /// than this material's is refused with an error.
+        /// </summary>
+        public void SetKeyword(in LocalKeyword keyword, bool value)
+        {
+            if (keyword.Shader != _shader)
+            {
+                Debug.LogError("Local keyword " + keyword.name + " comes from a different shader.");
+                return;
+            }
+
+            if (value)
+            {
+                EnableKeyword(keyword.name);
+            }
+            else
+            {
+                DisableKeyword(keyword.name);
+            }
+        }
+
         public void SetOverrideTag(string tag, string val)
         {
             if (string.IsNullOrEmpty(tag))
@@ -1892,6 +1914,20 @@ namespace UnityEngine
 
 namespace UnityEngine.Rendering
 {
+    /// <summary>A keyword of one shader (Unity's LocalKeyword): its name and the shader it belongs to.</summary>
+    public readonly struct LocalKeyword
+    {
+        public LocalKeyword(Shader shader, string name)
+        {
+            Shader = shader;
+            this.name = name;
+        }
+
+        internal Shader Shader { get; }
+
+        public string name { get; }
+    }
+
     public enum ShaderPropertyType
     {
         Color = 0,
