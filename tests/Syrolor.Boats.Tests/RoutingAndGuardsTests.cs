@@ -48,21 +48,69 @@ namespace Syrolor.Boats.Tests
             Assert.True(wheel.gameObject.activeInHierarchy);
             Assert.Same(GameScene.GetBoat(2), BoatManager.Boat);
             Assert.Contains("text \"Drive\"", state);
+
+            // A boat taken out of the world shows no prompt even when the game hovers its wheel.
+            Run("walk 0 0.5 60", "frames 2");
+            GameScene.GetBoat(2).gameObject.SetActive(false);
+            wheel.Hover();
+            Assert.DoesNotContain("text \"Drive\"", Run("state"));
         }
 
         [Fact]
-        public void AClientsSkinInputAndResetRequestsGoToTheBoatThatClientDrives()
+        public void AClientsSkinAndInputGoToTheBoatThatClientDrivesAndLeaveTheHostsManagerAlone()
         {
             BuySecondBoat();
             string state = Run("client 2 3", "clientinput 2 1 0", "wait 1", "state");
+
             Assert.Contains(" skin=3 ", BoatLine(state, 2));
             Assert.Contains(" skin=0 ", BoatLine(state, 1));
             Assert.EndsWith("driver=Client Player", BoatLine(state, 2));
             Assert.True(RigPosition(2).z > 31f);
             Assert.Equal(20f, RigPosition(1).z, 2);
+            Assert.Same(GameScene.GetBoat(1), BoatManager.Boat);
+        }
 
-            state = Run("client 2 239", "state");
-            Assert.Contains(" pos=0.00,0.00,20.00 ", BoatLine(state, 2));
+        [Theory]
+        [InlineData(3, " skin=3 ")]
+        [InlineData(239, " pos=0.00,0.00,20.00 ")]
+        [InlineData(236, " motorIndex=253 ")]
+        [InlineData(237, " motorIndex=254 ")]
+        [InlineData(238, " motorIndex=255 ")]
+        [InlineData(241, " motorIndex=1 ")]
+        public void EachRequestByteRangeGoesToItsAction(int request, string expected)
+        {
+            BuySecondBoat();
+            SaveManager.CurServerSave.MotorIndex = 2;
+            Run("clientinput 2 1 0", "wait 1");
+
+            string line = BoatLine(Run("client 2 " + request, "state"), 2);
+
+            Assert.Contains(expected, line);
+            Assert.Equal(request == 239, line.Contains(" pos=0.00,0.00,20.00 "));
+            Assert.Equal(request == 3, line.Contains(" skin=3 "));
+        }
+
+        [Fact]
+        public void TheContactGuardRefusesASwitchWhileDrivingAnotherBoatButAllowsTheExplicitOne()
+        {
+            BuySecondBoat();
+            Run("drive 2");
+            Boat first = GameScene.GetBoat(1);
+            Boat second = GameScene.GetBoat(2);
+            Collider[] colliders = first.GetComponentsInChildren<Collider>(true);
+
+            BoatManager.SetBoat(colliders, first);
+            Assert.Same(second, BoatManager.Boat);
+
+            BoatManagerContactGuard.AllowExplicitSwitch(first);
+            BoatManager.SetBoat(colliders, first);
+            Assert.Same(first, BoatManager.Boat);
+
+            // The plug-in points the manager back at the driven boat; 30 frames on the window is shut.
+            Run("frames 31");
+            Assert.Same(second, BoatManager.Boat);
+            BoatManager.SetBoat(colliders, first);
+            Assert.Same(second, BoatManager.Boat);
         }
 
         [Fact]
@@ -90,6 +138,54 @@ namespace Syrolor.Boats.Tests
         }
 
         [Fact]
+        public void TheLogFilterPassesOtherMessagesAndIsTakenOutOnUnload()
+        {
+            const string noise = "Local keyword _SKIN_AFFECTS_TRIM comes from a different shader.";
+            Debug.LogError(noise);
+            Debug.LogError("Boat hull mesh is missing.");
+            Debug.LogWarning(noise);
+            Debug.LogError("Local keyword _EMISSION comes from a different shader.");
+
+            Assert.DoesNotContain("[Unity:Error] " + noise, Output);
+            Assert.Contains("[Unity:Error] Boat hull mesh is missing.", Output);
+            Assert.Contains("[Unity:Warning] " + noise, Output);
+            Assert.Contains("[Unity:Error] Local keyword _EMISSION comes from a different shader.", Output);
+
+            Host.Quit();
+            Debug.LogError(noise);
+            Assert.Contains("[Unity:Error] " + noise, Output);
+        }
+
+        [Fact]
+        public void BoatsGetAStableHitboxOnAFreeLayerStayAwakeAndIgnoreTheHeldItem()
+        {
+            BuySecondBoat();
+            Player.LocalPlayer.Inventory.LocalTrySelectSlot(2);
+            Run("wait 1.5");
+
+            int boatLayer = LayerMask.NameToLayer("Boat");
+            Boat driven = GameScene.GetBoat(1);
+            for (int number = 1; number <= 2; number++)
+            {
+                Boat boat = GameScene.GetBoat(number);
+                Transform hitbox = boat.transform.Find("Syrolor Stable Boat Hitbox");
+                Assert.NotNull(hitbox);
+                int layer = hitbox.gameObject.layer;
+                Assert.True(layer >= 8);
+                Assert.Equal(string.Empty, LayerMask.LayerToName(layer));
+                Assert.True(Physics.GetIgnoreLayerCollision(layer, boatLayer));
+                Assert.False(Physics.GetIgnoreLayerCollision(layer, layer));
+                Assert.Equal(0f, boat.HiddenPhysicsRig.sleepThreshold);
+            }
+
+            Collider disc = Player.LocalPlayer.Holding.HeldItem.GetComponent<Collider>();
+            Collider hull = driven.transform.Find("HullCollider").GetComponent<Collider>();
+            Assert.True(Physics.GetIgnoreCollision(disc, hull));
+            Run("leave");
+            Assert.False(Physics.GetIgnoreCollision(disc, hull));
+        }
+
+        [Fact]
         public void AClientsRunawayThrottleLeavesItsBoatAtTheLastSafePose()
         {
             BuySecondBoat();
@@ -100,6 +196,12 @@ namespace Syrolor.Boats.Tests
 
             Assert.Equal(before, RigPosition(2));
             Assert.Contains(" pos=0.00,0.00," + before.z.ToString("F2", System.Globalization.CultureInfo.InvariantCulture) + " ", BoatLine(state, 2));
+
+            // A finite but wild speed is capped at 250 m/s.
+            Rigidbody rig = GameScene.GetBoat(1).HiddenPhysicsRig;
+            rig.linearVelocity = new Vector3(0f, 0f, 400f);
+            Run("frames 1");
+            Assert.True(rig.linearVelocity.magnitude <= 250.01f);
         }
 
         [Fact]
