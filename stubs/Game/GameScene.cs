@@ -142,6 +142,16 @@ public static class GameScene
         SaveGame(true);
     }
 
+    /// <summary>The game exits: every object goes, and the saves it kept in memory with it.</summary>
+    public static void Exit()
+    {
+        foreach (UnityEngine.Object obj in Resources.FindObjectsOfTypeAll(typeof(GameObject)))
+        {
+            if (obj != null && ((GameObject)obj).transform.parent == null) UnityEngine.Object.DestroyImmediate(obj);
+        }
+        SaveManager.ForgetSaves();
+    }
+
     /// <summary>
     /// What the player could see, one item a line: "money M"; one "boat I ..." line a boat (name
     /// order); "text \"...\"" for each shown UI Text and TextMesh, newlines as \n.
