@@ -196,6 +196,11 @@ namespace Syrolor.Boats.Example
             GameScene.Save();
             Chainloader.UnloadPlugins();
             Engine.Step();
+            // The game exits: every object goes, so a host started after it (a test) begins anew.
+            foreach (UnityEngine.Object obj in Resources.FindObjectsOfTypeAll(typeof(GameObject)))
+            {
+                if (obj != null && ((GameObject)obj).transform.parent == null) UnityEngine.Object.DestroyImmediate(obj);
+            }
         }
 
         /// <summary>Clicks the first control of the last GUI pass whose text is the one given.</summary>

@@ -54,6 +54,8 @@ public sealed partial class Plugin : BaseUnityPlugin
             _save.originalHealth = BoatDamageRouting.GetHealth(originalBoat);
             _save.hasOriginalFuel = true;
             _save.originalFuel = BoatFuelRouting.GetFuel(originalBoat);
+            _save.hasOriginalCookness = true;
+            _save.originalCookness = BoatCookingRouting.GetCookness(originalBoat);
         }
         // Finish choices below are seeded from the original boat only when no choice is recorded
         // yet, so a player's earlier selection is never overwritten here. Hull finish and the
@@ -380,6 +382,11 @@ public sealed partial class Plugin : BaseUnityPlugin
         if (_save.hasOriginalFuel)
         {
             yield return string.Join("|", new[] { "ORIGINALFUEL", _save.originalFuel.ToString("R", System.Globalization.CultureInfo.InvariantCulture) });
+        }
+
+        if (_save.hasOriginalCookness)
+        {
+            yield return string.Join("|", new[] { "ORIGINALCOOKNESS", _save.originalCookness.ToString("R", System.Globalization.CultureInfo.InvariantCulture) });
         }
 
         // Field order in each boat line is positional. Reordering, inserting or removing a field

@@ -510,6 +510,7 @@ namespace Syrolor.Boats
 			RestoreSelectedRadarSkinIfNeeded();
 			RestoreOriginalHealthIfNeeded();
 			RestoreOriginalFuelIfNeeded();
+			RestoreOriginalCooknessIfNeeded();
 			BoatCommandRouting.UpdatePendingResets();
 			UpdateIslandAnchor();
 			UpdateBoatInventoryControls();
@@ -538,6 +539,7 @@ namespace Syrolor.Boats
 				SavePalette1024(false);
 			}
 			BoatFuelRouting.Update();
+			BoatCookingRouting.Update();
 			BoatCooknessInspectRouting.Update();
 			BoatMassRouting.Update();
 			BoatPhysicsKeepAlive.Update();

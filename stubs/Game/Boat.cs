@@ -25,6 +25,10 @@ public class Boat : NetworkBehaviour
     internal const string WheelName = "Wheel";
     internal const string SeatName = "DriverSeat";
 
+    /// <summary>The sea's surface height; a hull more than WaterDepthTolerance above it is out of the water.</summary>
+    internal const float SeaLevel = 0f;
+    private const float WaterDepthTolerance = 0.5f;
+
     /// <summary>Forward acceleration (m/s² at full throttle) of each stock motor, by index.</summary>
     private static readonly float[] MotorAcceleration = { 6f, 8f, 10f };
     private const float WaterDrag = 1.2f;
@@ -258,6 +262,7 @@ public class Boat : NetworkBehaviour
 
     private void FixedUpdate()
     {
+        _isInWater = transform.position.y <= SeaLevel + WaterDepthTolerance;
         float dt = Time.fixedDeltaTime;
         float step = InputSmoothing * dt * Mathf.Max(1f, _targetInput.magnitude);
         _curSmoothedInput = new Vector2(

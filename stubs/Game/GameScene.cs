@@ -34,6 +34,7 @@ public static class GameScene
     private static Gun _gun;
     private static Melee _melee;
     private static Disc _disc;
+    private static GameObject _grillPrefab;
     private static GameSceneRunner _runner;
 
     /// <summary>The save the scene was built for.</summary>
@@ -68,6 +69,7 @@ public static class GameScene
         new GameObject("Villager").AddComponent<NPC>();
 
         Boat prefab = BuildBoatPrefab();
+        _grillPrefab = BuildGrillPrefab();
         spawnManager.Initialise(prefab, save.BoatSpawnPos, Quaternion.identity);
 
         Player player = BuildPlayer("Player", SpawnManager.BoatSpawnPos + PlayerOffsetFromSpawn);
@@ -509,7 +511,7 @@ public static class GameScene
         return reported;
     }
 
-    /// <summary>A lava pool appears beside boat N.</summary>
+    /// <summary>Boat N lies on the shore beside a lava pool.</summary>
     public static bool Lava(int number)
     {
         Boat boat = GetBoat(number);
@@ -518,6 +520,7 @@ public static class GameScene
             return false;
         }
 
+        Beach(boat);
         GameObject lava = new GameObject("Lava");
         lava.transform.position = boat.transform.position + boat.transform.right * 2.5f;
         lava.AddComponent<BoxCollider>().isTrigger = true;
@@ -525,24 +528,28 @@ public static class GameScene
         return true;
     }
 
-    /// <summary>A smoking grill appears beside boat N.</summary>
+    /// <summary>Boat N lies on the shore beside a smoking grill (one of the grill prefab).</summary>
     public static bool Grill(int number)
     {
         Boat boat = GetBoat(number);
-        if (boat == null)
+        if (boat == null || _grillPrefab == null)
         {
             return false;
         }
 
-        GameObject grill = new GameObject("Grill");
-        grill.transform.position = boat.transform.position + boat.transform.right * 2f;
-        GameObject smoke = new GameObject("Smoke");
-        smoke.transform.SetParent(grill.transform, false);
-        smoke.AddComponent<ParticleSystem>();
-        grill.AddComponent<NetworkObject>();
-        grill.AddComponent<GrillBox>();
+        Beach(boat);
+        GameObject grill = UnityEngine.Object.Instantiate(_grillPrefab, boat.transform.position + boat.transform.right * 2f, Quaternion.identity);
+        grill.name = "Grill";
         Spawn(grill, null);
         return true;
+    }
+
+    /// <summary>The boat is hauled onto the shore: its hull 1 m above the sea, out of the water.</summary>
+    private static void Beach(Boat boat)
+    {
+        Vector3 position = boat.transform.position;
+        position.y = Boat.SeaLevel + 1f;
+        boat.transform.position = position;
     }
 
     /// <summary>The player kills a fish beside them (kill score) and keeps it to sell.</summary>
@@ -852,6 +859,18 @@ public static class GameScene
         Engine.MarkAsPrefab(root);
         root.SetActive(true);
         return boat;
+    }
+
+    /// <summary>The grill prefab the game keeps loaded (a placeable): a GrillBox with its smoke particles.</summary>
+    private static GameObject BuildGrillPrefab()
+    {
+        GameObject grill = new GameObject("Grill");
+        GameObject smoke = Child(grill.transform, "Smoke", Vector3.zero);
+        smoke.AddComponent<ParticleSystem>();
+        grill.AddComponent<NetworkObject>();
+        grill.AddComponent<GrillBox>();
+        Engine.MarkAsPrefab(grill);
+        return grill;
     }
 
     private static void BuildMotor(Transform parent, string name, float scale)
