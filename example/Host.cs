@@ -91,7 +91,7 @@ namespace Syrolor.Boats.Example
                     foreach (string item in GameScene.State()) _output.WriteLine(item);
                     return true;
                 case "gui":
-                    foreach (GUIControlRecord control in GUIUtility.LastControls) _output.WriteLine(control.ToString());
+                    foreach (GUIControlRecord control in GUIUtility.LastControls) _output.WriteLine(Shown(control));
                     return true;
                 case "click":
                     Click(rest);
@@ -203,12 +203,45 @@ namespace Syrolor.Boats.Example
         {
             foreach (GUIControlRecord control in GUIUtility.LastControls)
             {
-                if (control.Text != text) continue;
+                if (control.Text != text && OverlayLabel(control) != text) continue;
                 GUIUtility.QueueClick(control.ScreenRect.center);
                 Frames(2);
                 return;
             }
             _output.WriteLine("no control \"" + text + "\"");
+        }
+
+        /// <summary>A control as `gui` lists it: with the native overlay's label when IMGUI shows no text.</summary>
+        private static string Shown(GUIControlRecord control)
+        {
+            string label = OverlayLabel(control);
+            if (label == null) return control.ToString();
+            Rect r = control.ScreenRect;
+            return string.Format(CultureInfo.InvariantCulture, "control {0} \"{1}\" {2:0.#},{3:0.#},{4:0.#},{5:0.#}",
+                control.Kind, label, r.x, r.y, r.width, r.height);
+        }
+
+        /// <summary>
+        /// The label of a screen-space UI element placed exactly over a textless IMGUI control (a
+        /// canvas child anchored at the top left, as the plug-in's native overlay places them), or null.
+        /// </summary>
+        private static string OverlayLabel(GUIControlRecord control)
+        {
+            if (control.Text.Length > 0) return null;
+            foreach (UnityEngine.UI.Text text in UnityEngine.Object.FindObjectsByType<UnityEngine.UI.Text>(FindObjectsSortMode.None))
+            {
+                if (string.IsNullOrEmpty(text.text) || !text.gameObject.activeInHierarchy) continue;
+                Transform placed = text.transform;
+                while (placed.parent != null && placed.parent.GetComponent<Canvas>() == null) placed = placed.parent;
+                RectTransform rect = placed as RectTransform;
+                if (placed.parent == null || rect == null || rect.anchorMin != new Vector2(0f, 1f)) continue;
+                Rect screen = new Rect(rect.anchoredPosition.x, -rect.anchoredPosition.y,
+                    rect.sizeDelta.x * rect.localScale.x, rect.sizeDelta.y * rect.localScale.y);
+                Rect c = control.ScreenRect;
+                if (Math.Abs(screen.x - c.x) < 0.5f && Math.Abs(screen.y - c.y) < 0.5f
+                    && Math.Abs(screen.width - c.width) < 0.5f && Math.Abs(screen.height - c.height) < 0.5f) return text.text;
+            }
+            return null;
         }
 
         private void Report(bool done, string command)

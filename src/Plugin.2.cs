@@ -840,7 +840,12 @@ namespace Syrolor.Boats
             }
 
             // A stored value that is no longer a valid color selection counts as no selection.
-            return _palette1024Selections.TryGetValue(boatKey + "|" + target, out index) && IsValidColorSelection(index);
+            if (_palette1024Selections.TryGetValue(boatKey + "|" + target, out index) && IsValidColorSelection(index))
+            {
+                return true;
+            }
+            index = -1;
+            return false;
         }
 
         private bool TryGetPalette1024Color(Boat boat, string target, out Color color)

@@ -475,10 +475,20 @@ namespace Syrolor.Boats
             GUILayout.Space(10f);
             bool pasteClicked = BoatEditorButton("Paste", _boatColorEditorButtonStyle, GUILayout.Width(120f));
             DrawBoatColorEditorInspectBorder(GUILayoutUtility.GetLastRect(), 1f);
+            // Finishes with a second color get the switch between editing the primary and the
+            // secondary color.
+            bool secondaryClicked = false;
+            if (GetBoatEditorSecondaryTarget() != null)
+            {
+                GUILayout.Space(10f);
+                secondaryClicked = BoatEditorButton(_boatColorEditorEditingSecondaryColor ? "Secondary Color" : "Primary Color", _boatColorEditorButtonStyle, GUILayout.Width(160f));
+                DrawBoatColorEditorInspectBorder(GUILayoutUtility.GetLastRect(), 1f);
+            }
             GUILayout.FlexibleSpace();
             GUILayout.EndHorizontal();
             if (copyClicked) CopyBoatEditorColors();
             if (pasteClicked) PasteBoatEditorColors();
+            if (secondaryClicked) _boatColorEditorEditingSecondaryColor = !_boatColorEditorEditingSecondaryColor;
             GUILayout.Space(8f);
 
             GUILayout.BeginHorizontal();
