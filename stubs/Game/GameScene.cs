@@ -147,9 +147,10 @@ public static class GameScene
     /// <summary>The game exits: every object goes, and the saves it kept in memory with it.</summary>
     public static void Exit()
     {
-        foreach (UnityEngine.Object obj in Resources.FindObjectsOfTypeAll(typeof(GameObject)))
+        foreach (UnityEngine.Object obj in Resources.FindObjectsOfTypeAll(typeof(UnityEngine.Object)))
         {
-            if (obj != null && ((GameObject)obj).transform.parent == null) UnityEngine.Object.DestroyImmediate(obj);
+            if (obj is GameObject gameObject && gameObject.transform.parent != null || obj is Component) continue;
+            UnityEngine.Object.DestroyImmediate(obj);
         }
         SaveManager.ForgetSaves();
     }
