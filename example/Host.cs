@@ -196,6 +196,7 @@ namespace Syrolor.Boats.Example
             GameScene.Save();
             Chainloader.UnloadPlugins();
             Engine.Step();
+            Engine.UnloadScene();
         }
 
         /// <summary>Clicks the first control of the last GUI pass whose text is the one given.</summary>

@@ -4383,16 +4383,8 @@ namespace Syrolor.Boats
                     else
                     {
                         ApplyFinishProperties(material, metallicFinish);
-                        if (mode == FinishModeChrome || mode == FinishModeGlass || mode == FinishModeMatte)
-                        {
-                            ApplyMaterialStyleProperties(material, mode);
-                        }
                         try
                         {
-                            // The explicit writes after ApplyFinishProperties run after
-                            // ApplyMaterialStyleProperties. They overwrite the Chrome and Glass
-                            // smoothness and metallic values with the generic 0.82/0.58 or
-                            // 0.02/0.24 pair.
                             if (material.HasProperty("_Metallic")) material.SetFloat("_Metallic", metallicFinish ? 0.82f : 0.02f);
                             if (material.HasProperty("_MetallicMetallicness")) material.SetFloat("_MetallicMetallicness", metallicFinish ? 0.82f : 0.02f);
                             if (material.HasProperty("_Smoothness")) material.SetFloat("_Smoothness", metallicFinish ? 0.58f : 0.24f);
@@ -4402,6 +4394,11 @@ namespace Syrolor.Boats
                         }
                         catch
                         {
+                        }
+                        // Chrome, Glass and Matte values go on last, over the generic pair above.
+                        if (mode == FinishModeChrome || mode == FinishModeGlass || mode == FinishModeMatte)
+                        {
+                            ApplyMaterialStyleProperties(material, mode);
                         }
                     }
                 }
