@@ -133,6 +133,23 @@ namespace Syrolor.Boats.Tests
         }
 
         [Fact]
+        public void MountFollowsTheControlsWhenTheSaveSaysSo()
+        {
+            Run("wait 1");
+            Assert.Equal("323237", Shown("mount"));
+            string boats = Directory.GetFiles(ConfigPath, "*.boats.txt").Single();
+
+            // This save's boat file asks for the mount in the controls' look; it is read when the
+            // save is loaded again after another one.
+            Run("load second", "wait 1");
+            File.AppendAllText(boats, "SELECTEDMOTORMOUNT|1\n");
+            Run("load first", "wait 2");
+            // The mount takes the controls' skin (14, red), built on the steering wheel's material.
+            Assert.Equal("CC1A1A", Shown("mount"));
+            Assert.Equal("SteeringWheelMat Syrolor Control 14 MotorMount", First(Boat1, "mount").name);
+        }
+
+        [Fact]
         public void MotorTakesColourAndLedGridAndKeepsThemWhenTheMotorIsChanged()
         {
             OpenEditorAtTheWheel();
