@@ -184,11 +184,18 @@ public class SaveManager : MonoBehaviour
         }
     }
 
+    /// <summary>Drops the saves kept in memory (the game process ends).</summary>
+    internal static void ForgetSaves()
+    {
+        Saves.Clear();
+    }
+
     /// <summary>Makes the save of this name current, reading it back if it was saved before.</summary>
     internal static ServerSave LoadSave(string saveName)
     {
         ServerSave save;
-        if (!Saves.TryGetValue(saveName, out save))
+        // With a save folder the saves on disk are the game's; without one, those kept in memory.
+        if (!string.IsNullOrEmpty(SaveFolder) || !Saves.TryGetValue(saveName, out save))
         {
             save = ReadFromFolder(saveName) ?? new ServerSave
             {
