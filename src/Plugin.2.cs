@@ -346,6 +346,8 @@ namespace Syrolor.Boats
                 {
                     BoatControlSkinRouting.SetSteeringWheelFinishMode(boat, previousFinish, true);
                 }
+                if (changed)
+                    RememberAccessoryFinish(boat, target, BoatControlSkinRouting.GetSteeringWheelFinishMode(boat));
             }
             else if (target == "THROTTLE")
             {
@@ -355,6 +357,8 @@ namespace Syrolor.Boats
                 {
                     BoatControlSkinRouting.SetThrottleFinishMode(boat, previousFinish, true);
                 }
+                if (changed)
+                    RememberAccessoryFinish(boat, target, BoatControlSkinRouting.GetThrottleFinishMode(boat));
             }
             else if (target == "MOTOR")
             {
@@ -375,6 +379,7 @@ namespace Syrolor.Boats
                 if (changed)
                 {
                     RememberMotorMountMode(boat);
+                    RememberAccessoryFinish(boat, target, BoatControlSkinRouting.GetMotorMountFinishMode(boat));
                 }
             }
             else if (target == "RADAR")

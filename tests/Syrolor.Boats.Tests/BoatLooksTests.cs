@@ -213,10 +213,11 @@ namespace Syrolor.Boats.Tests
             Material stockMotor = First(Boat1, "motor");
             Material stockRadar = First(Boat1, "radar");
             Material stockThrottle = First(Boat1, "throttle");
-            Run(MotorTab, Pick(6), RadarTab, Pick(7), ThrottleTab, Pick(8), "frames 2");
+            Run(MotorTab, Pick(6), RadarTab, Pick(7), ThrottleTab, Pick(8), MaterialButton, Finish("Chrome"), "frames 2");
             Assert.Equal(Red, Shown("motor"));
 
-            Run(MotorTab, DefaultButton, RadarTab, DefaultButton, ThrottleTab, DefaultButton, "wait 0.6");
+            // Default also drops the throttle's Chrome: the half-second repair must not bring it back.
+            Run(MotorTab, DefaultButton, RadarTab, DefaultButton, ThrottleTab, DefaultButton, "wait 1");
             Assert.Same(stockMotor, First(Boat1, "motor"));
             Assert.Same(stockRadar, First(Boat1, "radar"));
             Assert.Same(stockThrottle, First(Boat1, "throttle"));
