@@ -200,7 +200,7 @@ namespace Syrolor.Boats.Tests
             // A finite but wild speed is capped at 250 m/s.
             Rigidbody rig = GameScene.GetBoat(1).HiddenPhysicsRig;
             rig.linearVelocity = new Vector3(0f, 0f, 400f);
-            Run("frames 1");
+            Run("frames 2");
             Assert.True(rig.linearVelocity.magnitude <= 250.01f);
         }
 
