@@ -144,13 +144,12 @@ public static class GameScene
         SaveGame(true);
     }
 
-    /// <summary>The game exits: every object goes, and the saves it kept in memory with it.</summary>
+    /// <summary>The game exits: every scene object goes, and the saves it kept in memory with it.</summary>
     public static void Exit()
     {
-        foreach (UnityEngine.Object obj in Resources.FindObjectsOfTypeAll(typeof(UnityEngine.Object)))
+        foreach (UnityEngine.Object obj in Resources.FindObjectsOfTypeAll(typeof(GameObject)))
         {
-            if (obj is GameObject gameObject && gameObject.transform.parent != null || obj is Component) continue;
-            UnityEngine.Object.DestroyImmediate(obj);
+            if (obj != null && ((GameObject)obj).transform.parent == null) UnityEngine.Object.DestroyImmediate(obj);
         }
         SaveManager.ForgetSaves();
     }
