@@ -108,6 +108,10 @@ namespace Syrolor.Boats.Example
                     GameScene.SetMoney(int.Parse(words[1], CultureInfo.InvariantCulture));
                     Frames(1);
                     return true;
+                case "buymotor":
+                    Report(GameScene.BuyMotor(Int(words[1])), command);
+                    Frames(1);
+                    return true;
                 case "drive":
                     Report(GameScene.Drive(Int(words[1])), command);
                     Frames(1);
@@ -196,6 +200,11 @@ namespace Syrolor.Boats.Example
             GameScene.Save();
             Chainloader.UnloadPlugins();
             Engine.Step();
+            // The game exits: every object goes, so a host started after it (a test) begins anew.
+            foreach (UnityEngine.Object obj in Resources.FindObjectsOfTypeAll(typeof(GameObject)))
+            {
+                if (obj != null && ((GameObject)obj).transform.parent == null) UnityEngine.Object.DestroyImmediate(obj);
+            }
         }
 
         /// <summary>Clicks the first control of the last GUI pass whose text is the one given.</summary>

@@ -280,6 +280,24 @@ public static class GameScene
         MoneyManager.SetMoney(amount);
     }
 
+    /// <summary>
+    /// The player buys motor upgrade N (0-2) at the game's shop: the original boat gets that motor
+    /// and the current save records it as bought.
+    /// </summary>
+    public static bool BuyMotor(int motorIndex)
+    {
+        Boat boat = GetBoat(1);
+        ServerSave save = SaveManager.CurServerSave;
+        if (boat == null || save == null || motorIndex < 0 || motorIndex > 2)
+        {
+            return false;
+        }
+
+        boat.SetMotorFromSave((byte)motorIndex);
+        save.MotorIndex = (byte)motorIndex;
+        return true;
+    }
+
     /// <summary>The local player steps to boat N's wheel and uses it (BoatInteractable.Interact).</summary>
     public static bool Drive(int number)
     {

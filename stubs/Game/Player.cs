@@ -46,6 +46,16 @@ public class Player : NetworkBehaviour
     /// <summary>The camera's place: the player's eyes, looking where the player looks.</summary>
     internal Vector3 EyePosition => transform.position + Vector3.up * EyeHeight;
 
+    private void Start()
+    {
+        // In play the game holds the cursor locked to the view (menus free it).
+        if (this == LocalPlayer)
+        {
+            Cursor.lockState = CursorLockMode.Locked;
+            Cursor.visible = false;
+        }
+    }
+
     private void Update()
     {
         if (this != LocalPlayer)
