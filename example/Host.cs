@@ -200,6 +200,7 @@ namespace Syrolor.Boats.Example
             GameScene.Save();
             Chainloader.UnloadPlugins();
             Engine.Step();
+            GameScene.Exit();
             // The game exits: every object goes, so a host started after it (a test) begins anew.
             foreach (UnityEngine.Object obj in Resources.FindObjectsOfTypeAll(typeof(GameObject)))
             {

@@ -139,6 +139,13 @@ public static class GameScene
         SaveGame(true);
     }
 
+    /// <summary>The game exits: its scene goes, and the saves it kept in memory with it.</summary>
+    public static void Exit()
+    {
+        Engine.UnloadScene();
+        SaveManager.ForgetSaves();
+    }
+
     /// <summary>
     /// What the player could see, one item a line: "money M"; one "boat I ..." line a boat (name
     /// order); "text \"...\"" for each shown UI Text and TextMesh, newlines as \n.

@@ -184,6 +184,12 @@ public class SaveManager : MonoBehaviour
         }
     }
 
+    /// <summary>Drops the saves kept in memory (the game process ends).</summary>
+    internal static void ForgetSaves()
+    {
+        Saves.Clear();
+    }
+
     /// <summary>Makes the save of this name current, reading it back if it was saved before.</summary>
     internal static ServerSave LoadSave(string saveName)
     {

@@ -1,4 +1,3 @@
-using System;
 using System.Collections.Generic;
 using Xunit;
 
@@ -22,8 +21,7 @@ namespace Syrolor.Boats.Tests
         [Fact]
         public void MotorCycleOnlyReachesBoughtMotorsAndTheSpecialOnesAfterTheBest()
         {
-            // A save of its own: the game keeps its saves for the whole process.
-            Run("load motors-" + Guid.NewGuid().ToString("N"), "drive 1");
+            Run("drive 1");
             Assert.Equal(new[] { 0, 0 }, TapMotor(2));
 
             Run("buymotor 1");
@@ -33,6 +31,7 @@ namespace Syrolor.Boats.Tests
             Assert.Equal(new[] { 254, 253, 255, 0, 1, 2 }, TapMotor(6));
             Run("press LeftShift");
             Assert.Equal(new[] { 1, 0, 255, 253 }, TapMotor(4));
+            Run("release LeftShift");
         }
     }
 }
