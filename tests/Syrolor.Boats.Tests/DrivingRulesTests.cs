@@ -1,4 +1,7 @@
 using System.Collections.Generic;
+using System.IO;
+using System.Linq;
+using UnityEngine;
 using Xunit;
 
 namespace Syrolor.Boats.Tests
@@ -32,6 +35,81 @@ namespace Syrolor.Boats.Tests
             Run("press LeftShift");
             Assert.Equal(new[] { 1, 0, 255, 253 }, TapMotor(4));
             Run("release LeftShift");
+        }
+
+        private string SaveFileText() =>
+            File.ReadAllText(Directory.GetFiles(ConfigPath, "Syrolor.Boats.*.boats.txt").Single());
+
+        private void RunTimes(int times, string command)
+        {
+            for (int i = 0; i < times; i++) Run(command);
+        }
+
+        [Fact]
+        public void CruisePowerStaysWithin0And2AndBoostWithin125And5()
+        {
+            Run("drive 1", "tap O");
+            RunTimes(12, "tap PageUp");
+            Assert.Contains("Cruise Power: 2.0", Run("wait 0.3", "state"));
+            RunTimes(22, "tap PageDown");
+            Assert.Contains("Cruise Power: 0.0", Run("wait 0.3", "state"));
+            Assert.Contains("CRUISEPOWER|0", SaveFileText());
+
+            RunTimes(17, "scroll 1");
+            Assert.Contains("Boat Boost: 5x", Run("state"));
+            RunTimes(17, "scroll -1");
+            Assert.Contains("Boat Boost: 1.25x", Run("state"));
+        }
+
+        [Fact]
+        public void FuelBurnsASeventyFifthOfALitreASecondAtFullThrottleTimesMotorAndBoost()
+        {
+            // Default motor (half rate): 3 s at full throttle burn 3 x 1/75 x 0.5 = 0.02 L.
+            Run("drive 1", "hold W 3", "wait 0.5");
+            Assert.Contains("Original Boat | Driving/Player | Fuel: 1.48 L", Run("state"));
+
+            // Boost 2x with Shift doubles it: 0.04 L more.
+            Run("press LeftControl", "tap R", "release LeftControl");
+            RunTimes(15, "scroll -1");
+            RunTimes(3, "scroll 1");
+            Run("press LeftShift", "hold W 3", "release LeftShift", "wait 0.5");
+            Assert.Contains("Original Boat | Driving/Player | Fuel: 1.44 L", Run("state"));
+
+            // Idle burns nothing.
+            Run("wait 3");
+            Assert.Contains("Fuel: 1.44 L", Run("state"));
+        }
+
+        [Fact]
+        public void TheAnchoredBoatStaysInsideTheTenMetreSquareAroundWhereItDropped()
+        {
+            Run("drive 1", "tap End", "press D", "hold W 8", "release D");
+            Vector3 at = GameScene.GetBoat(1).transform.position;
+            Assert.InRange(at.x, -5.01f, 5.01f);
+            Assert.InRange(at.z, 14.99f, 25.01f);
+            Assert.True(Mathf.Max(Mathf.Abs(at.x), Mathf.Abs(at.z - 20f)) > 4.9f, "pushed to the edge: " + at);
+        }
+
+        [Fact]
+        public void RadarMovesSnapTo0025StepsAndItsTurnStaysWithinMinus25And50Degrees()
+        {
+            // Held Alt+Right: one step at once, then one every 0.1 s after 0.3 s.
+            Run("drive 1", "press LeftAlt", "hold RightArrow 1");
+            Assert.Contains("RADARPOS|0|0|0.2", SaveFileText().Split('\n'));
+
+            Run("press LeftShift", "hold RightArrow 2");
+            Assert.Contains("RADARROT|50", SaveFileText());
+            Run("hold LeftArrow 3", "release LeftShift", "release LeftAlt");
+            Assert.Contains("RADARROT|-25", SaveFileText());
+        }
+
+        [Fact]
+        public void TheInfoPanelHides225SecondsAfterFIsLetGo()
+        {
+            Run("walk 0 0.5 18", "hold F 1", "wait 2");
+            Assert.Contains("text \"Original Boat\"", Run("state"));
+            Run("wait 0.35");
+            Assert.DoesNotContain("text \"Original Boat\"", Run("state"));
         }
     }
 }

@@ -213,6 +213,7 @@ namespace Syrolor.Boats.Tests
 
             Run("walk 50 0.5 50", "frames 2");
             Assert.DoesNotContain("text \"Original Boat\"", Run("state"));
+            Run("release F");
         }
 
         [Fact]
