@@ -346,6 +346,8 @@ namespace Syrolor.Boats
                 {
                     BoatControlSkinRouting.SetSteeringWheelFinishMode(boat, previousFinish, true);
                 }
+                if (changed)
+                    RememberAccessoryFinish(boat, target, BoatControlSkinRouting.GetSteeringWheelFinishMode(boat));
             }
             else if (target == "THROTTLE")
             {
@@ -355,6 +357,8 @@ namespace Syrolor.Boats
                 {
                     BoatControlSkinRouting.SetThrottleFinishMode(boat, previousFinish, true);
                 }
+                if (changed)
+                    RememberAccessoryFinish(boat, target, BoatControlSkinRouting.GetThrottleFinishMode(boat));
             }
             else if (target == "MOTOR")
             {
@@ -375,6 +379,7 @@ namespace Syrolor.Boats
                 if (changed)
                 {
                     RememberMotorMountMode(boat);
+                    RememberAccessoryFinish(boat, target, BoatControlSkinRouting.GetMotorMountFinishMode(boat));
                 }
             }
             else if (target == "RADAR")
@@ -840,7 +845,12 @@ namespace Syrolor.Boats
             }
 
             // A stored value that is no longer a valid color selection counts as no selection.
-            return _palette1024Selections.TryGetValue(boatKey + "|" + target, out index) && IsValidColorSelection(index);
+            if (_palette1024Selections.TryGetValue(boatKey + "|" + target, out index) && IsValidColorSelection(index))
+            {
+                return true;
+            }
+            index = -1;
+            return false;
         }
 
         private bool TryGetPalette1024Color(Boat boat, string target, out Color color)

@@ -25,6 +25,10 @@ public class Boat : NetworkBehaviour
     internal const string WheelName = "Wheel";
     internal const string SeatName = "DriverSeat";
 
+    /// <summary>The sea's surface height; a hull more than WaterDepthTolerance above it is out of the water.</summary>
+    internal const float SeaLevel = 0f;
+    private const float WaterDepthTolerance = 0.5f;
+
     /// <summary>Forward acceleration (m/s² at full throttle) of each stock motor, by index.</summary>
     private static readonly float[] MotorAcceleration = { 6f, 8f, 10f };
     private const float WaterDrag = 1.2f;
@@ -223,6 +227,17 @@ public class Boat : NetworkBehaviour
             // The first slot of each hull part is its skin slot; glass and water slots stay.
             materials[0] = skin;
             renderer.sharedMaterials = materials;
+
+            // The skin's type keyword of the boat shader goes to every slot of the part (Unity
+            // refuses it, with an error, on slots of another shader).
+            LocalKeyword skinType = new LocalKeyword(skin.shader, BoatSkins.TypeKeyword(next));
+            for (int j = 0; j < materials.Length; j++)
+            {
+                if (materials[j] != null)
+                {
+                    materials[j].SetKeyword(skinType, true);
+                }
+            }
         }
     }
 
@@ -258,6 +273,7 @@ public class Boat : NetworkBehaviour
 
     private void FixedUpdate()
     {
+        _isInWater = transform.position.y <= SeaLevel + WaterDepthTolerance;
         float dt = Time.fixedDeltaTime;
         float step = InputSmoothing * dt * Mathf.Max(1f, _targetInput.magnitude);
         _curSmoothedInput = new Vector2(
@@ -464,6 +480,12 @@ internal static class BoatSkins
         new Color32(40, 160, 150, 255),  // 12 teal
         new Color32(200, 165, 70, 255),  // 13 gold
     };
+
+    /// <summary>The boat shader's keyword of a skin's type: the patterned skins (5, 9, 10) or a plain colour.</summary>
+    internal static string TypeKeyword(byte skin)
+    {
+        return skin == 5 || skin == 9 || skin == 10 ? "_SKIN_TYPE_PATTERN" : "_SKIN_TYPE_PLAIN";
+    }
 
     internal static bool IsHullPart(string objectName)
     {

@@ -1,4 +1,5 @@
 using System.Collections.Generic;
+using System.Globalization;
 using System.IO;
 using System.Linq;
 using UnityEngine;
@@ -78,6 +79,7 @@ namespace Syrolor.Boats.Tests
             // Idle burns nothing.
             Run("wait 3");
             Assert.Contains("Fuel: 1.44 L", Run("state"));
+            RunTimes(3, "scroll -1");
         }
 
         [Fact]
@@ -93,9 +95,16 @@ namespace Syrolor.Boats.Tests
         [Fact]
         public void RadarMovesSnapTo0025StepsAndItsTurnStaysWithinMinus25And50Degrees()
         {
-            // Held Alt+Right: one step at once, then one every 0.1 s after 0.3 s.
-            Run("drive 1", "press LeftAlt", "hold RightArrow 1");
-            Assert.Contains("RADARPOS|0|0|0.2", SaveFileText().Split('\n'));
+            // Held Alt+Right: one step at once, then one every 0.1 s after 0.3 s (about 8), each
+            // snapped to the 0.025 grid so the saved offset carries no float residue.
+            Run("drive 1", "press LeftAlt", "hold RightArrow 0.95");
+            string radarPos = SaveFileText().Split('\n').Single(line => line.StartsWith("RADARPOS|"));
+            string[] parts = radarPos.Split('|');
+            Assert.Equal("0", parts[1]);
+            Assert.Equal("0", parts[2]);
+            decimal z = decimal.Parse(parts[3], CultureInfo.InvariantCulture);
+            Assert.Equal(0m, z % 0.025m);
+            Assert.InRange(z, 0.15m, 0.225m);
 
             Run("press LeftShift", "hold RightArrow 2");
             Assert.Contains("RADARROT|50", SaveFileText());

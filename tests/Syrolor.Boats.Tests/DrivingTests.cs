@@ -123,6 +123,7 @@ namespace Syrolor.Boats.Tests
             Run("press LeftShift", "hold W 2", "release LeftShift");
             float boosted = Z(boat) - 20f;
             Assert.True(boosted > plain * 1.6f, "plain " + plain + " boosted " + boosted);
+            Run("scroll -1", "scroll -1", "scroll -1");
         }
 
         [Fact]
@@ -139,6 +140,7 @@ namespace Syrolor.Boats.Tests
             float before = Z(boat);
             Run("hold W 2");
             Assert.True(Z(boat) - before < 1f, "moved " + (Z(boat) - before));
+            for (int i = 0; i < 15; i++) Run("scroll -1");
         }
 
         [Fact]
