@@ -109,6 +109,10 @@ namespace Syrolor.Boats.Example
                     GameScene.SetMoney(int.Parse(words[1], CultureInfo.InvariantCulture));
                     Frames(1);
                     return true;
+                case "buymotor":
+                    Report(GameScene.BuyMotor(Int(words[1])), command);
+                    Frames(1);
+                    return true;
                 case "drive":
                     Report(GameScene.Drive(Int(words[1])), command);
                     Frames(1);
@@ -198,6 +202,11 @@ namespace Syrolor.Boats.Example
             Chainloader.UnloadPlugins();
             Engine.Step();
             GameScene.Exit();
+            // The keyboard is let go with the game, so a host started after it (a test) holds no key.
+            foreach (KeyCode key in Enum.GetValues(typeof(KeyCode)))
+            {
+                if (Input.GetKey(key)) Input.Release(key);
+            }
         }
 
         /// <summary>Clicks the first control of the last GUI pass whose text is the one given.</summary>
