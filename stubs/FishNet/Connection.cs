@@ -48,9 +48,6 @@ namespace FishNet.Connection
             }
         }
 
-        /// <summary>True when this is the host's client: the local client while the server runs.</summary>
-        public bool IsHost => IsLocalClient && NetworkManager.IsServerStarted;
-
         /// <summary>Spawned objects this connection owns.</summary>
         public HashSet<FishNet.Object.NetworkObject> Objects { get; } = new HashSet<FishNet.Object.NetworkObject>();
 

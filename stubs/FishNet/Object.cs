@@ -87,41 +87,6 @@ namespace FishNet.Object
             server.Despawn(this, despawnType);
         }
 
-        /// <summary>Gives this spawned object to another connection (empty/null removes the owner).</summary>
-        public void GiveOwnership(NetworkConnection newOwner)
-        {
-            if (!IsSpawned)
-            {
-                Debug.LogWarning("Ownership of " + name + " cannot be given because it is not spawned.");
-                return;
-            }
-            NetworkConnection previous = Owner;
-            NetworkConnection next = newOwner ?? NetworkManager.EmptyConnection;
-            if (previous.Equals(next))
-            {
-                return;
-            }
-            if (previous.IsValid)
-            {
-                previous.Objects.Remove(this);
-            }
-            _owner = next;
-            if (next.IsValid)
-            {
-                next.Objects.Add(this);
-            }
-            foreach (NetworkBehaviour behaviour in GetBehaviours())
-            {
-                behaviour.OnOwnershipServer(previous);
-                behaviour.OnOwnershipClient(previous);
-            }
-        }
-
-        public void RemoveOwnership()
-        {
-            GiveOwnership(null);
-        }
-
         internal void SetSpawned(NetworkManager manager, int objectId, NetworkConnection owner)
         {
             _networkManager = manager;

@@ -14,9 +14,6 @@ namespace FishNet.Object.Delegating
 {
     /// <summary>Reads a ServerRpc's arguments on the server: (reader, channel, sending connection).</summary>
     public delegate void ServerRpcDelegate(PooledReader reader, Channel channel, NetworkConnection sender);
-
-    /// <summary>Reads an ObserversRpc's or TargetRpc's arguments on a client.</summary>
-    public delegate void ClientRpcDelegate(PooledReader reader, Channel channel);
 }
 
 namespace FishNet.Object
@@ -93,48 +90,6 @@ namespace FishNet.Object
             {
                 pooledReader.Store();
             }
-        }
-
-        /// <summary>
-        /// Server to observers: hands the written bytes to reader once, as the host's client (the
-        /// only client that runs code in this process).
-        /// </summary>
-        public static void SendObserversRpc(PooledWriter writer, ClientRpcDelegate reader, Channel channel = Channel.Reliable)
-        {
-            if (writer == null) throw new ArgumentNullException(nameof(writer));
-            if (reader == null) throw new ArgumentNullException(nameof(reader));
-            NetworkManager manager = InstanceFinder.NetworkManager;
-            if (manager == null || !manager.IsServerStarted)
-            {
-                Debug.LogWarning("Cannot send ObserversRpc because the server is not active.");
-                return;
-            }
-            if (!manager.IsClientStarted)
-            {
-                return;
-            }
-            PooledReader pooledReader = ReaderPool.Retrieve(Copy(writer), manager);
-            try
-            {
-                reader(pooledReader, channel);
-            }
-            finally
-            {
-                pooledReader.Store();
-            }
-        }
-
-        /// <summary>
-        /// Server to one client: runs reader only when target is the host's own client (other clients
-        /// run no code here).
-        /// </summary>
-        public static void SendTargetRpc(NetworkConnection target, PooledWriter writer, ClientRpcDelegate reader, Channel channel = Channel.Reliable)
-        {
-            if (target == null || !target.IsLocalClient)
-            {
-                return;
-            }
-            SendObserversRpc(writer, reader, channel);
         }
 
         private static byte[] Copy(Writer writer)

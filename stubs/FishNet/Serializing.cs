@@ -3,9 +3,7 @@
 using System;
 using System.Collections.Generic;
 using System.IO;
-using System.Text;
 using FishNet.Managing;
-using UnityEngine;
 
 namespace FishNet.Serializing
 {
@@ -21,8 +19,6 @@ namespace FishNet.Serializing
 
         public int Length => Position;
 
-        public int Capacity => _buffer.Length;
-
         /// <summary>Empties the writer.</summary>
         public void Reset(NetworkManager manager = null)
         {
@@ -36,26 +32,10 @@ namespace FishNet.Serializing
             return new ArraySegment<byte>(_buffer, 0, Position);
         }
 
-        /// <summary>The whole buffer; only the first Length bytes are written data.</summary>
-        public byte[] GetBuffer()
-        {
-            return _buffer;
-        }
-
         public void WriteUInt8Unpacked(byte value)
         {
             Reserve(1);
             _buffer[Position++] = value;
-        }
-
-        public void WriteInt8Unpacked(sbyte value)
-        {
-            WriteUInt8Unpacked((byte)value);
-        }
-
-        public void WriteBoolean(bool value)
-        {
-            WriteUInt8Unpacked(value ? (byte)1 : (byte)0);
         }
 
         public void WriteUInt16(ushort value)
@@ -63,76 +43,6 @@ namespace FishNet.Serializing
             Reserve(2);
             _buffer[Position++] = (byte)value;
             _buffer[Position++] = (byte)(value >> 8);
-        }
-
-        public void WriteInt16(short value)
-        {
-            WriteUInt16((ushort)value);
-        }
-
-        public void WriteUInt32(uint value)
-        {
-            Reserve(4);
-            for (int i = 0; i < 4; i++)
-            {
-                _buffer[Position++] = (byte)(value >> (8 * i));
-            }
-        }
-
-        public void WriteInt32(int value)
-        {
-            WriteUInt32((uint)value);
-        }
-
-        public void WriteUInt64(ulong value)
-        {
-            Reserve(8);
-            for (int i = 0; i < 8; i++)
-            {
-                _buffer[Position++] = (byte)(value >> (8 * i));
-            }
-        }
-
-        public void WriteInt64(long value)
-        {
-            WriteUInt64((ulong)value);
-        }
-
-        public void WriteSingle(float value)
-        {
-            WriteUInt32((uint)BitConverter.SingleToInt32Bits(value));
-        }
-
-        public void WriteDouble(double value)
-        {
-            WriteUInt64((ulong)BitConverter.DoubleToInt64Bits(value));
-        }
-
-        /// <summary>A string as its UTF-8 byte count (Int32, -1 for null) then the bytes.</summary>
-        public void WriteString(string value)
-        {
-            if (value == null)
-            {
-                WriteInt32(-1);
-                return;
-            }
-            byte[] bytes = Encoding.UTF8.GetBytes(value);
-            WriteInt32(bytes.Length);
-            WriteUInt8Array(bytes, 0, bytes.Length);
-        }
-
-        public void WriteUInt8Array(byte[] value, int offset, int count)
-        {
-            Reserve(count);
-            Buffer.BlockCopy(value, offset, _buffer, Position, count);
-            Position += count;
-        }
-
-        public void WriteVector3(Vector3 value)
-        {
-            WriteSingle(value.x);
-            WriteSingle(value.y);
-            WriteSingle(value.z);
         }
 
         private void Reserve(int count)
@@ -224,8 +134,6 @@ namespace FishNet.Serializing
 
         public int Length { get; private set; }
 
-        public int Remaining => Length - Position;
-
         public void Initialize(ArraySegment<byte> segment, NetworkManager networkManager)
         {
             _buffer = segment.Array ?? new byte[0];
@@ -246,99 +154,12 @@ namespace FishNet.Serializing
             return _buffer[_offset + Position++];
         }
 
-        public sbyte ReadInt8Unpacked()
-        {
-            return (sbyte)ReadUInt8Unpacked();
-        }
-
-        public bool ReadBoolean()
-        {
-            return ReadUInt8Unpacked() != 0;
-        }
-
         public ushort ReadUInt16()
         {
             Require(2);
             int start = _offset + Position;
             Position += 2;
             return (ushort)(_buffer[start] | (_buffer[start + 1] << 8));
-        }
-
-        public short ReadInt16()
-        {
-            return (short)ReadUInt16();
-        }
-
-        public uint ReadUInt32()
-        {
-            Require(4);
-            uint value = 0;
-            for (int i = 0; i < 4; i++)
-            {
-                value |= (uint)_buffer[_offset + Position++] << (8 * i);
-            }
-            return value;
-        }
-
-        public int ReadInt32()
-        {
-            return (int)ReadUInt32();
-        }
-
-        public ulong ReadUInt64()
-        {
-            Require(8);
-            ulong value = 0;
-            for (int i = 0; i < 8; i++)
-            {
-                value |= (ulong)_buffer[_offset + Position++] << (8 * i);
-            }
-            return value;
-        }
-
-        public long ReadInt64()
-        {
-            return (long)ReadUInt64();
-        }
-
-        public float ReadSingle()
-        {
-            return BitConverter.Int32BitsToSingle((int)ReadUInt32());
-        }
-
-        public double ReadDouble()
-        {
-            return BitConverter.Int64BitsToDouble((long)ReadUInt64());
-        }
-
-        public string ReadString()
-        {
-            int count = ReadInt32();
-            if (count < 0)
-            {
-                return null;
-            }
-            Require(count);
-            string value = Encoding.UTF8.GetString(_buffer, _offset + Position, count);
-            Position += count;
-            return value;
-        }
-
-        public byte[] ReadUInt8Array(int count)
-        {
-            Require(count);
-            byte[] value = new byte[count];
-            Buffer.BlockCopy(_buffer, _offset + Position, value, 0, count);
-            Position += count;
-            return value;
-        }
-
-        public Vector3 ReadVector3()
-        {
-            float x = ReadSingle();
-            float y = ReadSingle();
-            float z = ReadSingle();
-            return new Vector3(x, y, z);
         }
 
         private void Require(int count)

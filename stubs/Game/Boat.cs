@@ -80,11 +80,6 @@ public class Boat : NetworkBehaviour
     /// <summary>Where the driver stands while at the wheel.</summary>
     internal Transform Seat => _seat != null ? _seat : transform;
 
-    /// <summary>The input the physics step is steering towards: x steering, y throttle.</summary>
-    internal Vector2 TargetInput => _targetInput;
-
-    internal bool IsInWater => _isInWater;
-
     /// <summary>The motor object fitted now.</summary>
     internal GameObject CurrentMotor => _curMotor;
 
@@ -335,19 +330,16 @@ public class Boat : NetworkBehaviour
 }
 
 /// <summary>
-/// The game's single boat manager: it knows one boat (the one the local player uses) and that
-/// boat's colliders. The plug-in points it at the boat the player drives.
+/// The game's single boat manager: it knows one boat (the one the local player uses). The plug-in
+/// points it at the boat the player drives.
 /// </summary>
 public class BoatManager : NetworkBehaviour
 {
     private Boat _boat;
-    private Collider[] _boatColliders = new Collider[0];
 
     public static BoatManager Instance { get; private set; }
 
     public static Boat Boat => Instance != null ? Instance._boat : null;
-
-    internal static Collider[] BoatColliders => Instance != null ? Instance._boatColliders : new Collider[0];
 
     public static void SetBoat(Collider[] colliders, Boat boat)
     {
@@ -357,7 +349,6 @@ public class BoatManager : NetworkBehaviour
         }
 
         Instance._boat = boat;
-        Instance._boatColliders = colliders ?? new Collider[0];
     }
 
     private void Awake()

@@ -193,7 +193,6 @@ public class PlayerHolding : NetworkBehaviour
 /// <summary>The grip points hands take on an item or on the wheel.</summary>
 public class HandTransforms : MonoBehaviour
 {
-    public Transform Grip => transform;
 }
 
 /// <summary>Places the player's hands on the current grip (wheel, held item or none).</summary>

@@ -383,8 +383,6 @@ public class SpawnManager : NetworkBehaviour
 
     public static Quaternion BoatSpawnRot => Instance != null ? Instance._boatSpawnRot : Quaternion.identity;
 
-    internal Boat BoatPrefab => _boatPrefab;
-
     private void Awake()
     {
         Instance = this;
@@ -632,8 +630,6 @@ public class GrillBox : NetworkBehaviour
         Transform smoke = transform.Find("Smoke");
         _smokeParticles = smoke != null ? smoke.GetComponent<ParticleSystem>() : null;
     }
-
-    internal float CookPerTick => _cookPerTick;
 }
 
 /// <summary>The island's lava lake.</summary>
@@ -650,16 +646,12 @@ public class ExtraLava : MonoBehaviour
 public class Purchasable : NetworkBehaviour
 {
     public string DisplayName = "Item";
-
-    public int Price;
 }
 
 /// <summary>A villager who talks (the clip at _audioClipPath).</summary>
 public class NPC : MonoBehaviour
 {
     private string _audioClipPath = "Audio/NPC/NPC_Talk_01.wav";
-
-    internal string AudioClipPath => _audioClipPath;
 }
 
 /// <summary>The customisation menu; _skinButton is its skin tab.</summary>

@@ -122,16 +122,6 @@ namespace UnityEngine
 
         public int clickCount { get; set; }
 
-        public bool isMouse
-        {
-            get
-            {
-                return m_Type == EventType.MouseDown || m_Type == EventType.MouseUp || m_Type == EventType.MouseMove
-                    || m_Type == EventType.MouseDrag || m_Type == EventType.ContextClick
-                    || m_Type == EventType.MouseEnterWindow || m_Type == EventType.MouseLeaveWindow;
-            }
-        }
-
         public bool isKey
         {
             get { return m_Type == EventType.KeyDown || m_Type == EventType.KeyUp; }
@@ -325,13 +315,6 @@ namespace UnityEngine
             return new Rect(Math.Min(a.x, b.x), Math.Min(a.y, b.y), Math.Abs(b.x - a.x), Math.Abs(b.y - a.y));
         }
 
-        public static Rect ScreenToGUIRect(Rect screenRect)
-        {
-            Vector2 a = ScreenToGUIPoint(new Vector2(screenRect.xMin, screenRect.yMin));
-            Vector2 b = ScreenToGUIPoint(new Vector2(screenRect.xMax, screenRect.yMax));
-            return new Rect(Math.Min(a.x, b.x), Math.Min(a.y, b.y), Math.Abs(b.x - a.x), Math.Abs(b.y - a.y));
-        }
-
         internal static Vector2 ScreenToGUIVector(Vector2 screenVector)
         {
             Vector3 v = GUI.matrix.inverse.MultiplyVector(new Vector3(screenVector.x, screenVector.y, 0f));
@@ -355,19 +338,6 @@ namespace UnityEngine
             MoveMouse(screenPoint);
             EnqueueMouseEvent(EventType.MouseDown, 0, screenPoint);
             EnqueueMouseEvent(EventType.MouseUp, 0, screenPoint);
-        }
-
-        /// <summary>
-        /// Not Unity's: a left-button drag in the next GUI pass: MouseDown at from, MouseDrag to to,
-        /// MouseUp at to (IMGUI screen points). The mouse ends at to.
-        /// </summary>
-        public static void QueueDrag(Vector2 from, Vector2 to)
-        {
-            MoveMouse(to);
-            EnqueueMouseEvent(EventType.MouseDown, 0, from);
-            Event drag = EnqueueMouseEvent(EventType.MouseDrag, 0, to);
-            drag.screenDelta = to - from;
-            EnqueueMouseEvent(EventType.MouseUp, 0, to);
         }
 
         /// <summary>

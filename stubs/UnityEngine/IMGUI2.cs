@@ -422,15 +422,6 @@ namespace UnityEngine
             get { return m_CursorIndex != m_SelectIndex; }
         }
 
-        public string SelectedText
-        {
-            get
-            {
-                int start = Math.Min(m_CursorIndex, m_SelectIndex);
-                return m_Text.Substring(start, Math.Abs(m_CursorIndex - m_SelectIndex));
-            }
-        }
-
         public void SelectAll()
         {
             m_SelectIndex = 0;

@@ -44,26 +44,6 @@ namespace UnityEngine
             return new GUILayoutOption(GUILayoutOption.Type.fixedHeight, height);
         }
 
-        public static GUILayoutOption MinWidth(float minWidth)
-        {
-            return new GUILayoutOption(GUILayoutOption.Type.minWidth, minWidth);
-        }
-
-        public static GUILayoutOption MaxWidth(float maxWidth)
-        {
-            return new GUILayoutOption(GUILayoutOption.Type.maxWidth, maxWidth);
-        }
-
-        public static GUILayoutOption MinHeight(float minHeight)
-        {
-            return new GUILayoutOption(GUILayoutOption.Type.minHeight, minHeight);
-        }
-
-        public static GUILayoutOption MaxHeight(float maxHeight)
-        {
-            return new GUILayoutOption(GUILayoutOption.Type.maxHeight, maxHeight);
-        }
-
         public static GUILayoutOption ExpandWidth(bool expand)
         {
             return new GUILayoutOption(GUILayoutOption.Type.stretchWidth, expand ? 1f : 0f);
@@ -114,11 +94,6 @@ namespace UnityEngine
         public static void BeginVertical(GUIStyle style, params GUILayoutOption[] options)
         {
             GUILayoutUtility.BeginLayoutGroup(style, options, true);
-        }
-
-        public static void EndVertical()
-        {
-            GUILayoutUtility.EndLayoutGroup();
         }
 
         /// <summary>Fixed room along the current group's direction; no margins are added around it.</summary>

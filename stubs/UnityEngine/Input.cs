@@ -185,19 +185,9 @@ namespace UnityEngine
             return s_Up.Contains(key);
         }
 
-        public static bool GetMouseButton(int button)
-        {
-            return GetKey(MouseKey(button));
-        }
-
         public static bool GetMouseButtonDown(int button)
         {
             return GetKeyDown(MouseKey(button));
-        }
-
-        public static bool GetMouseButtonUp(int button)
-        {
-            return GetKeyUp(MouseKey(button));
         }
 
         /// <summary>Wheel movement this frame; y is positive when scrolled up (away from the user).</summary>

@@ -51,7 +51,6 @@ namespace UnityEngine
         public static void LogWarning(object message) => unityLogger.LogFormat(LogType.Warning, null, "{0}", message);
         public static void LogError(object message) => unityLogger.LogFormat(LogType.Error, null, "{0}", message);
         public static void LogError(object message, Object context) => unityLogger.LogFormat(LogType.Error, context, "{0}", message);
-        public static void LogErrorFormat(string format, params object[] args) => unityLogger.LogFormat(LogType.Error, null, format, args);
         public static void LogException(Exception exception) => unityLogger.LogException(exception, null);
         public static void LogException(Exception exception, Object context) => unityLogger.LogException(exception, context);
     }

@@ -173,11 +173,6 @@ namespace UnityEngine
             _stillSteps = 0;
         }
 
-        public bool IsSleeping()
-        {
-            return _sleeping;
-        }
-
         /// <summary>
         /// One fixed step: velocities take the accumulated forces (angular inertia is taken as mass x 1),
         /// then damping; the pose moves by the velocities; the accumulators are cleared.

@@ -131,11 +131,6 @@ namespace UnityEngine
             return GetProperty(propertyIndex).Name;
         }
 
-        public int GetPropertyNameId(int propertyIndex)
-        {
-            return PropertyToID(GetProperty(propertyIndex).Name);
-        }
-
         public ShaderPropertyType GetPropertyType(int propertyIndex)
         {
             return GetProperty(propertyIndex).Type;
@@ -1090,14 +1085,6 @@ namespace UnityEngine
             }
         }
 
-        public Color GetPixel(int x, int y)
-        {
-            EnsureReadable();
-            int px = Wrap(x, PixelWidth, wrapMode);
-            int py = Wrap(y, PixelHeight, wrapMode);
-            return _cpuPixels[py * PixelWidth + px];
-        }
-
         public Color[] GetPixels()
         {
             EnsureReadable();
@@ -1845,8 +1832,6 @@ namespace UnityEngine
         public float fieldOfView { get; set; } = 60f;
 
         public float nearClipPlane { get; set; } = 0.3f;
-
-        public float farClipPlane { get; set; } = 1000f;
 
         public int pixelWidth
         {

@@ -148,7 +148,6 @@ namespace UnityEngine.UI
 
     public abstract class MaskableGraphic : Graphic
     {
-        public bool maskable { get; set; } = true;
     }
 
     public enum HorizontalWrapMode
@@ -296,8 +295,6 @@ namespace UnityEngine.UI
         public ColorBlock colors { get; set; } = ColorBlock.defaultColorBlock;
 
         public Navigation navigation { get; set; } = Navigation.defaultNavigation;
-
-        public Graphic targetGraphic { get; set; }
     }
 
     public class Button : Selectable
@@ -392,11 +389,6 @@ namespace UnityEngine.Events
     public abstract class UnityEventBase
     {
         public abstract void RemoveAllListeners();
-
-        public int GetPersistentEventCount()
-        {
-            return 0;
-        }
     }
 
     /// <summary>A list of listeners called in the order they were added.</summary>
