@@ -60,11 +60,5 @@ namespace FishNet
                 return manager != null && manager.IsClientStarted;
             }
         }
-
-        public static bool IsHostStarted => IsServerStarted && IsClientStarted;
-
-        public static bool IsServerOnlyStarted => IsServerStarted && !IsClientStarted;
-
-        public static bool IsClientOnlyStarted => !IsServerStarted && IsClientStarted;
     }
 }

@@ -61,12 +61,6 @@ namespace FishNet.Managing
 
         public bool IsClientStarted => ClientManager.Started;
 
-        public bool IsHostStarted => IsServerStarted && IsClientStarted;
-
-        public bool IsServerOnlyStarted => IsServerStarted && !IsClientStarted;
-
-        public bool IsClientOnlyStarted => !IsServerStarted && IsClientStarted;
-
         /// <summary>Not in FishNet: starts the server, then the local client on it.</summary>
         public bool StartHost()
         {

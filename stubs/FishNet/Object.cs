@@ -48,8 +48,6 @@ namespace FishNet.Object
         /// <summary>The owning connection; the empty connection when unowned or not spawned.</summary>
         public NetworkConnection Owner => IsSpawned && _owner != null ? _owner : NetworkManager.EmptyConnection;
 
-        public int OwnerId => Owner.ClientId;
-
         /// <summary>True when the local client owns this object.</summary>
         public bool IsOwner => IsSpawned && Owner.IsLocalClient;
 
@@ -59,21 +57,9 @@ namespace FishNet.Object
 
         public ClientManager ClientManager => NetworkManager == null ? null : NetworkManager.ClientManager;
 
-        public NetworkConnection LocalConnection => ClientManager == null ? NetworkManager.EmptyConnection : ClientManager.Connection;
-
         public bool IsServerStarted => NetworkManager != null && NetworkManager.IsServerStarted;
 
         public bool IsClientStarted => NetworkManager != null && NetworkManager.IsClientStarted;
-
-        public bool IsHostStarted => IsServerStarted && IsClientStarted;
-
-        /// <summary>Spawned, seen from the server.</summary>
-        public bool IsServerInitialized => IsSpawned && IsServerStarted;
-
-        /// <summary>Spawned, seen from the local client.</summary>
-        public bool IsClientInitialized => IsSpawned && IsClientStarted;
-
-        public bool IsHostInitialized => IsServerInitialized && IsClientInitialized;
 
         /// <summary>Despawns this object on the server (destroys it by default).</summary>
         public void Despawn(DespawnType? despawnType = null)
@@ -210,8 +196,6 @@ namespace FishNet.Object
             }
         }
 
-        public int OwnerId => Owner.ClientId;
-
         public bool IsOwner
         {
             get
@@ -234,20 +218,9 @@ namespace FishNet.Object
 
         public ClientManager ClientManager => NetworkManager == null ? null : NetworkManager.ClientManager;
 
-        /// <summary>The local client's connection.</summary>
-        public NetworkConnection LocalConnection => ClientManager == null ? NetworkManager.EmptyConnection : ClientManager.Connection;
-
         public bool IsServerStarted => NetworkManager != null && NetworkManager.IsServerStarted;
 
         public bool IsClientStarted => NetworkManager != null && NetworkManager.IsClientStarted;
-
-        public bool IsHostStarted => IsServerStarted && IsClientStarted;
-
-        public bool IsServerInitialized => IsSpawned && IsServerStarted;
-
-        public bool IsClientInitialized => IsSpawned && IsClientStarted;
-
-        public bool IsHostInitialized => IsServerInitialized && IsClientInitialized;
 
         /// <summary>Despawns this behaviour's NetworkObject.</summary>
         public void Despawn(DespawnType? despawnType = null)

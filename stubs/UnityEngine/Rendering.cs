@@ -637,26 +637,6 @@ namespace UnityEngine
             return GetFloat(Shader.IdToName(nameID));
         }
 
-        public void SetInt(string name, int value)
-        {
-            SetFloat(name, value);
-        }
-
-        public void SetInt(int nameID, int value)
-        {
-            SetFloat(nameID, value);
-        }
-
-        public int GetInt(string name)
-        {
-            return (int)GetFloat(name);
-        }
-
-        public int GetInt(int nameID)
-        {
-            return (int)GetFloat(nameID);
-        }
-
         // Textures.
 
         public void SetTexture(string name, Texture value)
