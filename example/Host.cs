@@ -47,7 +47,7 @@ namespace Syrolor.Boats.Example
             {
                 return Run(words[0].ToLowerInvariant(), words, rest);
             }
-            catch (Exception e) when (e is FormatException || e is IndexOutOfRangeException || e is ArgumentException)
+            catch (Exception e) when (e is FormatException || e is OverflowException || e is IndexOutOfRangeException || e is ArgumentException)
             {
                 _output.WriteLine("error: " + e.Message);
                 return true;

@@ -49,8 +49,8 @@ public class Boat : NetworkBehaviour
     private Vector2 _curSmoothedInput;
     private Vector2 _targetInput;
     private bool _isInWater = true;
-    private bool _boatUnlocked = true;
-    private bool _boatRadarUnlocked = true;
+    private bool _boatUnlocked;
+    private bool _boatRadarUnlocked;
     private byte _skin;
 
     public Player Driver => _driver;

@@ -155,14 +155,23 @@ public static class GameScene
     }
 
     /// <summary>
-    /// What the player could see, one item a line: "money M"; one "boat I ..." line a boat (name
-    /// order); "text \"...\"" for each shown UI Text and TextMesh, newlines as \n.
+    /// What the player could see, one item a line: "money M"; "player slot=N item=NAME/- bait=B";
+    /// one "boat I ..." line a boat (name order); "text \"...\"" for each shown UI Text and
+    /// TextMesh, newlines as \n.
     /// </summary>
     public static List<string> State()
     {
         CultureInfo c = CultureInfo.InvariantCulture;
         List<string> lines = new List<string>();
         lines.Add("money " + MoneyManager.Money.ToString(c));
+        Player player = Player.LocalPlayer;
+        if (player != null)
+        {
+            Item held = player.Holding.HeldItem;
+            lines.Add("player slot=" + player.Inventory.SelectedSlot.ToString(c) + " item=" + (held != null ? held.name : "-")
+                + " bait=" + player.Inventory.CurrentBait.ToString(c));
+        }
+
         Boat[] boats = GetBoats();
         for (int i = 0; i < boats.Length; i++)
         {
@@ -353,12 +362,6 @@ public static class GameScene
         if (interactable != null)
         {
             interactable.Interact();
-        }
-
-        if (boat.Driver == player)
-        {
-            // The wheel did not let go (e.g. the manager points elsewhere): the seat is left anyway.
-            boat.TrySetDriver(null);
         }
 
         return player.DrivenBoat == null;
@@ -856,7 +859,8 @@ public static class GameScene
 
         GameObject visual = Child(root.transform, Boat.VisualName, Vector3.zero);
         Material hull = BoatSkins.Get(0);
-        AddRenderer(visual.transform, "Boat", Vector3.zero, hull, ColoredMaterial("BoatGlass", Shader.Find(GlassShaderName), new Color(0.8f, 0.9f, 1f, 0.3f)));
+        GameObject hullRenderer = AddRenderer(visual.transform, "Boat", Vector3.zero, hull, ColoredMaterial("BoatGlass", Shader.Find(GlassShaderName), new Color(0.8f, 0.9f, 1f, 0.3f)));
+        hullRenderer.GetComponent<MeshRenderer>().localBounds = new Bounds(Vector3.zero, HullSize);
         AddRenderer(visual.transform, "Boat.001", new Vector3(0f, 0.2f, 0f), hull, ColoredMaterial("BoatWater", Shader.Find(GlassShaderName), new Color(0.1f, 0.3f, 0.5f, 0.6f)));
         AddRenderer(visual.transform, "Plank", new Vector3(0f, 0.45f, 0.5f), hull);
 

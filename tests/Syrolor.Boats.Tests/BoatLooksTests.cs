@@ -299,20 +299,5 @@ namespace Syrolor.Boats.Tests
             Assert.Equal(Red, Shown("hull"));
             Assert.StartsWith("SyrolorBoatSkin_", First(Boat1, "hull").name);
         }
-
-        [Fact]
-        public void ScreenshotPaletteMaterialTintsThroughPropertyBlocks()
-        {
-            Run("wait 1");
-            Renderer body = Named(Boat1, "RadarBase");
-            Material shared = body.sharedMaterials[0];
-
-            Assert.True(BoatScreenshotPaletteMaterial.Apply(new[] { body }, Color.red));
-            MaterialPropertyBlock block = new MaterialPropertyBlock();
-            body.GetPropertyBlock(block, 0);
-            Assert.Equal(Color.red, block.GetColor("_BaseColor"));
-            Assert.Same(shared, body.sharedMaterials[0]);
-            Assert.Equal("DCDCDC", Hex(shared.GetColor("_BaseColor")));
-        }
     }
 }

@@ -87,6 +87,26 @@ namespace Syrolor.Boats.Tests
         }
 
         [Fact]
+        public void SellingIsRefusedUntilTheBaseBoatIsUnlocked()
+        {
+            Directory.CreateDirectory(Path.Combine(ConfigPath, "saves"));
+            File.WriteAllText(Path.Combine(ConfigPath, "saves", "locked.save.txt"), "UnlockedBoat=False\n");
+            Run("load locked", "money 1000", "drive 1", "hold F8 0.5");
+
+            Assert.Contains("F9 cannot remove boats until the base game boat is unlocked.", Run("hold F9 0.5"));
+            Assert.Equal(2, BoatLines(Run("state")).Length);
+        }
+
+        [Fact]
+        public void ABoughtBoatIsUnlockedSoAGameSaveAtItsWheelKeepsSellingOpen()
+        {
+            // The game saves the unlock of the boat its manager holds: here the bought one.
+            Run("money 1000", "drive 1", "hold F8 0.5", "leave", "drive 2", "load second", "load first", "wait 5");
+
+            Assert.Contains("Sold 1 spawned purchased boat(s) for 226.", Run("hold F9 0.5"));
+        }
+
+        [Fact]
         public void HoldingInsertRepairsADamagedBoatForItsCost()
         {
             Run("money 1000", "drive 1", "hold F8 0.5", "leave", "drive 2", "shoot 2 3750");

@@ -221,7 +221,7 @@ namespace Syrolor.Boats.Tests
             Run("drive 1", "tap Alpha2");
             Assert.Equal(1, Player.LocalPlayer.Inventory.SelectedSlot);
 
-            Run("tap F10", "punch 1", "click 0", "tap Alpha3");
+            Run("tap F10", "punch 1", "fire 1", "click 0", "tap Alpha3");
             Assert.Equal(1, Player.LocalPlayer.Inventory.SelectedSlot);
 
             Run("click Close", "wait 1");

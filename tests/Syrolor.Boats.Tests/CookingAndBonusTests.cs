@@ -11,7 +11,6 @@ namespace Syrolor.Boats.Tests
     {
         public CookingAndBonusTests()
         {
-            DamageTests.RehookAfterReload();
             Run("wait 1");
         }
 

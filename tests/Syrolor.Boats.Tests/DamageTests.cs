@@ -14,29 +14,8 @@ namespace Syrolor.Boats.Tests
     {
         public DamageTests()
         {
-            RehookAfterReload();
             // The plug-in restores the saved health on its first frames; the player starts after that.
             Run("wait 1");
-        }
-
-        /// <summary>
-        /// The plug-in marks the game methods it hooked in static sets, which outlive an unload: in a
-        /// later host of this process (a later test) they would stay unhooked. Clear the marks and
-        /// hook again, as a fresh game process would.
-        /// </summary>
-        internal static void RehookAfterReload()
-        {
-            Patches patches = Harmony.GetPatchInfo(AccessTools.Method(typeof(ExplosionManager), "CreateExplosion"));
-            if (patches != null && patches.Owners.Contains("Syrolor.Boats")) return;
-            Assembly plugin = typeof(BoatDamageRouting).Assembly;
-            Harmony harmony = new Harmony("Syrolor.Boats");
-            foreach (string name in new[] { "Syrolor.Boats.BoatNativeAttackBridge", "Syrolor.Boats.BoatAdditionalDamageBridge" })
-            {
-                Type type = plugin.GetType(name);
-                FieldInfo marks = AccessTools.Field(type, "PatchedMethods") ?? AccessTools.Field(type, "Patched");
-                ((HashSet<MethodBase>)marks.GetValue(null)).Clear();
-                AccessTools.Method(type, "Install").Invoke(null, new object[] { harmony, null });
-            }
         }
 
         /// <summary>The original boat's health as the fleet HUD shows it.</summary>
@@ -84,20 +63,21 @@ namespace Syrolor.Boats.Tests
         [Fact]
         public void ExplosionDamageFallsOffWithDistance()
         {
+            // Inside the hull the blast takes its whole 1000; 3.25 m from the bow, 736.
             string output = Run("explode 0 0 22", "state");
-            Assert.True(output.Contains("text \"919\""), output);
-            Assert.Equal(6581, Health());
+            Assert.True(output.Contains("text \"1000\""), output);
+            Assert.Equal(6500, Health());
 
             Run("explode 0 0 26");
-            Assert.Equal(5988, Health());
+            Assert.Equal(5764, Health());
 
             // Beyond the 8 m reach, nothing.
             Run("explode 0 0 40");
-            Assert.Equal(5988, Health());
+            Assert.Equal(5764, Health());
 
             // Two reports of one blast (same place within 0.18 s) count once.
             Run("explode 0 0 22", "explode 0 0 22");
-            Assert.Equal(5988 - 919, Health());
+            Assert.Equal(4764, Health());
         }
 
         [Fact]
@@ -123,7 +103,7 @@ namespace Syrolor.Boats.Tests
             PropertyInfo played = AccessTools.Property(typeof(AudioManager), "PlayedClips");
             int before = (int)markers.GetValue(null);
 
-            Assert.Contains("text \"919\"", Run("explode 0 0 22", "state"));
+            Assert.Contains("text \"1000\"", Run("explode 0 0 22", "state"));
             Assert.Equal(before + 1, (int)markers.GetValue(null));
             IReadOnlyList<string> clips = (IReadOnlyList<string>)played.GetValue(null);
             Assert.Equal("Audio/Hits/Punch_Hit", clips[clips.Count - 1]);
@@ -135,19 +115,11 @@ namespace Syrolor.Boats.Tests
             Type bridge = typeof(BoatDamageRouting).Assembly.GetType("Syrolor.Boats.BoatNativeAttackBridge");
             FieldInfo method = AccessTools.Field(bridge, "_nativeDamageTextMethod");
             FieldInfo searched = AccessTools.Field(bridge, "_nativePopupSearched");
-            object saved = method.GetValue(null);
-            try
-            {
-                method.SetValue(null, null);
-                searched.SetValue(null, true);
-                Assert.Contains("text \"50\"", Run("shoot 1 50", "state"));
-                Assert.Null(GameObject.Find("DamageNumber"));
-                Assert.Equal("50", GameObject.Find("Syrolor Boat Damage Text").GetComponent<TextMesh>().text);
-            }
-            finally
-            {
-                method.SetValue(null, saved);
-            }
+            method.SetValue(null, null);
+            searched.SetValue(null, true);
+            Assert.Contains("text \"50\"", Run("shoot 1 50", "state"));
+            Assert.Null(GameObject.Find("DamageNumber"));
+            Assert.Equal("50", GameObject.Find("Syrolor Boat Damage Text").GetComponent<TextMesh>().text);
         }
 
         [Fact]

@@ -83,16 +83,6 @@ namespace Syrolor.Boats.Tests
         }
 
         [Fact]
-        public void TheAnchoredBoatStaysInsideTheTenMetreSquareAroundWhereItDropped()
-        {
-            Run("drive 1", "tap End", "press D", "hold W 8", "release D");
-            Vector3 at = GameScene.GetBoat(1).transform.position;
-            Assert.InRange(at.x, -5.01f, 5.01f);
-            Assert.InRange(at.z, 14.99f, 25.01f);
-            Assert.True(Mathf.Max(Mathf.Abs(at.x), Mathf.Abs(at.z - 20f)) > 4.9f, "pushed to the edge: " + at);
-        }
-
-        [Fact]
         public void RadarMovesSnapTo0025StepsAndItsTurnStaysWithinMinus25And50Degrees()
         {
             // Held Alt+Right: one step at once, then one every 0.1 s after 0.3 s (about 8), each

@@ -1,6 +1,9 @@
 using System;
+using System.Collections.Generic;
 using System.IO;
+using System.Reflection;
 using System.Text;
+using HarmonyLib;
 using Syrolor.Boats.Example;
 using Xunit;
 
@@ -22,6 +25,7 @@ namespace Syrolor.Boats.Tests
         {
             ConfigPath = Path.Combine(Path.GetTempPath(), "syrolor-boats-tests", Guid.NewGuid().ToString("N"));
             Console.SetOut(_output);
+            ResetPluginStatics();
             Host = new Host(_output, ConfigPath);
             Host.Start();
         }
@@ -45,8 +49,24 @@ namespace Syrolor.Boats.Tests
         protected void Restart()
         {
             Host.Quit();
+            ResetPluginStatics();
             Host = new Host(_output, ConfigPath);
             Host.Start();
+        }
+
+        /// <summary>
+        /// The plug-in's static state that outlives an unload (the game methods its bridges marked as
+        /// hooked, the damage popup it found) is put back as a new game process has it, so each load's
+        /// Awake hooks and searches again.
+        /// </summary>
+        private static void ResetPluginStatics()
+        {
+            Type attack = typeof(BoatNativeAttackBridge);
+            ((HashSet<MethodBase>)AccessTools.Field(attack, "PatchedMethods").GetValue(null)).Clear();
+            ((HashSet<MethodBase>)AccessTools.Field(typeof(BoatAdditionalDamageBridge), "Patched").GetValue(null)).Clear();
+            AccessTools.Field(attack, "_nativeDamageTextMethod").SetValue(null, null);
+            AccessTools.Field(attack, "_nativeDamageTextInstance").SetValue(null, null);
+            AccessTools.Field(attack, "_nativePopupSearched").SetValue(null, false);
         }
 
         public void Dispose()

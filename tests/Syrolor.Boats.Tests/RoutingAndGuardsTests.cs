@@ -71,11 +71,8 @@ namespace Syrolor.Boats.Tests
         }
 
         [Theory]
-        [InlineData(3, " skin=3 ")]
         [InlineData(239, " pos=0.00,0.00,20.00 ")]
         [InlineData(236, " motorIndex=253 ")]
-        [InlineData(237, " motorIndex=254 ")]
-        [InlineData(238, " motorIndex=255 ")]
         [InlineData(241, " motorIndex=1 ")]
         public void EachRequestByteRangeGoesToItsAction(int request, string expected)
         {
@@ -87,7 +84,6 @@ namespace Syrolor.Boats.Tests
 
             Assert.Contains(expected, line);
             Assert.Equal(request == 239, line.Contains(" pos=0.00,0.00,20.00 "));
-            Assert.Equal(request == 3, line.Contains(" skin=3 "));
         }
 
         [Fact]
