@@ -25,9 +25,7 @@ namespace Syrolor.Boats.Tests
         {
             ConfigPath = Path.Combine(Path.GetTempPath(), "syrolor-boats-tests", Guid.NewGuid().ToString("N"));
             Console.SetOut(_output);
-            ResetPluginStatics();
-            Host = new Host(_output, ConfigPath);
-            Host.Start();
+            StartHost();
         }
 
         protected Host Host { get; private set; }
@@ -49,6 +47,12 @@ namespace Syrolor.Boats.Tests
         protected void Restart()
         {
             Host.Quit();
+            StartHost();
+        }
+
+        /// <summary>A new host on the config folder, with the plug-in's statics as a new process has them.</summary>
+        private void StartHost()
+        {
             ResetPluginStatics();
             Host = new Host(_output, ConfigPath);
             Host.Start();
