@@ -496,16 +496,28 @@ public class Gun : Item
     private void FireBullet()
     {
         Camera camera = Camera.main;
-        if (camera == null || ProjectileManager.Instance == null)
+        if (camera == null)
         {
             return;
         }
 
         Ray ray = camera.ScreenPointToRay(new Vector3(Screen.width * 0.5f, Screen.height * 0.5f, 0f));
         RaycastHit hit;
-        if (Physics.Raycast(ray, out hit, Range, GameInfo.ProjectileHitLayer))
+        if (!Physics.Raycast(ray, out hit, Range, GameInfo.ProjectileHitLayer))
         {
-            ProjectileManager.Instance.Hit(new Projectile(_bulletDamage, Player.LocalPlayer), _projectileType, hit);
+            return;
+        }
+
+        Creature creature = hit.collider.GetComponentInParent<Creature>();
+        if (creature != null)
+        {
+            creature.LocalHit(_bulletDamage, hit.point, Player.LocalPlayer);
+            PlayerUI.AddHitMarker(hit.point, creature.IsDead);
+        }
+
+        if (_projectileType != null)
+        {
+            AudioManager.PlayClipAt(_projectileType.HitSound, hit.point, true, AudioDistance.Medium, _projectileType.HitSoundVolume, 0.1f);
         }
     }
 }

@@ -83,8 +83,8 @@ namespace Syrolor.Boats.Tests
         public void ShotAimedAtABoatDamagesIt()
         {
             string output = Run("fire 1", "state");
-            Assert.Contains("text \"35\"", output);
-            Assert.True(Health() < 7500);
+            Assert.Single(Regex.Matches(output, "text \"35\""));
+            Assert.Equal(7465, Health());
         }
     }
 }
