@@ -397,8 +397,8 @@ namespace Syrolor.Boats
             if (changed)
             {
                 BoatNativeHitFeedbackRouting.Show(hitPoint, damage, IsSinking(target));
+                ShowCollisionStyleDamageText(hitPoint, damage, IsSinking(target));
             }
-            ShowCollisionStyleDamageText(hitPoint, damage, IsSinking(target));
         }
 
         private static bool TryGetBoatDamageBounds(Boat boat, out Bounds bounds)
@@ -1470,7 +1470,7 @@ namespace Syrolor.Boats
 
             // The receiver is re-checked on every call. A body that was rebuilt since the last
             // call gets a new receiver pointing back at this boat.
-            Transform bodyTransform = state.Body != null ? state.Body.transform : boat.transform;
+            Transform bodyTransform = ResolveBody(boat, state) != null ? state.Body.transform : boat.transform;
             BoatDamageReceiver receiver = bodyTransform.GetComponent<BoatDamageReceiver>();
             if (receiver == null)
             {

@@ -166,7 +166,7 @@ namespace Syrolor.Boats
 
             // A smoke count that differs also forces a rebuild, covering clones that failed to
             // create or were destroyed.
-            if (rebuild || state.Smokes.Count != anchors.Count)
+            if (rebuild || state.Smokes.Count != anchors.Count || state.Smokes.Exists(smoke => smoke == null))
             {
                 DestroySmokeObjects(state);
                 state.Anchors.Clear();

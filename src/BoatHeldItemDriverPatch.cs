@@ -27,6 +27,8 @@ namespace Syrolor.Boats
 
             if (__0 == null)
             {
+                // A cancelled clear leaves the driver aboard and driving.
+                if (__instance.Driver != null) return;
                 if (BoatCruiseRouting.EnabledFor(__instance))
                 {
                     // Keep cruise alive without the player.

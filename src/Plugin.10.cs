@@ -251,9 +251,9 @@ public sealed partial class Plugin : BaseUnityPlugin
 
             // Any line that matched none of the tagged formats above is read as a boat record.
             // Columns 3 to 9 hold the position (x, y, z) and the rotation quaternion (qx, qy, qz,
-            // qw). If the line is shorter than MaximumBoats or any of these seven floats fails to
+            // qw). If the line has fewer than ten columns or any of these seven floats fails to
             // parse, the whole line is dropped rather than half-loaded.
-            if (parts.Length < MaximumBoats
+            if (parts.Length < 10
                 || !float.TryParse(parts[3], NumberStyles.Float, CultureInfo.InvariantCulture, out var x)
                 || !float.TryParse(parts[4], NumberStyles.Float, CultureInfo.InvariantCulture, out var y)
                 || !float.TryParse(parts[5], NumberStyles.Float, CultureInfo.InvariantCulture, out var z)

@@ -405,9 +405,9 @@ namespace Syrolor.Boats
             var boatKey = GetPalette1024BoatKey(boat);
             if (string.IsNullOrEmpty(boatKey)) return;
             var key = boatKey + "|" + target;
-            // A stored value is used here without a range check. Only a missing entry gets the
-            // same start as the hull cycle.
-            if (!_palette1024Selections.TryGetValue(key, out var index))
+            // A missing entry, or a stored RGB or HSB colour outside the palette, gets the same
+            // start as the hull cycle.
+            if (!_palette1024Selections.TryGetValue(key, out var index) || index < 0 || index >= ScreenshotPalette1024.Length)
             {
                 index = direction < 0 ? 0 : -1;
             }
@@ -893,8 +893,10 @@ namespace Syrolor.Boats
             {
                 if (TryGetPalette1024Selection(boat, "HULL_FADESECONDARY", out var secondaryIndex))
                 {
-                    // The secondary index is shown 1-based.
-                    text += string.Format("/{0}", secondaryIndex + 1);
+                    // A palette secondary is shown 1-based, an RGB or HSB one by its values.
+                    text += secondaryIndex >= 0 && secondaryIndex < ScreenshotPalette1024.Length
+                        ? string.Format("/{0}", secondaryIndex + 1)
+                        : "/" + GetColorSelectionDisplayName(secondaryIndex);
                 }
                 else
                 {

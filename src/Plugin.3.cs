@@ -83,11 +83,10 @@ public sealed partial class Plugin : BaseUnityPlugin
                 string hudText = colorText;
                 if (BoatSkinRouting.IsStripesFinish(boat))
                 {
-                    // Stripes show primary/secondary; a palette secondary is shown one-based, like
-                    // the primary.
+                    // Stripes show primary/secondary; the secondary is formatted like the primary.
                     if (TryGetPalette1024Selection(boat, "HULL_FADESECONDARY", out int secondarySelection))
                     {
-                        hudText += "/" + (secondarySelection + 1).ToString(CultureInfo.InvariantCulture);
+                        hudText += "/" + GetInspectColorSelectionText(boat, "HULL_FADESECONDARY", secondarySelection);
                     }
                     else
                     {

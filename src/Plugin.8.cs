@@ -280,8 +280,9 @@ namespace Syrolor.Boats
 
             // Record and stop boats other than selected followers. Only the
             // selected follower set is carried; all other non-driven boats
-            // are intentionally left.
-            foreach (KeyValuePair<string, Boat> pair in _savedBoats)
+            // are intentionally left. A copy is walked, because the map may change during the
+            // waits below.
+            foreach (KeyValuePair<string, Boat> pair in new List<KeyValuePair<string, Boat>>(_savedBoats))
             {
                 Boat boat = pair.Value;
                 if (boat == null)
@@ -674,7 +675,7 @@ namespace Syrolor.Boats
                 if (File.Exists(_savePath))
                 {
                     _save = DeserializeSave(File.ReadAllLines(_savePath));
-                    Logger.LogInfo("Loaded " + _save.boats.Count + " custom boat record(s) for " + _saveContextKey +
+                    Logger.LogInfo("Loaded " + (_save.boats == null ? 0 : _save.boats.Count) + " custom boat record(s) for " + _saveContextKey +
                         " from " + _savePath);
                 }
                 else

@@ -647,7 +647,7 @@ namespace Syrolor.Boats
 			Renderer[] renderers;
 			try
 			{
-				renderers = boat.GetComponentsInChildren<Renderer>(true);
+				renderers = GetCookRenderers(boat);
 			}
 			catch
 			{

@@ -130,9 +130,9 @@ namespace Syrolor.Boats
                 };
             }
 
-            // Equal counts are taken to mean nothing to prune. Keys are copied first because a
-            // Dictionary can't be modified while it is enumerated.
-            if (LastSafeStates.Count == live.Count) return;
+            // Equal counts with every recorded boat still live mean nothing to prune. Keys are
+            // copied first because a Dictionary can't be modified while it is enumerated.
+            if (LastSafeStates.Count == live.Count && live.IsSupersetOf(LastSafeStates.Keys)) return;
             Boat[] keys = new Boat[LastSafeStates.Count];
             LastSafeStates.Keys.CopyTo(keys, 0);
             for (int i = 0; i < keys.Length; i++)

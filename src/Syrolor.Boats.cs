@@ -317,7 +317,12 @@ internal static class BoatGpsRouting
 
         RadarHolderObjects[boat] = holder;
         RadarBaseLocalPosition[boat] = holder.transform.localPosition;
-        RadarBaseLocalRotation[boat] = holder.transform.localRotation;
+        // After ClearRadarPositionRuntimeCache the holder still carries the kept yaw, so its
+        // rotation base is kept too; a changed holder is captured afresh.
+        if ((object)cachedHolder != null || !RadarBaseLocalRotation.ContainsKey(boat))
+        {
+            RadarBaseLocalRotation[boat] = holder.transform.localRotation;
+        }
         RadarBaseLocalScale[boat] = holder.transform.localScale;
         if (!RadarOffsets.ContainsKey(boat))
         {
@@ -400,8 +405,8 @@ internal static class BoatGpsRouting
     }
 
     /// <summary>
-    /// This keeps ownership and yaw state but drops position and scale bases, so they are
-    /// recaptured from the holder's current transform.
+    /// This keeps ownership and yaw state (the yaw and its rotation base) but drops position and
+    /// scale bases, so they are recaptured from the holder's current transform.
     /// </summary>
     internal static void ClearRadarPositionRuntimeCache()
     {

@@ -221,10 +221,11 @@ namespace Syrolor.Boats.Tests
         [Fact]
         public void HeldQKeepsTheSeatAndTheHeldItemRidesAlongWithoutSkinChanges()
         {
-            Run("drive 1", "press Q");
+            Run("drive 1", "press W", "frames 30", "press Q");
             Assert.Contains("leave: nothing happened", Run("leave"));
+            Assert.Equal(1f, ((Vector2)AccessTools.Field(typeof(Boat), "_curSmoothedInput").GetValue(GameScene.GetBoat(1))).y);
             Assert.Contains("driver=Player", Run("state"));
-            Run("release Q");
+            Run("release Q", "release W");
 
             Run("tap Alpha3", "press K", "frames 2", "release K", "hold W 2");
             Item disc = Player.LocalPlayer.Holding.HeldItem;

@@ -125,6 +125,15 @@ namespace Syrolor.Boats.Tests
             Assert.Equal("0", lines.Single(line => line.Split('|')[2] == Base64("Custom Boat 2")).Split('|')[10]);
         }
 
+        [Fact]
+        public void ABoatBoughtWhileTheIslandChangeWaitsOnEachBoatLetsItFinish()
+        {
+            Run("money 1000", "drive 1", "hold F8 0.5", "hold F8 0.5", "press F8", "wait 0.26");
+            string output = Run("island 100 0 100", "wait 0.3", "release F8");
+            Assert.Contains("Bought Custom Boat 3", output);
+            Assert.Contains("Island transition complete", output);
+        }
+
         /// <summary>The boat file of the n-th save context the plug-in loaded.</summary>
         private string SavePath(int n)
         {
