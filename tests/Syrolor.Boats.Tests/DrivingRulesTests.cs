@@ -100,6 +100,12 @@ namespace Syrolor.Boats.Tests
             Assert.Contains("RADARROT|50", SaveFileText());
             Run("hold LeftArrow 3", "release LeftShift", "release LeftAlt");
             Assert.Contains("RADARROT|-25", SaveFileText());
+
+            // A yaw set again after the position cache is dropped turns from the same base.
+            Boat boat = GameScene.GetBoat(1);
+            BoatGpsRouting.ClearRadarPositionRuntimeCache();
+            BoatGpsRouting.SetRadarYaw(boat, -25f);
+            Assert.Equal(335f, boat.transform.Find("VisualBoat/Radar").localRotation.eulerAngles.y, 1);
         }
 
         [Fact]
