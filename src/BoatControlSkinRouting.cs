@@ -1205,15 +1205,18 @@ namespace Syrolor.Boats
             if (boat == null || !boat.IsSpawned) return false;
             skinIndex = NormalizeSkinIndex(skinIndex);
 
-            // For the original skin, "applied" means the mount either follows the controls or
-            // still shows exactly its captured stock materials.
+            // For the original skin, "applied" means the mount either follows the controls, carries
+            // its own palette colour or finish (which Update checks on its own), or still shows
+            // exactly its captured stock materials.
             if (skinIndex == OriginalControlSkinIndex)
             {
                 List<Renderer> allControlRenderers = FindControlRenderers(boat);
                 // Capturing here as well means a mount first seen during a check still gets a
                 // stock snapshot before anything paints it.
                 CaptureMotorMountStockMaterials(boat, allControlRenderers);
-                if (IsMotorMountUsingControls(boat))
+                if (IsMotorMountUsingControls(boat)
+                    || MotorMountScreenshotPaletteColors.ContainsKey(boat)
+                    || GetMotorMountFinishMode(boat) != SeparateFinishDefault)
                 {
                     return true;
                 }
@@ -1226,7 +1229,6 @@ namespace Syrolor.Boats
             List<Renderer> renderers = FindControlRenderers(boat);
             if (renderers.Count == 0) return false;
 
-            bool sawSyrolorMaterial = false;
             for (int i = 0; i < renderers.Count; i++)
             {
                 Renderer renderer = renderers[i];
@@ -1268,10 +1270,11 @@ namespace Syrolor.Boats
                 // Renderers with only null slots give no evidence either way and are ignored.
                 if (!sawMaterial) continue;
 
-                // Motor mount renderers using a palette colour or their own mount look carry a
-                // different name, so they are left out of the skin check.
+                // Motor mount renderers using a palette colour, a finish or their own mount look
+                // carry a different name, so they are left out of the skin check.
                 if (BoatMotorSkinRouting.IsMotorMountRenderer(boat, renderer)
                     && (MotorMountScreenshotPaletteColors.ContainsKey(boat)
+                        || GetMotorMountFinishMode(boat) != SeparateFinishDefault
                         || !IsMotorMountUsingControls(boat)))
                 {
                     // Screenshot palettes and Original/Mount deliberately
@@ -1287,13 +1290,12 @@ namespace Syrolor.Boats
                     continue;
                 }
 
-                sawSyrolorMaterial = true;
                 if (!sawSkinMaterial) return false;
             }
 
-            // False when no renderer counted, so a boat whose controls are all separately styled
-            // reads as not applied and is reapplied every refresh.
-            return sawSyrolorMaterial;
+            // Also true when no renderer counted: a boat whose controls are all separately styled
+            // has nothing left for the base skin to show.
+            return true;
         }
 
         internal static bool CopySkinFromBoat(Boat source, Boat target)
@@ -1551,9 +1553,8 @@ namespace Syrolor.Boats
         }
 
         /// <summary>
-        /// The first removals run even for a destroyed boat so its stale entries go; restoring
-        /// materials needs a live boat, so that part and the remaining maps are skipped when the
-        /// boat is null.
+        /// The removals run even for a destroyed boat so its stale entries go; restoring materials
+        /// needs a live boat, so only that part is skipped when the boat is null.
         /// </summary>
         internal static void ClearForBoat(Boat boat)
         {
@@ -1567,12 +1568,15 @@ namespace Syrolor.Boats
             ThrottleUsesFactoryDefault.Remove(boat);
             SteeringWheelStockMaterials.Remove(boat);
             ThrottleStockMaterials.Remove(boat);
-            if (boat == null) return;
+            if (boat != null)
+            {
+                // Generated base materials are restored and destroyed before the mount stock
+                // snapshot is put back and dropped.
+                RestoreOriginalMaterials(boat);
+                RestoreMotorMountStockMaterials(boat);
+            }
 
-            // Generated base materials are restored and destroyed before the mount stock snapshot
-            // is put back and dropped.
-            RestoreOriginalMaterials(boat);
-            RestoreMotorMountStockMaterials(boat);
+            OriginalMaterials.Remove(boat);
             MotorMountStockMaterials.Remove(boat);
             MotorMountUsesControls.Remove(boat);
             DesiredSkins.Remove(boat);
@@ -1724,7 +1728,6 @@ namespace Syrolor.Boats
                 return true;
             }
 
-            bool checkedAny = false;
             foreach (KeyValuePair<Renderer, Material[]> item in stock)
             {
                 Renderer renderer = item.Key;
@@ -1747,7 +1750,6 @@ namespace Syrolor.Boats
 
                 Material[] original = item.Value;
                 if (current == null || original == null || current.Length != original.Length) return false;
-                checkedAny = true;
                 for (int i = 0; i < current.Length; i++)
                 {
                     if (current[i] != original[i]) return false;
@@ -1756,7 +1758,7 @@ namespace Syrolor.Boats
 
             // Also true when every captured renderer was inactive or destroyed, so the check does
             // not loop forever on hidden mounts.
-            return checkedAny || stock.Count == 0;
+            return true;
         }
 
         /// <summary>

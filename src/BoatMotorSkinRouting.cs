@@ -609,12 +609,12 @@ namespace Syrolor.Boats
         /// </summary>
         internal static void ClearForBoat(Boat boat)
         {
-            if (boat == null)
+            if (boat != null)
             {
-                return;
+                RestoreOriginalMaterials(boat);
             }
 
-            RestoreOriginalMaterials(boat);
+            OriginalMaterials.Remove(boat);
             DesiredSkins.Remove(boat);
             DesiredFinishes.Remove(boat);
             AppliedMotorObjects.Remove(boat);

@@ -218,7 +218,7 @@ internal static class BoatRadarSkinRouting
                     continue;
                 }
 
-                // Screen materials (a _MainTex property or a RenderTexture bound) keep their
+                // Screen materials (an unlit _MainTex or a RenderTexture bound) keep their
                 // original so the live radar picture is not painted over.
                 if (IsRadarScreenMaterial(original))
                 {
@@ -435,8 +435,8 @@ internal static class BoatRadarSkinRouting
     /// </summary>
     internal static void ClearForBoat(Boat boat)
     {
-        if (boat == null) return;
-        RestoreOriginalMaterials(boat);
+        if (boat != null) RestoreOriginalMaterials(boat);
+        OriginalMaterials.Remove(boat);
         DesiredSkins.Remove(boat);
         DesiredFinishes.Remove(boat);
     }
@@ -446,8 +446,11 @@ internal static class BoatRadarSkinRouting
         if (material == null) return false;
         try
         {
-            // Any material with _MainTex is taken to be a screen material and left untouched.
-            if (material.HasProperty("_MainTex"))
+            // A material with _MainTex that takes no light (no smoothness or glossiness) is taken
+            // to be a screen material and left untouched.
+            if (material.HasProperty("_MainTex")
+                && !material.HasProperty("_Smoothness")
+                && !material.HasProperty("_Glossiness"))
             {
                 return true;
             }

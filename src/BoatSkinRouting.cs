@@ -200,9 +200,9 @@ namespace Syrolor.Boats
         private static readonly Dictionary<Boat, Dictionary<Renderer, Material[]>> OriginalMaterials =
             new Dictionary<Boat, Dictionary<Renderer, Material[]>>();
         /// <summary>
-        /// Keyed by source texture instance, colours, style, secondary slot and property. Textures
-        /// are therefore shared across boats and materials, and they are never freed by the
-        /// per-boat cleanup.
+        /// Keyed by source texture instance, colours, style, secondary slot, property and tint
+        /// strength. Textures are therefore shared across boats and materials, and they are never
+        /// freed by the per-boat cleanup.
         /// </summary>
         private static readonly Dictionary<string, Texture2D> TintedTextureCache =
             new Dictionary<string, Texture2D>(StringComparer.Ordinal);
@@ -223,7 +223,7 @@ namespace Syrolor.Boats
             new Dictionary<string, byte[]>(StringComparer.Ordinal);
 
         private static readonly Dictionary<int, Texture2D> LedGridTextureCache = new Dictionary<int, Texture2D>();
-        private static readonly Dictionary<int, Texture2D> PearlescentTextureCache = new Dictionary<int, Texture2D>();
+        private static readonly Dictionary<ulong, Texture2D> PearlescentTextureCache = new Dictionary<ulong, Texture2D>();
         private static readonly Dictionary<ulong, Texture2D> DualLedGridTextureCache = new Dictionary<ulong, Texture2D>();
 
         internal static Material CreateSolidControlMaterialWithColor(Material source, byte templateSkinIndex, int rendererIndex, int materialIndex, Color color)
@@ -935,9 +935,17 @@ namespace Syrolor.Boats
         /// <summary>
         /// The stripe tint deliberately reads the same dictionary as Dual Fade.
         /// ApplyScreenshotStripeSecondaryColor writes both, so either style finds the colour.
+        /// Without a palette colour the stripe takes its secondary slot's colour.
         /// </summary>
         internal static Color GetStripeSecondaryTintColor(Boat boat)
         {
+            if (boat != null
+                && !ScreenshotPaletteDualFadeSecondaryColors.ContainsKey(boat)
+                && GetCustomSkinProfile(GetStripeSecondarySkinIndex(boat), out Color slotColor, out _, out _))
+            {
+                return slotColor;
+            }
+
             return GetDualFadeSecondaryTintColor(boat);
         }
 
@@ -1269,14 +1277,16 @@ namespace Syrolor.Boats
             foreach (KeyValuePair<Boat, byte> pair in CustomSkinSlots)
             {
                 Boat boat = pair.Key;
-                // Destroyed or inactive boats are collected and removed after the loop, because
-                // the dictionary cannot be modified while it is enumerated.
-                if (boat == null || boat.gameObject == null || !boat.gameObject.activeInHierarchy)
+                // Destroyed boats are collected and removed after the loop, because the dictionary
+                // cannot be modified while it is enumerated. Inactive boats keep their skin and are
+                // checked again once active.
+                if (boat == null || boat.gameObject == null)
                 {
                     if (stale == null) stale = new List<Boat>();
                     stale.Add(boat);
                     continue;
                 }
+                if (!boat.gameObject.activeInHierarchy) continue;
 
                 Color color;
                 byte baseGameSkin;
@@ -1322,13 +1332,9 @@ namespace Syrolor.Boats
                     ScreenshotPaletteStripeAppliedStyles.Remove(boat);
                     ScreenshotPaletteHullAppliedColors.Remove(boat);
                     ScreenshotPaletteHullAppliedStyles.Remove(boat);
-                    // A destroyed Unity object compares equal to null here, so OriginalMaterials
-                    // and OriginalMaterials-dependent cleanup are skipped for it. The C#-null key
-                    // is also excluded.
-                    if (boat != null)
-                    {
-                        OriginalMaterials.Remove(boat);
-                    }
+                    // A destroyed boat's renderers are gone, so only its record of originals is
+                    // dropped.
+                    OriginalMaterials.Remove(boat);
                 }
             }
         }
@@ -1748,10 +1754,10 @@ namespace Syrolor.Boats
         {
             Color32 a = primary;
             Color32 b = secondary;
-            // The cache key packs the primary channels high and the secondary channels at other
-            // shifts. Colours are quantized to bytes first, so near-equal floats share one
-            // texture.
-            int key = (a.r << 24) ^ (a.g << 16) ^ (a.b << 8) ^ b.r ^ (b.g << 20) ^ (b.b << 4);
+            // The cache key packs the primary channels high and the secondary channels low, six
+            // bytes in 48 bits. Colours are quantized to bytes first, so near-equal floats share
+            // one texture.
+            ulong key = ((ulong)a.r << 40) | ((ulong)a.g << 32) | ((ulong)a.b << 24) | ((ulong)b.r << 16) | ((ulong)b.g << 8) | b.b;
 
             Texture2D cached;
             if (PearlescentTextureCache.TryGetValue(key, out cached) && cached != null)
@@ -2698,7 +2704,7 @@ namespace Syrolor.Boats
                 StripeSecondarySkinSlots[boat] = RedSkinIndex;
             }
             byte stripeSecondarySkinIndex = GetStripeSecondarySkinIndex(boat);
-            // Both branches currently read the same palette dictionary.
+            // Both branches read the same palette dictionary; only Stripes falls back to the slot.
             Color stripeSecondaryTint = UsesFadeSecondaryPaletteStyle(styleMode)
                 ? GetDualFadeSecondaryTintColor(boat)
                 : GetStripeSecondaryTintColor(boat);
@@ -3675,10 +3681,10 @@ namespace Syrolor.Boats
 
             Color32 tintKey = tint;
             Color32 secondaryKey = stripeSecondaryTint;
-            // The key includes the source instance, both byte colours, slot, style, secondary slot
-            // and property. Any input that changes the pixels must be part of this key, or a stale
-            // texture is reused.
-            string key = source.GetInstanceID().ToString(CultureInfo.InvariantCulture) + "_" + skinIndex + "_" + styleMode.ToString(CultureInfo.InvariantCulture) + "_" + stripeSecondarySkinIndex.ToString(CultureInfo.InvariantCulture) + "_T" + tintKey.r.ToString(CultureInfo.InvariantCulture) + "_" + tintKey.g.ToString(CultureInfo.InvariantCulture) + "_" + tintKey.b.ToString(CultureInfo.InvariantCulture) + "_S" + secondaryKey.r.ToString(CultureInfo.InvariantCulture) + "_" + secondaryKey.g.ToString(CultureInfo.InvariantCulture) + "_" + secondaryKey.b.ToString(CultureInfo.InvariantCulture) + "_" + propertyName + (IsTwoToneLayoutStyle(styleMode) ? "_G" + (_activeHullTextureRenderer != null ? _activeHullTextureRenderer.GetInstanceID().ToString(CultureInfo.InvariantCulture) : "0") + "_M" + _activeHullTextureMaterialIndex.ToString(CultureInfo.InvariantCulture) : string.Empty);
+            // The key includes the source instance, both byte colours, slot, style, secondary slot,
+            // property and tint strength. Any input that changes the pixels must be part of this
+            // key, or a stale texture is reused.
+            string key = source.GetInstanceID().ToString(CultureInfo.InvariantCulture) + "_" + skinIndex + "_" + styleMode.ToString(CultureInfo.InvariantCulture) + "_" + stripeSecondarySkinIndex.ToString(CultureInfo.InvariantCulture) + "_T" + tintKey.r.ToString(CultureInfo.InvariantCulture) + "_" + tintKey.g.ToString(CultureInfo.InvariantCulture) + "_" + tintKey.b.ToString(CultureInfo.InvariantCulture) + "_S" + secondaryKey.r.ToString(CultureInfo.InvariantCulture) + "_" + secondaryKey.g.ToString(CultureInfo.InvariantCulture) + "_" + secondaryKey.b.ToString(CultureInfo.InvariantCulture) + "_" + propertyName + "_K" + tintStrength.ToString(CultureInfo.InvariantCulture) + (IsTwoToneLayoutStyle(styleMode) ? "_G" + (_activeHullTextureRenderer != null ? _activeHullTextureRenderer.GetInstanceID().ToString(CultureInfo.InvariantCulture) : "0") + "_M" + _activeHullTextureMaterialIndex.ToString(CultureInfo.InvariantCulture) : string.Empty);
             Texture2D cached;
             if (TintedTextureCache.TryGetValue(key, out cached) && cached != null)
             {

@@ -86,6 +86,16 @@ namespace Syrolor.Boats.Tests
             Run("wait 1", "drive 1", "tap F10");
         }
 
+        /// <summary>Adds lines to this save's boat file, read when the save is loaded again after another one.</summary>
+        private void LoadWithSavedLines(params string[] lines)
+        {
+            Run("wait 1");
+            string boats = Directory.GetFiles(ConfigPath, "*3728c9057119c2cc.boats.txt").Single();
+            Run("load second", "wait 1");
+            File.AppendAllLines(boats, lines);
+            Run("load first", "wait 2");
+        }
+
         [Fact]
         public void HullPaletteColourAndChromeFromF10TintTheHullAndComeBackAfterALoad()
         {
@@ -150,6 +160,52 @@ namespace Syrolor.Boats.Tests
         }
 
         [Fact]
+        public void ControlsInTheirFactoryLookAreNotRebuiltByTheRefresh()
+        {
+            // After a start the wheel and throttle show their factory look and the mount its own:
+            // the controls' skin has nothing to paint, and nothing is built again.
+            Run("wait 3");
+            int materials = Resources.FindObjectsOfTypeAll<Material>().Length;
+            Run("wait 1.5");
+            Assert.Equal(materials, Resources.FindObjectsOfTypeAll<Material>().Length);
+        }
+
+        [Fact]
+        public void ASavedMountFinishOverTheControlsSkinIsNotRebuiltByTheRefresh()
+        {
+            MountKeepsItsSavedChrome("SELECTEDMOTORMOUNT|1");
+        }
+
+        [Fact]
+        public void ASavedMountFinishOverTheOriginalControlsIsNotRebuiltByTheRefresh()
+        {
+            MountKeepsItsSavedChrome("SELECTEDCONTROLSKIN|255");
+        }
+
+        private void MountKeepsItsSavedChrome(string controls)
+        {
+            LoadWithSavedLines(controls, "MOTOR_MOUNT_FINISH|2");
+            Run("wait 1");
+            Material mount = First(Boat1, "mount");
+            Assert.Contains("MotorMount Palette Chrome", mount.name);
+            Run("wait 1.2");
+            Assert.Same(mount, First(Boat1, "mount"));
+        }
+
+        [Fact]
+        public void OnTheOriginalControlsNoMotorDoesNotRebuildTheWheelFinish()
+        {
+            LoadWithSavedLines("SELECTEDCONTROLSKIN|255", "STEERING_WHEEL_FINISH|2");
+            // Back from the bought motor 2 past 1 and 0 to No Motor, which hides the motor and its mount.
+            Run("buymotor 2", "drive 1", "press LeftShift", "tap M", "tap M", "tap M", "release LeftShift", "wait 1");
+            Assert.Contains("motorIndex=255", Run("state"));
+            Material wheel = First(Boat1, "wheel");
+            Assert.Contains("SteeringWheel Chrome", wheel.name);
+            Run("wait 1.2");
+            Assert.Same(wheel, First(Boat1, "wheel"));
+        }
+
+        [Fact]
         public void MotorTakesColourAndLedGridAndKeepsThemWhenTheMotorIsChanged()
         {
             OpenEditorAtTheWheel();
@@ -204,6 +260,15 @@ namespace Syrolor.Boats.Tests
             Assert.Contains("Syrolor Radar", body.name);
             Assert.Equal(0.82f, body.GetFloat("_Metallic"), 3);
             Assert.Same(screen, Named(Boat1, "RadarScreen").sharedMaterials[0]);
+        }
+
+        [Fact]
+        public void ARadarBodyOnAnOrdinaryLitMaterialIsPainted()
+        {
+            OpenEditorAtTheWheel();
+            Named(Boat1, "RadarBase").sharedMaterials = new[] { new Material(Shader.Find("Universal Render Pipeline/Lit")) };
+            Run(RadarTab, Pick(10), "frames 2");
+            Assert.Equal(Green, Shown("radar"));
         }
 
         [Fact]
@@ -280,8 +345,9 @@ namespace Syrolor.Boats.Tests
             Run(MaterialButton, Finish("Stripes"), "frames 2");
             Assert.Contains("skin=9", Run("state"));
             Color32[] stripes = Pixels(First(Boat1, "hull").GetTexture("_Colors"));
-            // Rows 0-1 are the native red stripe (second colour), rows 2-3 the white one (chosen).
-            Assert.Equal("000000", Hex(stripes[0]));
+            // Rows 0-1 are the native red stripe (second colour: while none is chosen, the second
+            // colour slot's, red 14 at first), rows 2-3 the white one (chosen).
+            Assert.Equal("CC1A1A", Hex(stripes[0]));
             Assert.Equal(Red, Hex(stripes[2 * 16]));
         }
 
