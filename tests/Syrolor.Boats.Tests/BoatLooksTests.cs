@@ -186,10 +186,16 @@ namespace Syrolor.Boats.Tests
         {
             LoadWithSavedLines(controls, "MOTOR_MOUNT_FINISH|2");
             Run("wait 1");
-            Material mount = First(Boat1, "mount");
-            Assert.Contains("MotorMount Palette Chrome", mount.name);
+            KeepsItsMaterialThroughTheRefresh("mount", "MotorMount Palette Chrome");
+        }
+
+        /// <summary>The part shows the named material, and the 0.5 s refresh leaves that very material on.</summary>
+        private void KeepsItsMaterialThroughTheRefresh(string part, string name)
+        {
+            Material material = First(Boat1, part);
+            Assert.Contains(name, material.name);
             Run("wait 1.2");
-            Assert.Same(mount, First(Boat1, "mount"));
+            Assert.Same(material, First(Boat1, part));
         }
 
         [Fact]
@@ -199,10 +205,7 @@ namespace Syrolor.Boats.Tests
             // Back from the bought motor 2 past 1 and 0 to No Motor, which hides the motor and its mount.
             Run("buymotor 2", "drive 1", "press LeftShift", "tap M", "tap M", "tap M", "release LeftShift", "wait 1");
             Assert.Contains("motorIndex=255", Run("state"));
-            Material wheel = First(Boat1, "wheel");
-            Assert.Contains("SteeringWheel Chrome", wheel.name);
-            Run("wait 1.2");
-            Assert.Same(wheel, First(Boat1, "wheel"));
+            KeepsItsMaterialThroughTheRefresh("wheel", "SteeringWheel Chrome");
         }
 
         [Fact]
