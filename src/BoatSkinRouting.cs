@@ -3099,8 +3099,8 @@ namespace Syrolor.Boats
                 // Finish names lose their spaces in material names, for example "Matte".
                 // HasForcedSkinMaterials builds its styled prefix the same way, so the two must
                 // stay in step.
-                string custom = GetFinishModeName(styleMode).Replace(" ", string.Empty);
-                material.name = CustomMaterialPrefix + skinIndex + "_" + custom + "_R" + rendererIndex + "_M" + materialIndex;
+                string finishName = GetFinishModeName(styleMode).Replace(" ", string.Empty);
+                material.name = CustomMaterialPrefix + skinIndex + "_" + finishName + "_R" + rendererIndex + "_M" + materialIndex;
 
                 Color customColor = GetSpecialFinishSurfaceColor(selectedColor);
 
@@ -4437,7 +4437,7 @@ namespace Syrolor.Boats
             string prefix = CustomMaterialPrefix + skinIndex + "_S" + styleMode + "_";
             // Checks for a prefix + "CAMO_" + slot name. CreateProceduralCamoMaterial puts the
             // slot before "_CAMO_" instead.
-            string solidControlPrefix = CustomMaterialPrefix + "CAMO_" + skinIndex + "_";
+            string camoPrefix = CustomMaterialPrefix + "CAMO_" + skinIndex + "_";
 
             HashSet<Renderer> targetRenderers = FindHullRenderers(renderers);
             int targetCount = 0;
@@ -4473,13 +4473,13 @@ namespace Syrolor.Boats
                         continue;
                     }
 
-                    string custom = GetFinishModeName(styleMode).Replace(" ", string.Empty);
-                    string styledPrefix = CustomMaterialPrefix + skinIndex + "_" + custom + "_";
+                    string finishName = GetFinishModeName(styleMode).Replace(" ", string.Empty);
+                    string styledPrefix = CustomMaterialPrefix + skinIndex + "_" + finishName + "_";
                     string glassPrefix = CustomMaterialPrefix + skinIndex + "_GLASS_";
                     if (material.name.StartsWith(prefix, StringComparison.Ordinal) ||
                         material.name.StartsWith(styledPrefix, StringComparison.Ordinal) ||
                         material.name.StartsWith(glassPrefix, StringComparison.Ordinal) ||
-                        material.name.StartsWith(solidControlPrefix, StringComparison.Ordinal))
+                        material.name.StartsWith(camoPrefix, StringComparison.Ordinal))
                     {
                         forcedRenderer = true;
                     }
@@ -4612,10 +4612,10 @@ namespace Syrolor.Boats
 
                     string textureType = texture.GetType().FullName;
                     string extra = string.Empty;
-                    Texture2D t2 = texture as Texture2D;
-                    if (t2 != null)
+                    Texture2D texture2D = texture as Texture2D;
+                    if (texture2D != null)
                     {
-                        extra = " format=" + t2.format + " readable=" + t2.isReadable;
+                        extra = " format=" + texture2D.format + " readable=" + texture2D.isReadable;
                     }
                     Vector2 scale = Vector2.one;
                     Vector2 offset = Vector2.zero;
