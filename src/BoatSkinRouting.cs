@@ -1469,8 +1469,7 @@ namespace Syrolor.Boats
             int rendererIndex,
             int materialIndex)
         {
-            Material painted = source;
-            Material result = CreateSolidControlMaterial(painted, skinIndex, rendererIndex, materialIndex);
+            Material result = CreateSolidControlMaterial(source, skinIndex, rendererIndex, materialIndex);
             if (result == null)
                 return null;
 
@@ -1533,8 +1532,7 @@ namespace Syrolor.Boats
                     // Slot 23: use a flat mid grey so the glass does not wash out.
                     wheelTint = new Color(0.42f, 0.42f, 0.42f, 1f);
                 }
-                Material clearMat = CreateSteeringWheelGlassMaterialWithColor(source, wheelTint, rendererIndex, materialIndex);
-                return clearMat;
+                return CreateSteeringWheelGlassMaterialWithColor(source, wheelTint, rendererIndex, materialIndex);
             }
 
             // Camo Metallic tints the control template when one is supplied; every other mode
@@ -3591,7 +3589,7 @@ namespace Syrolor.Boats
         {
             // Weight by distance to the authored red and white palette colours
             // rather than by luminance alone.
-            Color redSrgb = new Color32((byte)244, (byte)25, (byte)51, byte.MaxValue);
+            Color redSrgb = new Color32(244, 25, 51, byte.MaxValue);
             Color whiteSrgb = new Color32(byte.MaxValue, byte.MaxValue, byte.MaxValue, byte.MaxValue);
             Color redLinear = redSrgb.linear;
             Color whiteLinear = whiteSrgb.linear;
@@ -3620,8 +3618,8 @@ namespace Syrolor.Boats
         /// </summary>
         private static float GetCamoPrimaryWeight(Color pixel)
         {
-            Color darkGreenSrgb = new Color32((byte)74, (byte)91, (byte)86, byte.MaxValue);
-            Color lightGreenSrgb = new Color32((byte)108, (byte)138, (byte)118, byte.MaxValue);
+            Color darkGreenSrgb = new Color32(74, 91, 86, byte.MaxValue);
+            Color lightGreenSrgb = new Color32(108, 138, 118, byte.MaxValue);
             Color darkGreenLinear = darkGreenSrgb.linear;
             Color lightGreenLinear = lightGreenSrgb.linear;
 
