@@ -80,7 +80,7 @@ internal static class BoatRadarSkinRouting
         if (!DesiredFinishes.TryGetValue(boat, out var finish)) return FinishDefault;
         // Unknown finish values read back as Default, so callers only ever see one of the nine
         // listed modes.
-        return finish is FinishDefault or FinishMetallic or FinishChrome or 10 or 11 or 12 or 13 or 14 or FinishLedGrid
+        return finish is FinishDefault or FinishMetallic or FinishChrome or FinishBrushedMetal or FinishGlass or FinishCooked or FinishReelNeon or FinishPearlescent or FinishLedGrid
             ? finish
             : FinishDefault;
     }
@@ -91,12 +91,12 @@ internal static class BoatRadarSkinRouting
         {
             FinishChrome => "Chrome",
             FinishMetallic => "Metallic",
-            10 => "Brushed Metal",
-            11 => "Glass",
-            12 => "Cooked",
-            13 => "Reel Neon",
-            14 => "Pearlescent",
-            15 => "LED Grid",
+            FinishBrushedMetal => "Brushed Metal",
+            FinishGlass => "Glass",
+            FinishCooked => "Cooked",
+            FinishReelNeon => "Reel Neon",
+            FinishPearlescent => "Pearlescent",
+            FinishLedGrid => "LED Grid",
             _ => "Default"
         };
     }
@@ -106,7 +106,7 @@ internal static class BoatRadarSkinRouting
         if (boat == null) return;
         // The same filter as GetFinishMode is applied on write, so an unsupported finish is stored
         // as Default rather than kept.
-        DesiredFinishes[boat] = finish is FinishDefault or FinishMetallic or FinishChrome or 10 or 11 or 12 or 13 or 14 or FinishLedGrid
+        DesiredFinishes[boat] = finish is FinishDefault or FinishMetallic or FinishChrome or FinishBrushedMetal or FinishGlass or FinishCooked or FinishReelNeon or FinishPearlescent or FinishLedGrid
             ? finish
             : FinishDefault;
         if (reapplySkin)
@@ -182,7 +182,6 @@ internal static class BoatRadarSkinRouting
 
         var originals = new Dictionary<Renderer, Material[]>();
         var replacedCount = 0;
-        var skinIndexInt = skinIndex;
         for (var rendererIndex = 0; rendererIndex < renderers.Count; rendererIndex++)
         {
             var renderer = renderers[rendererIndex];
@@ -233,13 +232,13 @@ internal static class BoatRadarSkinRouting
                     replacement = ScreenshotPaletteColors.TryGetValue(boat, out var color)
                         ? BoatSkinRouting.CreateSolidControlMaterialWithColor(
                             original,
-                            skinIndexInt,
+                            skinIndex,
                             rendererIndex,
                             materialIndex,
                             color)
                         : BoatSkinRouting.CreateSolidControlMaterial(
                             original,
-                            skinIndexInt,
+                            skinIndex,
                             rendererIndex,
                             materialIndex);
                 }
@@ -251,7 +250,7 @@ internal static class BoatRadarSkinRouting
                     if (!hasPalette)
                     {
                         if (!BoatSkinRouting.TryGetCustomSkinProfileForExternalMaterial(
-                                skinIndexInt,
+                                skinIndex,
                                 out primary,
                                 out _,
                                 out _))
@@ -265,7 +264,7 @@ internal static class BoatRadarSkinRouting
                         original,
                         primary,
                         secondary,
-                        skinIndexInt,
+                        skinIndex,
                         rendererIndex,
                         materialIndex);
                 }
@@ -275,7 +274,7 @@ internal static class BoatRadarSkinRouting
                     if (!hasPalette)
                     {
                         if (!BoatSkinRouting.TryGetCustomSkinProfileForExternalMaterial(
-                                skinIndexInt,
+                                skinIndex,
                                 out primary,
                                 out _,
                                 out _))
@@ -287,7 +286,7 @@ internal static class BoatRadarSkinRouting
                     replacement = BoatSkinRouting.CreateLedGridMaterial(
                         original,
                         primary,
-                        skinIndexInt,
+                        skinIndex,
                         rendererIndex,
                         materialIndex);
                 }
@@ -297,7 +296,7 @@ internal static class BoatRadarSkinRouting
                         ? BoatSkinRouting.CreateMotorFinishMaterialWithColor(
                             original,
                             null,
-                            skinIndexInt,
+                            skinIndex,
                             finishMode,
                             rendererIndex,
                             materialIndex,
@@ -305,7 +304,7 @@ internal static class BoatRadarSkinRouting
                         : BoatSkinRouting.CreateMotorFinishMaterial(
                             original,
                             null,
-                            skinIndexInt,
+                            skinIndex,
                             finishMode,
                             rendererIndex,
                             materialIndex);
@@ -364,7 +363,7 @@ internal static class BoatRadarSkinRouting
         // it.
         if (skinIndex == OriginalSkinIndex) return true;
 
-        var tokens =
+        var expectedName =
             "Syrolor Radar " + skinIndex.ToString(CultureInfo.InvariantCulture) + " " + GetFinishName(boat);
         var renderers = FindRadarRenderers(boat);
         if (renderers.Count == 0) return false;
@@ -392,7 +391,7 @@ internal static class BoatRadarSkinRouting
                 var material = materials[materialIndex];
                 if (material == null || IsRadarScreenMaterial(material)) continue;
                 if (string.IsNullOrEmpty(material.name)
-                    || material.name.IndexOf(tokens, StringComparison.OrdinalIgnoreCase) < 0) continue;
+                    || material.name.IndexOf(expectedName, StringComparison.OrdinalIgnoreCase) < 0) continue;
                 return true;
             }
         }
