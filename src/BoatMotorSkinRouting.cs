@@ -293,7 +293,7 @@ namespace Syrolor.Boats
 
             Material[] templates = BoatControlSkinRouting.GetControlTemplateMaterials(boat);
 
-            Dictionary<Renderer, Material[]> outerOriginals = new Dictionary<Renderer, Material[]>();
+            Dictionary<Renderer, Material[]> restoreSnapshots = new Dictionary<Renderer, Material[]>();
             int appliedRenderers = 0;
             for (int rendererIndex = 0; rendererIndex < renderers.Count; rendererIndex++)
             {
@@ -469,7 +469,7 @@ namespace Syrolor.Boats
                 {
                     // The snapshot is recorded before the swap, so RestoreOriginalMaterials can
                     // still reach this renderer if the assignment below throws partway.
-                    outerOriginals[renderer] = restoreSnapshot;
+                    restoreSnapshots[renderer] = restoreSnapshot;
                     // Clears any per-renderer property overrides so they cannot tint over the new
                     // material colours.
                     renderer.SetPropertyBlock(null);
@@ -489,7 +489,7 @@ namespace Syrolor.Boats
             // This replaces the whole map only when at least one renderer changed. A failed apply
             // leaves no snapshot, because RestoreOriginalMaterials above has already removed the
             // old one.
-            OriginalMaterials[boat] = outerOriginals;
+            OriginalMaterials[boat] = restoreSnapshots;
             AppliedMotorObjects[boat] = motorObject;
             return true;
         }
@@ -736,8 +736,8 @@ namespace Syrolor.Boats
             // The custom motor is looked up as a sibling of the current motor first. A full search
             // of the boat, including inactive children, is used only when that direct lookup
             // fails.
-            Transform keepActiveMotorRoot = currentMotor != null ? currentMotor.transform.parent : null;
-            Transform customRoot = keepActiveMotorRoot != null ? keepActiveMotorRoot.Find(motorName) : null;
+            Transform motorParent = currentMotor != null ? currentMotor.transform.parent : null;
+            Transform customRoot = motorParent != null ? motorParent.Find(motorName) : null;
             if (customRoot == null)
             {
                 Transform[] transforms;
@@ -915,8 +915,8 @@ namespace Syrolor.Boats
             }
 
             GameObject currentMotor = MotorRouting.GetCurrentMotorObject(boat);
-            Transform keepActiveMotorRoot = currentMotor != null ? currentMotor.transform.parent : null;
-            Transform customRoot = keepActiveMotorRoot != null ? keepActiveMotorRoot.Find(motorName) : null;
+            Transform motorParent = currentMotor != null ? currentMotor.transform.parent : null;
+            Transform customRoot = motorParent != null ? motorParent.Find(motorName) : null;
             if (customRoot == null)
             {
                 Transform[] transforms;
@@ -1059,10 +1059,10 @@ namespace Syrolor.Boats
                 return null;
             }
 
-            GameObject implied = MotorRouting.GetCurrentMotorObject(boat);
-            if (implied != null && implied.activeInHierarchy)
+            GameObject currentMotor = MotorRouting.GetCurrentMotorObject(boat);
+            if (currentMotor != null && currentMotor.activeInHierarchy)
             {
-                return implied;
+                return currentMotor;
             }
 
             GameObject synced = MotorRouting.GetMotorObject(boat, boat.MotorIndex);
