@@ -921,7 +921,7 @@ namespace Syrolor.Boats
             byte skinIndex = GetSkinIndex(boat);
             // The original skin has no numbered profile, so separate palettes build against skin
             // 14, matching MinimumControlSkinIndex.
-            if (skinIndex == OriginalControlSkinIndex) skinIndex = 14;
+            if (skinIndex == OriginalControlSkinIndex) skinIndex = MinimumControlSkinIndex;
             Dictionary<Boat, Dictionary<Renderer, Material[]>> stockStore = steeringWheel
                 ? SteeringWheelStockMaterials
                 : ThrottleStockMaterials;
@@ -1514,8 +1514,8 @@ namespace Syrolor.Boats
 
                 byte skinIndex = GetSkinIndex(boat);
                 // Bookkeeping is checked first and the costlier scene scan only after it.
-                bool applied = AppliedSkins.TryGetValue(boat, out byte applied_index)
-                               && applied_index == skinIndex;
+                bool applied = AppliedSkins.TryGetValue(boat, out byte appliedIndex)
+                               && appliedIndex == skinIndex;
 
                 if (!applied || !IsSkinActuallyApplied(boat, skinIndex))
                 {
