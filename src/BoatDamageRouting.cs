@@ -300,13 +300,13 @@ namespace Syrolor.Boats
                 Boat boat = boats[i];
                 if (boat == null || !boat.IsSpawned || IsSinking(boat)) continue;
 
-                Bounds sourceBounds;
-                if (!TryGetBoatDamageBounds(boat, out sourceBounds))
+                Bounds boatBounds;
+                if (!TryGetBoatDamageBounds(boat, out boatBounds))
                 {
                     continue;
                 }
 
-                Vector3 closest = sourceBounds.ClosestPoint(explosionPosition);
+                Vector3 closest = boatBounds.ClosestPoint(explosionPosition);
                 float distance = Vector3.Distance(explosionPosition, closest);
                 if (distance > radius) continue;
 
@@ -742,7 +742,7 @@ namespace Syrolor.Boats
 
             Component heldItem = player.Holding == null ? null : player.Holding.HeldItem;
             bool meleeLike = heldItem == null;
-            float maxRange = meleeLike ? MinimumImpactSpeed : FallbackShotDamage;
+            float maxRange = meleeLike ? 3.5f : 250f;
 
             Boat targetBoat;
             Vector3 hitPoint;
@@ -1153,7 +1153,7 @@ namespace Syrolor.Boats
                 }
             }
 
-            float range = meleeLike ? MinimumImpactSpeed : FallbackShotDamage;
+            float range = meleeLike ? 3.5f : 250f;
             Ray aimRay = camera.ScreenPointToRay(new Vector3(Screen.width * 0.5f, Screen.height * 0.5f, 0f));
             Boat targetBoat;
             Vector3 hitPoint;
@@ -1307,7 +1307,7 @@ namespace Syrolor.Boats
             }
 
             Component heldItem = player.Holding == null ? null : player.Holding.HeldItem;
-            float maxRange = meleeLike || heldItem == null ? MinimumImpactSpeed : FallbackShotDamage;
+            float maxRange = meleeLike || heldItem == null ? 3.5f : 250f;
 
             Boat targetBoat;
             Vector3 hitPoint;
@@ -2207,7 +2207,7 @@ namespace Syrolor.Boats
                 if (raw is float) value = (float)raw;
                 else if (raw is double) value = (float)(double)raw;
                 else if (raw is int) value = (int)raw;
-                else if (raw is uint) value = (float)(uint)raw;
+                else if (raw is uint) value = (uint)raw;
                 else if (raw is short) value = (short)raw;
                 else if (raw is ushort) value = (ushort)raw;
                 else if (raw is byte) value = (byte)raw;
