@@ -117,7 +117,7 @@ namespace Syrolor.Boats
             float health = BoatDamageRouting.GetHealth(boat);
             // Health is read against a 7500 ceiling; for example 1200 health gives 0.16, which is
             // under the 0.2 threshold.
-            float healthPercent = Mathf.Clamp01(health / 7500f);
+            float healthPercent = Mathf.Clamp01(health / BoatDamageRouting.MaximumHealth);
             bool sinking = BoatDamageRouting.IsSinking(boat);
             // A boat without a motor never smokes, even while sinking.
             bool smokeEnabled = !MotorRouting.HasNoMotor(boat) && (sinking || healthPercent <= SmokeHealthPercent);
