@@ -332,7 +332,7 @@ namespace Syrolor.Boats
                 return true;
             }
 
-            if (__0 == 239)
+            if (__0 == BoatCommandRouting.ResetSignal)
             {
                 BoatCommandRouting.ResetToDefaultSpawn(boat);
                 return false;
@@ -378,7 +378,7 @@ namespace Syrolor.Boats
                     continue;
                 }
 
-                if (encodedSkin == 239)
+                if (encodedSkin == BoatCommandRouting.ResetSignal)
                 {
                     BoatCommandRouting.ResetToDefaultSpawn(boat);
                 }
