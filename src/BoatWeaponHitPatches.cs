@@ -770,7 +770,7 @@ internal static class BoatProjectileManagerHitPatch
 
         // The boat is looked up before damage is applied, so the same hit data decides both which
         // boat takes damage and which boat the manager is pointed at.
-        var localBoat = BoatDamageRouting.FindBoatForProjectileHit(__2);
+        var hitBoat = BoatDamageRouting.FindBoatForProjectileHit(__2);
         try
         {
             BoatDamageRouting.TryApplyProjectileDamage(__0, __1, __2);
@@ -786,25 +786,25 @@ internal static class BoatProjectileManagerHitPatch
 
         // With no spawned boat or no BoatManager, the game's Hit still runs; __state stays null,
         // so the postfix does nothing.
-        if (localBoat == null || !localBoat.IsSpawned || BoatManager.Instance == null)
+        if (hitBoat == null || !hitBoat.IsSpawned || BoatManager.Instance == null)
         {
             return true;
         }
 
         var state = new ProjectileBoatHitState();
-        state.HitBoat = localBoat;
+        state.HitBoat = hitBoat;
         state.PreviousManagerBoat = BoatManager.Boat;
 
-        if (state.PreviousManagerBoat != localBoat)
+        if (state.PreviousManagerBoat != hitBoat)
         {
             try
             {
                 // The switch is marked as explicit before SetBoat is called. ManagerWasRedirected
                 // is true only when the manager really ends up on the hit boat, so the postfix
                 // restores the previous boat only in that case.
-                BoatManagerContactGuard.AllowExplicitSwitch(localBoat);
-                BoatManager.SetBoat(BoatInteractionRouting.GetManagerColliders(localBoat), localBoat);
-                state.ManagerWasRedirected = BoatManager.Boat == localBoat;
+                BoatManagerContactGuard.AllowExplicitSwitch(hitBoat);
+                BoatManager.SetBoat(BoatInteractionRouting.GetManagerColliders(hitBoat), hitBoat);
+                state.ManagerWasRedirected = BoatManager.Boat == hitBoat;
             }
             catch
             {
