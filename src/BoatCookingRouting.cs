@@ -77,8 +77,7 @@ namespace Syrolor.Boats
 					object value = GrillCookPerTickField.GetValue(grill);
 					if (value is float)
 					{
-						float cookness = (float)value;
-						amount = cookness;
+						amount = (float)value;
 					}
 				}
 				catch
