@@ -30,14 +30,14 @@ namespace Syrolor.Boats
             // The writer adds multiplier*100 to move. Because plain move stays near [-1, 1], a
             // value of at least 100 means boost. Example: move 0.5 with x2 is sent as 200.5, which
             // decodes as round(8.02)*0.25 = 2 and leaves move 0.5.
-            bool engineBoostEncoded = moveEncoded >= 100f;
+            bool engineBoostEncoded = moveEncoded >= BoatBoostRouting.PacketStep;
             float engineBoostMultiplier = 1f;
             if (engineBoostEncoded)
             {
                 // Quarter steps, clamped between 1.25 and 5.
                 engineBoostMultiplier = Mathf.Clamp(
-                    Mathf.Round(moveEncoded / 100f * 4f) * 0.25f, 1.25f, 5f);
-                moveRaw = (half)(moveEncoded - engineBoostMultiplier * 100f);
+                    Mathf.Round(moveEncoded / BoatBoostRouting.PacketStep * 4f) * 0.25f, 1.25f, 5f);
+                moveRaw = (half)(moveEncoded - engineBoostMultiplier * BoatBoostRouting.PacketStep);
                 if (!Mathf.Approximately((float)turnRaw, 0f))
                 {
                     // Boost scales turn, not move, so turn is treated as throttle here.

@@ -23,7 +23,7 @@ namespace Syrolor.Boats
             {
                 // Encode the boost request in the move value without adding sync vars to
                 // vanilla Boat.
-                __0 = (half)((float)__0 + BoatBoostRouting.SelectedMultiplier * 100f);
+                __0 = (half)((float)__0 + BoatBoostRouting.SelectedMultiplier * BoatBoostRouting.PacketStep);
             }
         }
     }
