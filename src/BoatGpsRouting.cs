@@ -531,7 +531,7 @@ internal static class BoatNoMotorVisualPatch
 
         // Any code other than the two enlarged-motor codes undoes the Postfix's hiding, since the
         // Postfix only disabled renderers and a plain motor would otherwise stay invisible.
-        bool restoreMotorModel = __1 != 254 && __1 != 253 && currentMotorObject != null;
+        bool restoreMotorModel = __1 != MotorRouting.SuperBigMotorIndex && __1 != MotorRouting.DualSuperBigMotorIndex && currentMotorObject != null;
         if (restoreMotorModel)
         {
             Renderer[] renderers = currentMotorObject.GetComponentsInChildren<Renderer>(true);
@@ -543,7 +543,7 @@ internal static class BoatNoMotorVisualPatch
             currentMotorObject.SetActive(true);
         }
 
-        if (__1 != 255)
+        if (__1 != MotorRouting.NoMotorIndex)
         {
             return true;
         }
@@ -564,7 +564,7 @@ internal static class BoatNoMotorVisualPatch
     /// </summary>
     private static void Postfix(Boat __instance, byte __1)
     {
-        if (__instance == null || (__1 != 254 && __1 != 253))
+        if (__instance == null || (__1 != MotorRouting.SuperBigMotorIndex && __1 != MotorRouting.DualSuperBigMotorIndex))
         {
             return;
         }
@@ -599,7 +599,7 @@ internal static class BoatNoMotorVisualPatch
             currentAudioSources[i].enabled = true;
         }
 
-        int motorCount = __1 == 253 ? 2 : 1;
+        int motorCount = __1 == MotorRouting.DualSuperBigMotorIndex ? 2 : 1;
         BoatMotor currentBoatMotor = (currentMotorComponent as BoatMotor)
                                      ?? currentMotorObject.GetComponent<BoatMotor>();
         Transform[] motorRotationTargets = currentBoatMotor == null
