@@ -289,11 +289,11 @@ namespace Syrolor.Boats
             }
 
             // Ramp rate in throttle units per second, the same as 2 / 1.5.
-            float throttleMultiplier = 1.3333334f;
+            float rampRate = 1.3333334f;
             _smoothedThrottle = Mathf.MoveTowards(
                 _smoothedThrottle,
                 _heldThrottle,
-                throttleMultiplier * Time.unscaledDeltaTime);
+                rampRate * Time.unscaledDeltaTime);
             float effectiveThrottle = _smoothedThrottle;
             if (MotorRouting.HasNoMotor(_boat) || !BoatFuelRouting.HasFuel(_boat))
             {
@@ -305,17 +305,17 @@ namespace Syrolor.Boats
 
             // Fuel use, push force and speed cap all scale by this. For example, 1.5 with throttle
             // 2 records 3 to the fuel tracker.
-            float per100Multiplier = 1f;
+            float motorMultiplier = 1f;
             if (MotorRouting.HasSuperBigMotor(_boat))
             {
-                per100Multiplier = 1.5f;
+                motorMultiplier = 1.5f;
             }
             else if (MotorRouting.HasDualSuperBigMotors(_boat))
             {
-                per100Multiplier = 2f;
+                motorMultiplier = 2f;
             }
 
-            BoatFuelRouting.RecordThrottle(_boat, Mathf.Abs(effectiveThrottle) * per100Multiplier);
+            BoatFuelRouting.RecordThrottle(_boat, Mathf.Abs(effectiveThrottle) * motorMultiplier);
             UpdateAutopilotMotorSound(_boat, effectiveThrottle);
 
             Vector3 target = _heldHeading;
@@ -343,19 +343,19 @@ namespace Syrolor.Boats
             }
 
             // Example: throttle 2 with multiplier 2 gives 22 m/s² of push.
-            float throttleFollow = 5.5f * per100Multiplier * Mathf.Abs(effectiveThrottle);
+            float pushAcceleration = 5.5f * motorMultiplier * Mathf.Abs(effectiveThrottle);
             if (!Mathf.Approximately(effectiveThrottle, 0f))
             {
                 Vector3 direction = effectiveThrottle > 0f
                     ? rb.transform.forward
                     : -rb.transform.forward;
-                rb.AddForce(direction * throttleFollow, ForceMode.Acceleration);
+                rb.AddForce(direction * pushAcceleration, ForceMode.Acceleration);
             }
             rb.AddTorque(Vector3.up * steer * 2.5f, ForceMode.Acceleration);
 
             // At least 12 m/s even at low throttle. Throttle 2 with multiplier 1.5 caps at 36 m/s.
             float speedCap = 12f
-                * per100Multiplier
+                * motorMultiplier
                 * Mathf.Max(1f, Mathf.Clamp(Mathf.Abs(effectiveThrottle), 0f, 2f));
 
             Vector3 planarVelocity = rb.linearVelocity;
