@@ -159,7 +159,7 @@ internal static class MotorRouting
         if (value is byte) purchased = (byte)value;
         else if (value is int) purchased = (byte)Mathf.Clamp((int)value, 0, 2);
         else return;
-        PurchasedMaximum = (byte)Mathf.Clamp((int)purchased, 0, 2);
+        PurchasedMaximum = (byte)Mathf.Clamp(purchased, 0, 2);
     }
     internal static void ObservePurchasedMotor(byte motorIndex) => RefreshPurchasedMaximumFromSave();
 
@@ -335,12 +335,12 @@ internal static class MotorRouting
         // Registers the boat with the manager before its networked motor field changes.
         BoatManager.SetBoat(BoatInteractionRouting.GetManagerColliders(boat), boat);
         byte old = boat.MotorIndex;
-        object field = MotorIndexField?.GetValue(boat);
+        object motorIndexSyncVar = MotorIndexField?.GetValue(boat);
         // _motorIndex is read as a wrapper whose Value property is set through reflection, so the
         // synced value changes and not just a local copy.
-        PropertyInfo value = field?.GetType().GetProperty("Value", BindingFlags.Instance | BindingFlags.Public | BindingFlags.NonPublic);
-        if (value == null) return false;
-        try { value.SetValue(field, motorIndex, null); }
+        PropertyInfo valueProperty = motorIndexSyncVar?.GetType().GetProperty("Value", BindingFlags.Instance | BindingFlags.Public | BindingFlags.NonPublic);
+        if (valueProperty == null) return false;
+        try { valueProperty.SetValue(motorIndexSyncVar, motorIndex, null); }
         catch { return false; }
         if (old != motorIndex && MotorChangeMethod != null)
         {
