@@ -51,7 +51,7 @@ public sealed partial class Plugin : BaseUnityPlugin
                 // held off, so the restored skin is not overwritten while renderers settle.
                 // RepairOriginalHullAfterRespawn clears it to zero when it finishes.
                 _suppressOriginalNativeHullDetectionUntil = Time.unscaledTime + 4f;
-                BoatDamageRouting.SetSavedHealth(existingOriginal, 7500f);
+                BoatDamageRouting.SetSavedHealth(existingOriginal, BoatDamageRouting.MaximumHealth);
                 BoatFuelRouting.SetFuel(existingOriginal, 1.5f);
                 if (_save != null && _save.hasSelectedSkin)
                 {
@@ -130,7 +130,7 @@ public sealed partial class Plugin : BaseUnityPlugin
                 // With no saved skin, a 1024 palette selection for the original hull picks index
                 // 14, which is above 13 and so goes through the rebuild path; otherwise index 0 is
                 // used.
-                byte respawnSkinIndex = _save.hasSelectedSkin ? _save.selectedSkinIndex : (paletteHull ? (byte)14 : (byte)0);
+                byte respawnSkinIndex = _save.hasSelectedSkin ? _save.selectedSkinIndex : (paletteHull ? BoatSkinRouting.RedSkinIndexForExternalPalette : (byte)0);
                 if (respawnSkinIndex > 13)
                 {
                     BoatSkinRouting.RebuildSavedFinishLikeManualSelection(replacement, respawnSkinIndex);
@@ -140,7 +140,7 @@ public sealed partial class Plugin : BaseUnityPlugin
                     BoatSkinRouting.ApplySkin(replacement, respawnSkinIndex);
                 }
             }
-            BoatDamageRouting.SetSavedHealth(replacement, 7500f);
+            BoatDamageRouting.SetSavedHealth(replacement, BoatDamageRouting.MaximumHealth);
             BoatFuelRouting.SetFuel(replacement, 1.5f);
             // The replacement becomes the cached original, and the next cache refresh is pushed
             // one second out so a lookup does not replace it straight away.
@@ -196,7 +196,7 @@ public sealed partial class Plugin : BaseUnityPlugin
                 byte savedStripeSecondary = _save.hasSelectedStripeSecondary ? _save.selectedStripeSecondaryIndex : _save.selectedStripeSecondarySkinIndex;
                 BoatSkinRouting.SetSavedFinish(boat, savedFinish);
                 BoatSkinRouting.SetSavedStripeSecondarySkin(boat, savedStripeSecondary);
-                byte respawnSkinIndex = _save.hasSelectedSkin ? _save.selectedSkinIndex : (paletteHull ? (byte)14 : (byte)0);
+                byte respawnSkinIndex = _save.hasSelectedSkin ? _save.selectedSkinIndex : (paletteHull ? BoatSkinRouting.RedSkinIndexForExternalPalette : (byte)0);
                 if (respawnSkinIndex > 13)
                 {
                     BoatSkinRouting.RebuildSavedFinishLikeManualSelection(boat, respawnSkinIndex);
@@ -711,13 +711,13 @@ private static bool TryGetCustomBoatNumber(string name, out int number)
     {
         // The name is chosen before the record is added, so the new boat is not counted against
         // itself.
-        string bodyName = GetNextCustomBoatName();
+        string newBoatName = GetNextCustomBoatName();
 
         BoatSaveRecord record = new BoatSaveRecord
         {
             id = Guid.NewGuid().ToString("N"),
             ownerId = GetLocalOwnerId(),
-            boatName = bodyName,
+            boatName = newBoatName,
             motorIndex = boat.MotorIndex,
             radarUnlocked = BoatGpsRouting.HasRadar(boat),
             radarVisible = BoatGpsRouting.IsVisible(boat),
@@ -749,7 +749,7 @@ private static bool TryGetCustomBoatNumber(string name, out int number)
         // Fuel is set to 0.5 to match the value written into the record above.
         BoatFuelRouting.SetFuel(boat, 0.5f);
 
-        boat.name = bodyName;
+        boat.name = newBoatName;
         UpdateRecordTransform(record, boat);
         // The next name is computed after registration so it skips the number just taken.
         _nextBoatName = GetNextCustomBoatName();
