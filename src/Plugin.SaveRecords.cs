@@ -227,7 +227,7 @@ public sealed partial class Plugin : BaseUnityPlugin
                 && float.TryParse(parts[1], NumberStyles.Float, CultureInfo.InvariantCulture, out var originalHealth))
             {
                 save.hasOriginalHealth = true;
-                save.originalHealth = Mathf.Clamp(originalHealth, 0f, 7500f);
+                save.originalHealth = Mathf.Clamp(originalHealth, 0f, BoatDamageRouting.MaximumHealth);
                 continue;
             }
 
@@ -245,7 +245,7 @@ public sealed partial class Plugin : BaseUnityPlugin
                 && float.TryParse(parts[1], NumberStyles.Float, CultureInfo.InvariantCulture, out var originalFuel))
             {
                 save.hasOriginalFuel = true;
-                save.originalFuel = Mathf.Clamp(originalFuel, 0f, 5f);
+                save.originalFuel = Mathf.Clamp(originalFuel, 0f, BoatFuelRouting.MaximumFuel);
                 continue;
             }
 
@@ -301,10 +301,10 @@ public sealed partial class Plugin : BaseUnityPlugin
                     : (byte)14,
                 motorSkinIndex = parts.Length >= 25
                     ? BoatMotorSkinRouting.ParseSavedSkinIndex(parts[24])
-                    : (byte)255,
+                    : BoatMotorSkinRouting.OriginalSkinIndex,
                 radarSkinIndex = parts.Length >= 26
                     ? BoatRadarSkinRouting.ParseSavedSkinIndex(parts[25])
-                    : (byte)255,
+                    : BoatRadarSkinRouting.OriginalSkinIndex,
                 motorMountUsesControls = parts.Length >= 27 && parts[26] == "1",
                 motorFinishMode = parts.Length >= 28
                     ? BoatMotorSkinRouting.ParseSavedFinishMode(parts[27])
@@ -424,10 +424,10 @@ public sealed partial class Plugin : BaseUnityPlugin
         {
             // Health is limited to 0..7500. A missing or bad column gives the full 7500, so older
             // lines load undamaged.
-            return Mathf.Clamp(health, 0f, 7500f);
+            return Mathf.Clamp(health, 0f, BoatDamageRouting.MaximumHealth);
         }
 
-        return 7500f;
+        return BoatDamageRouting.MaximumHealth;
     }
 
     private static float ParseSavedFuel(string[] parts)
@@ -437,10 +437,10 @@ public sealed partial class Plugin : BaseUnityPlugin
             && float.TryParse(parts[22], NumberStyles.Float, CultureInfo.InvariantCulture, out var fuel))
         {
             // Fuel is limited to 0..5. A missing or bad column gives a full 5.
-            return Mathf.Clamp(fuel, 0f, 5f);
+            return Mathf.Clamp(fuel, 0f, BoatFuelRouting.MaximumFuel);
         }
 
-        return 5f;
+        return BoatFuelRouting.MaximumFuel;
     }
 
     private static float ParseSavedRadarOffset(string[] parts, int index, bool allowLegacySideOffset)

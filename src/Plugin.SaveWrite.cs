@@ -73,7 +73,7 @@ public sealed partial class Plugin : BaseUnityPlugin
             // A skin index of 255 is not stored as a selection. When a palette motor entry exists,
             // the plain skin flag is cleared so SerializeSave emits no SELECTEDMOTORSKIN line that
             // would compete with the palette.
-            if (!originalHasPaletteMotor && skinIndex != 255)
+            if (!originalHasPaletteMotor && skinIndex != BoatMotorSkinRouting.OriginalSkinIndex)
             {
                 _save.hasSelectedMotorSkin = true;
                 _save.selectedMotorSkinIndex = skinIndex;
