@@ -187,10 +187,10 @@ public sealed partial class Plugin : BaseUnityPlugin
     private void RememberSelectedControlSkin(Boat boat)
     {
         if (boat == null) return;
-        Boat saveAnchor = GetCachedOriginalBoat();
+        Boat originalBoat = GetCachedOriginalBoat();
         // Only the cached original boat updates the global control skin selection. Clearing the
         // restored flag forces the next restore pass to check and apply it.
-        if (saveAnchor == null || boat != saveAnchor) return;
+        if (originalBoat == null || boat != originalBoat) return;
         _save.hasSelectedControlSkin = true;
         _save.selectedControlSkinIndex = BoatControlSkinRouting.GetSkinIndex(boat);
         _selectedControlSkinRestored = false;
@@ -217,15 +217,15 @@ public sealed partial class Plugin : BaseUnityPlugin
     {
         // Any hull-related state counts, including a palette entry for the original hull alone, so
         // a stripe or finish can be restored without a saved skin.
-        bool hasStripeOnlyState = _save.hasSelectedSkin || _save.hasSelectedHullFinish || _save.hasSelectedStripeSecondary || _palette1024Selections.ContainsKey("ORIGINAL|HULL");
-        if (_selectedSkinRestored || !hasStripeOnlyState || !InstanceFinder.IsServerStarted || BoatManager.Instance == null) return;
+        bool hasHullState = _save.hasSelectedSkin || _save.hasSelectedHullFinish || _save.hasSelectedStripeSecondary || _palette1024Selections.ContainsKey("ORIGINAL|HULL");
+        if (_selectedSkinRestored || !hasHullState || !InstanceFinder.IsServerStarted || BoatManager.Instance == null) return;
 
         Boat originalBoat = GetCachedOriginalBoat();
         if (originalBoat == null) return;
 
         // Without a saved skin, index 14 is used. Indices above 83 fall back to 0.
         byte desiredSkinIndex = _save.hasSelectedSkin ? _save.selectedSkinIndex : (byte)14;
-        if (desiredSkinIndex > 83) desiredSkinIndex = 0;
+        if (desiredSkinIndex > BoatSkinRouting.MaximumSkinIndex) desiredSkinIndex = 0;
         // A hull finish selected on its own takes priority over the style mode saved with the
         // skin.
         BoatSkinRouting.SetSavedFinish(originalBoat, _save.hasSelectedHullFinish ? _save.selectedHullFinishMode : _save.selectedSkinStyleMode);
