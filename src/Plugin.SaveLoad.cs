@@ -492,13 +492,13 @@ namespace Syrolor.Boats
                 "MapGuid", "MapGUID", "MapId", "MapID", "WorldSeed", "MapSeed", "Seed", "SaveName",
                 "FileName", "SavePath", "SlotId", "SlotID", "SaveSlot", "Slot", "Guid", "GUID", "Id", "ID", "Name"
             };
-            List<string> strongEnough = new List<string>();
+            List<string> identityParts = new List<string>();
             for (int i = 0; i < names.Length; i++)
             {
                 string value;
                 if (TryReadStableSaveMember(save, type, names[i], out value))
                 {
-                    strongEnough.Add(names[i] + "=" + value);
+                    identityParts.Add(names[i] + "=" + value);
                     string lower = names[i].ToLowerInvariant();
                     // The names are tried in priority order. The first match that looks like a
                     // unique identity (a guid, seed, path, file or id) ends the search; a weaker
@@ -511,7 +511,7 @@ namespace Syrolor.Boats
 
             // The fallback scan runs only when no listed member produced a value. When it runs,
             // every matching field and property counts, not just the first one.
-            if (strongEnough.Count == 0)
+            if (identityParts.Count == 0)
             {
                 // Game builds can rename the persistent save object members.
                 // Include all clear save/world/map/slot identity fields.
@@ -549,15 +549,15 @@ namespace Syrolor.Boats
                 // save.
                 discovered.Sort(StringComparer.OrdinalIgnoreCase);
                 for (int i = 0; i < discovered.Count && i < 12; i++)
-                    strongEnough.Add(discovered[i]);
+                    identityParts.Add(discovered[i]);
             }
 
-            if (strongEnough.Count == 0)
+            if (identityParts.Count == 0)
                 return false;
 
             // The save object's full type name leads the key material, so two save types whose
             // members happen to print the same still hash to different context keys.
-            string material = type.FullName + "|" + string.Join("|", strongEnough.ToArray());
+            string material = type.FullName + "|" + string.Join("|", identityParts.ToArray());
             contextKey = ComputeStableContextHash(material);
             return !string.IsNullOrEmpty(contextKey);
         }
