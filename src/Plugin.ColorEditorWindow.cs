@@ -76,18 +76,18 @@ namespace Syrolor.Boats
             _boatColorEditorButtonStyle.hover.background = _boatColorEditorInspectSelectedTexture;
             _boatColorEditorButtonStyle.active.background = _boatColorEditorInspectSelectedTexture;
             
-            Color orangeColor = Color.white;
+            Color randomModeTextColor = Color.white;
             _boatColorEditorOrangeModeStyle = new GUIStyle(_boatColorEditorButtonStyle);
-            _boatColorEditorOrangeModeStyle.normal.textColor = orangeColor;
-            _boatColorEditorOrangeModeStyle.hover.textColor = orangeColor;
-            _boatColorEditorOrangeModeStyle.active.textColor = orangeColor;
-            _boatColorEditorOrangeModeStyle.focused.textColor = orangeColor;
+            _boatColorEditorOrangeModeStyle.normal.textColor = randomModeTextColor;
+            _boatColorEditorOrangeModeStyle.hover.textColor = randomModeTextColor;
+            _boatColorEditorOrangeModeStyle.active.textColor = randomModeTextColor;
+            _boatColorEditorOrangeModeStyle.focused.textColor = randomModeTextColor;
 
             _boatColorEditorOrangeSelectedModeStyle = new GUIStyle(_boatColorEditorSelectedTabStyle);
-            _boatColorEditorOrangeSelectedModeStyle.normal.textColor = orangeColor;
-            _boatColorEditorOrangeSelectedModeStyle.hover.textColor = orangeColor;
-            _boatColorEditorOrangeSelectedModeStyle.active.textColor = orangeColor;
-            _boatColorEditorOrangeSelectedModeStyle.focused.textColor = orangeColor;
+            _boatColorEditorOrangeSelectedModeStyle.normal.textColor = randomModeTextColor;
+            _boatColorEditorOrangeSelectedModeStyle.hover.textColor = randomModeTextColor;
+            _boatColorEditorOrangeSelectedModeStyle.active.textColor = randomModeTextColor;
+            _boatColorEditorOrangeSelectedModeStyle.focused.textColor = randomModeTextColor;
             _boatColorEditorSmallStyle = new GUIStyle(GUI.skin.label)
             {
                 font = hudFont,
@@ -202,9 +202,9 @@ namespace Syrolor.Boats
                 PropertyInfo sourceFontProperty = modernType.GetProperty(
                     "sourceFontFile",
                     BindingFlags.Instance | BindingFlags.Public | BindingFlags.NonPublic);
-                Font property = sourceFontProperty?.GetValue(modern, null) as Font;
-                if (property != null)
-                    return property;
+                Font sourceFont = sourceFontProperty?.GetValue(modern, null) as Font;
+                if (sourceFont != null)
+                    return sourceFont;
             }
             catch
             {
@@ -262,8 +262,8 @@ namespace Syrolor.Boats
             // swatch, so 32 * 16 = 512 fills the texture and a 1 px transparent gap separates
             // swatches. Point filtering keeps the swatch edges sharp when scaled.
             Texture2D atlas = new Texture2D(atlasSize, atlasSize, TextureFormat.RGBA32, false);
-            ((Texture)atlas).filterMode = FilterMode.Point;
-            ((Texture)atlas).wrapMode = TextureWrapMode.Clamp;
+            atlas.filterMode = FilterMode.Point;
+            atlas.wrapMode = TextureWrapMode.Clamp;
 
             Color32[] pixels = new Color32[atlasSize * atlasSize];
             Color32 transparent = new Color32(0, 0, 0, 0);
