@@ -122,12 +122,12 @@ public sealed partial class Plugin : BaseUnityPlugin
                 // finish does not start from an invalid colour.
                 if (materialMode == 18 || materialMode == 19)
                 {
-                    var pid = GetPalette1024BoatKey(boat);
-                    if (!string.IsNullOrEmpty(pid) && (!_palette1024Selections.TryGetValue(pid + "|MOTOR_LEDSECONDARY", out var sel) || !IsValidColorSelection(sel)))
+                    var boatKey = GetPalette1024BoatKey(boat);
+                    if (!string.IsNullOrEmpty(boatKey) && (!_palette1024Selections.TryGetValue(boatKey + "|MOTOR_LEDSECONDARY", out var secondarySelection) || !IsValidColorSelection(secondarySelection)))
                     {
                         var defaultSel = EncodeRgbSelection(255, 255, 255);
-                        _palette1024Selections[pid + "|MOTOR"] = defaultSel;
-                        _palette1024Selections[pid + "|MOTOR_LEDSECONDARY"] = defaultSel;
+                        _palette1024Selections[boatKey + "|MOTOR"] = defaultSel;
+                        _palette1024Selections[boatKey + "|MOTOR_LEDSECONDARY"] = defaultSel;
                         ApplyPalette1024ToTarget(boat, "MOTOR_LEDSECONDARY", defaultSel);
                         ApplyPalette1024ToTarget(boat, "MOTOR", defaultSel);
                         _palette1024Dirty = true;
@@ -273,9 +273,9 @@ public sealed partial class Plugin : BaseUnityPlugin
 
             float hue, sat, bright;
             Color.RGBToHSV(currentColor, out hue, out sat, out bright);
-            var hueDeg = Mathf.Clamp(Mathf.RoundToInt(hue * 360f), 0, 360);
-            var saturation = Mathf.Clamp(Mathf.RoundToInt(sat * 100f), 0, 100);
-            var brightness = Mathf.Clamp(Mathf.RoundToInt(bright * 100f), 0, 100);
+            var hueDeg = Mathf.Clamp(Mathf.RoundToInt(hue * 360f), 0, HsbHueMaximum);
+            var saturation = Mathf.Clamp(Mathf.RoundToInt(sat * 100f), 0, HsbSaturationMaximum);
+            var brightness = Mathf.Clamp(Mathf.RoundToInt(bright * 100f), 0, HsbBrightnessMaximum);
             return $"H: {hueDeg}° S: {saturation}% B: {brightness}%";
         }
 
@@ -316,9 +316,9 @@ public sealed partial class Plugin : BaseUnityPlugin
 
         float hue, sat, bright;
         Color.RGBToHSV(currentColor, out hue, out sat, out bright);
-        var hueDeg = Mathf.Clamp(Mathf.RoundToInt(hue * 360f), 0, 360);
-        var saturation = Mathf.Clamp(Mathf.RoundToInt(sat * 100f), 0, 100);
-        var brightness = Mathf.Clamp(Mathf.RoundToInt(bright * 100f), 0, 100);
+        var hueDeg = Mathf.Clamp(Mathf.RoundToInt(hue * 360f), 0, HsbHueMaximum);
+        var saturation = Mathf.Clamp(Mathf.RoundToInt(sat * 100f), 0, HsbSaturationMaximum);
+        var brightness = Mathf.Clamp(Mathf.RoundToInt(bright * 100f), 0, HsbBrightnessMaximum);
         return $"H: {hueDeg}° S: {saturation}% B: {brightness}%";
     }
 
@@ -608,9 +608,9 @@ public sealed partial class Plugin : BaseUnityPlugin
             Color.RGBToHSV(currentColor, out var hue, out var sat, out var bright);
             // RGBToHSV gives 0..1 components; scaled to degrees and percent, e.g. hue 0.5 becomes
             // 180°.
-            encodedHueDeg = Mathf.Clamp(Mathf.RoundToInt(hue * 360f), 0, 360);
-            encodedSaturation = Mathf.Clamp(Mathf.RoundToInt(sat * 100f), 0, 100);
-            encodedBrightness = Mathf.Clamp(Mathf.RoundToInt(bright * 100f), 0, 100);
+            encodedHueDeg = Mathf.Clamp(Mathf.RoundToInt(hue * 360f), 0, HsbHueMaximum);
+            encodedSaturation = Mathf.Clamp(Mathf.RoundToInt(sat * 100f), 0, HsbSaturationMaximum);
+            encodedBrightness = Mathf.Clamp(Mathf.RoundToInt(bright * 100f), 0, HsbBrightnessMaximum);
         }
 
         GUILayout.BeginHorizontal();
@@ -684,7 +684,7 @@ public sealed partial class Plugin : BaseUnityPlugin
                 {
                     normalized = _boatColorEditorHueInput;
                 }
-                else if (!int.TryParse(normalized, NumberStyles.None, CultureInfo.InvariantCulture, out var probe) || probe > 360)
+                else if (!int.TryParse(normalized, NumberStyles.None, CultureInfo.InvariantCulture, out var probe) || probe > HsbHueMaximum)
                 {
                     normalized = _boatColorEditorHueInput;
                 }
@@ -727,9 +727,9 @@ public sealed partial class Plugin : BaseUnityPlugin
         // brightness 0..100.
         GUILayout.EndHorizontal();
 
-        var newHue = Mathf.Clamp(Mathf.RoundToInt(hueValue), 0, 360);
-        var newSat = Mathf.Clamp(Mathf.RoundToInt(satValue), 0, 100);
-        var newBright = Mathf.Clamp(Mathf.RoundToInt(brightValue), 0, 100);
+        var newHue = Mathf.Clamp(Mathf.RoundToInt(hueValue), 0, HsbHueMaximum);
+        var newSat = Mathf.Clamp(Mathf.RoundToInt(satValue), 0, HsbSaturationMaximum);
+        var newBright = Mathf.Clamp(Mathf.RoundToInt(brightValue), 0, HsbBrightnessMaximum);
         if (newHue == encodedHueDeg && newSat == encodedSaturation && newBright == encodedBrightness)
         {
             return;
