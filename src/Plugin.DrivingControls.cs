@@ -240,17 +240,17 @@ namespace Syrolor.Boats
             // A boat found in _savedBoats has its own save entry, so it never overwrites the
             // global selected value. Any other boat stores its setting as the single selected
             // value that is shared.
-            bool selectedBoatWasDelivered = false;
+            bool isSavedBoat = false;
             foreach (Boat savedBoat in _savedBoats.Values)
             {
                 if (savedBoat == boat)
                 {
-                    selectedBoatWasDelivered = true;
+                    isSavedBoat = true;
                     break;
                 }
             }
 
-            if (!selectedBoatWasDelivered)
+            if (!isSavedBoat)
             {
                 _save.hasSelectedRadarRotation = true;
                 _save.selectedRadarYaw = selectedYaw;
@@ -283,17 +283,17 @@ namespace Syrolor.Boats
             }
             selectedScale = BoatGpsRouting.GetRadarScale(boat);
 
-            bool selectedBoatWasDelivered = false;
+            bool isSavedBoat = false;
             foreach (Boat savedBoat in _savedBoats.Values)
             {
                 if (savedBoat == boat)
                 {
-                    selectedBoatWasDelivered = true;
+                    isSavedBoat = true;
                     break;
                 }
             }
 
-            if (!selectedBoatWasDelivered)
+            if (!isSavedBoat)
             {
                 _save.hasSelectedRadarScale = true;
                 _save.selectedRadarScale = selectedScale;
@@ -322,17 +322,17 @@ namespace Syrolor.Boats
                 return;
 
             selectedScale = BoatSteeringWheelScaleRouting.GetScale(boat);
-            bool selectedBoatWasDelivered = false;
+            bool isSavedBoat = false;
             foreach (Boat savedBoat in _savedBoats.Values)
             {
                 if (savedBoat == boat)
                 {
-                    selectedBoatWasDelivered = true;
+                    isSavedBoat = true;
                     break;
                 }
             }
 
-            if (!selectedBoatWasDelivered)
+            if (!isSavedBoat)
             {
                 _save.hasSelectedSteeringWheelScale = true;
                 _save.selectedSteeringWheelScale = selectedScale;
@@ -364,17 +364,17 @@ namespace Syrolor.Boats
             BoatGpsRouting.MoveRadar(boat, localDelta);
             Vector3 selectedOffset = BoatGpsRouting.GetRadarOffset(boat);
 
-            bool selectedBoatWasDelivered = false;
+            bool isSavedBoat = false;
             foreach (Boat savedBoat in _savedBoats.Values)
             {
                 if (savedBoat == boat)
                 {
-                    selectedBoatWasDelivered = true;
+                    isSavedBoat = true;
                     break;
                 }
             }
 
-            if (!selectedBoatWasDelivered)
+            if (!isSavedBoat)
             {
                 _save.hasSelectedRadarPosition = true;
                 _save.selectedRadarOffsetX = selectedOffset.x;
@@ -477,31 +477,31 @@ namespace Syrolor.Boats
             // holds the cursor.
             if (Cursor.lockState != CursorLockMode.Locked)
                 return;
-            Boat steeringWheelTarget = drivenBoat != null ? drivenBoat : GetCachedNearbyBoat();
-            if (steeringWheelTarget != null)
+            Boat controlTarget = drivenBoat != null ? drivenBoat : GetCachedNearbyBoat();
+            if (controlTarget != null)
             {
                 if ((Input.GetKey(KeyCode.LeftControl) || Input.GetKey(KeyCode.RightControl)) &&
                          Input.GetKeyDown(KeyCode.PageUp))
                 {
-                    AdjustSteeringWheelScaleAndSave(steeringWheelTarget, 1);
+                    AdjustSteeringWheelScaleAndSave(controlTarget, 1);
                 }
                 else if ((Input.GetKey(KeyCode.LeftControl) || Input.GetKey(KeyCode.RightControl)) &&
                          Input.GetKeyDown(KeyCode.PageDown))
                 {
-                    AdjustSteeringWheelScaleAndSave(steeringWheelTarget, -1);
+                    AdjustSteeringWheelScaleAndSave(controlTarget, -1);
                 }
                 else if ((Input.GetKey(KeyCode.LeftAlt) || Input.GetKey(KeyCode.RightAlt)) &&
                          Input.GetKeyDown(KeyCode.PageUp))
                 {
-                    AdjustRadarScaleAndSave(steeringWheelTarget, 1);
+                    AdjustRadarScaleAndSave(controlTarget, 1);
                 }
                 else if ((Input.GetKey(KeyCode.LeftAlt) || Input.GetKey(KeyCode.RightAlt)) &&
                          Input.GetKeyDown(KeyCode.PageDown))
                 {
-                    AdjustRadarScaleAndSave(steeringWheelTarget, -1);
+                    AdjustRadarScaleAndSave(controlTarget, -1);
                 }
 
-                MotorRouting.ObservePurchasedMotor(steeringWheelTarget);
+                MotorRouting.ObservePurchasedMotor(controlTarget);
 
                 // M cycles forward, Shift+M cycles backward, and Alt+M does nothing here.
                 int motorDirection = Input.GetKey(KeyCode.LeftAlt) ||
@@ -513,32 +513,32 @@ namespace Syrolor.Boats
                         : 1);
                 if (motorDirection != 0)
                 {
-                    if (MotorRouting.TryGetCycledMotor(steeringWheelTarget, motorDirection, out byte motor))
+                    if (MotorRouting.TryGetCycledMotor(controlTarget, motorDirection, out byte motor))
                     {
                         // A host applies the motor directly and saves it. A client can only send
                         // the request, and only for the boat it is driving; it does not save here.
                         if (InstanceFinder.IsServerStarted)
                         {
-                            if (MotorRouting.ApplyMotor(steeringWheelTarget, motor))
+                            if (MotorRouting.ApplyMotor(controlTarget, motor))
                             {
                                 RememberSelectedMotor(motor, true);
-                                StartCoroutine(ReapplyControlsAfterMotorChange(steeringWheelTarget));
+                                StartCoroutine(ReapplyControlsAfterMotorChange(controlTarget));
                                 SaveBoats();
                             }
                         }
-                        else if (Server.Instance != null && steeringWheelTarget == drivenBoat)
+                        else if (Server.Instance != null && controlTarget == drivenBoat)
                         {
                             RememberSelectedMotor(motor, true);
                             Server.Instance.SetBoatSkin(MotorRouting.EncodeMotorRequest(motor));
-                            StartCoroutine(ReapplyControlsAfterMotorChange(steeringWheelTarget));
+                            StartCoroutine(ReapplyControlsAfterMotorChange(controlTarget));
                         }
                     }
                 }
             }
 
-            if (steeringWheelTarget != null && Input.GetKeyDown(KeyCode.End))
+            if (controlTarget != null && Input.GetKeyDown(KeyCode.End))
             {
-                BoatAnchorRouting.Toggle(steeringWheelTarget, Logger);
+                BoatAnchorRouting.Toggle(controlTarget, Logger);
             }
 
             if (drivenBoat == null)
@@ -576,7 +576,7 @@ namespace Syrolor.Boats
                 if (InstanceFinder.IsServerStarted)
                     BoatCommandRouting.ResetToDefaultSpawn(drivenBoat);
                 else if (Server.Instance != null)
-                    Server.Instance.SetBoatSkin(239);
+                    Server.Instance.SetBoatSkin(BoatCommandRouting.ResetSignal);
             }
         }
 
