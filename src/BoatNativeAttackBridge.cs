@@ -490,8 +490,7 @@ namespace Syrolor.Boats
             try
             {
                 // Inactive objects are included, so a disabled popup manager can still be found.
-                Object found = Object.FindFirstObjectByType(type, FindObjectsInactive.Include);
-                return found;
+                return Object.FindFirstObjectByType(type, FindObjectsInactive.Include);
             }
             catch
             {
