@@ -293,10 +293,10 @@ namespace Syrolor.Boats
 			Instance = this;
 			// The description text says up to four boats, but the shown limit constant
 			// MaximumBoats is 10; go by the constant when changing behaviour.
-			_purchaseKey = ((BaseUnityPlugin)this).Config.Bind<KeyboardShortcut>("Controls", "PurchaseBoatKey", new KeyboardShortcut(KeyCode.F8, Array.Empty<KeyCode>()), "Buys and spawns a boat for 250. Up to four boats may exist.");
-			_removeAllKey = ((BaseUnityPlugin)this).Config.Bind<KeyboardShortcut>("Controls", "RemoveAllBoatsKey", new KeyboardShortcut(KeyCode.F9, Array.Empty<KeyCode>()), "Despawns every boat and clears all saved purchased boats.");
-			_boatColorEditorPositionX = ((BaseUnityPlugin)this).Config.Bind<float>("Boat Color Editor", "PositionX", 120f, "Remembered horizontal position of the F10 Boat Color Editor.");
-			_boatColorEditorPositionY = ((BaseUnityPlugin)this).Config.Bind<float>("Boat Color Editor", "PositionY", 30f, "Remembered vertical position of the F10 Boat Color Editor.");
+			_purchaseKey = Config.Bind<KeyboardShortcut>("Controls", "PurchaseBoatKey", new KeyboardShortcut(KeyCode.F8, Array.Empty<KeyCode>()), "Buys and spawns a boat for 250. Up to four boats may exist.");
+			_removeAllKey = Config.Bind<KeyboardShortcut>("Controls", "RemoveAllBoatsKey", new KeyboardShortcut(KeyCode.F9, Array.Empty<KeyCode>()), "Despawns every boat and clears all saved purchased boats.");
+			_boatColorEditorPositionX = Config.Bind<float>("Boat Color Editor", "PositionX", 120f, "Remembered horizontal position of the F10 Boat Color Editor.");
+			_boatColorEditorPositionY = Config.Bind<float>("Boat Color Editor", "PositionY", 30f, "Remembered vertical position of the F10 Boat Color Editor.");
 			_boatColorEditorRect.x = _boatColorEditorPositionX.Value;
 			_boatColorEditorRect.y = _boatColorEditorPositionY.Value;
 			_saveContextKey = null;
@@ -310,7 +310,7 @@ namespace Syrolor.Boats
 				// would chain filters and lose the real handler on restore.
 				if (!(_previousUnityLogHandler is SkinKeywordNoiseLogHandler))
 				{
-					Debug.unityLogger.logHandler = (ILogHandler)new SkinKeywordNoiseLogHandler(_previousUnityLogHandler);
+					Debug.unityLogger.logHandler = new SkinKeywordNoiseLogHandler(_previousUnityLogHandler);
 				}
 			}
 			catch
@@ -321,19 +321,19 @@ namespace Syrolor.Boats
 			}
 			_harmony = new Harmony("Syrolor.Boats");
 			_harmony.PatchAll();
-			BoatNativeAttackBridge.Install(_harmony, ((BaseUnityPlugin)this).Logger);
-			BoatF10Mouse1BlockBridge.Install(_harmony, ((BaseUnityPlugin)this).Logger);
-			BoatAdditionalDamageBridge.Install(_harmony, ((BaseUnityPlugin)this).Logger);
-			BoatExactMeleeHitBridge.Install(_harmony, ((BaseUnityPlugin)this).Logger);
-			BoatExactFistHitBridge.Install(_harmony, ((BaseUnityPlugin)this).Logger);
-			((BaseUnityPlugin)this).Logger.LogInfo((object)string.Format("{0} {1} loaded. Press F8 to buy a boat for {2:N0}.", "Syrolor.Boats", "1.0.11", 250));
-			((BaseUnityPlugin)this).Logger.LogInfo((object)"1024-color 32x32 screenshot palette enabled.");
-			((BaseUnityPlugin)this).Logger.LogInfo((object)"Press F10 to open the Boat Color Editor.");
+			BoatNativeAttackBridge.Install(_harmony, Logger);
+			BoatF10Mouse1BlockBridge.Install(_harmony, Logger);
+			BoatAdditionalDamageBridge.Install(_harmony, Logger);
+			BoatExactMeleeHitBridge.Install(_harmony, Logger);
+			BoatExactFistHitBridge.Install(_harmony, Logger);
+			Logger.LogInfo(string.Format("{0} {1} loaded. Press F8 to buy a boat for {2:N0}.", "Syrolor.Boats", "1.0.11", 250));
+			Logger.LogInfo("1024-color 32x32 screenshot palette enabled.");
+			Logger.LogInfo("Press F10 to open the Boat Color Editor.");
 		}
 
 		private void OnDestroy()
 		{
-			if ((Object)(object)Instance == (Object)(object)this)
+			if (Instance == this)
 			{
 				Instance = null;
 			}
@@ -341,9 +341,9 @@ namespace Syrolor.Boats
 			// away.
 			CloseBoatColorEditor(false);
 			RestoreHeldItemCollisions();
-			if ((Object)(object)_boostHudObject != (Object)null)
+			if (_boostHudObject != null)
 			{
-				Object.Destroy((Object)(object)_boostHudObject);
+				Object.Destroy(_boostHudObject);
 			}
 			// Boats and palette are written before Harmony patches are removed, so saving still
 			// sees the patched game state.
@@ -380,10 +380,10 @@ namespace Syrolor.Boats
 			}
 			catch (Exception ex)
 			{
-				ManualLogSource logger = ((BaseUnityPlugin)this).Logger;
+				ManualLogSource logger = Logger;
 				if (logger != null)
 				{
-					logger.LogError((object)("[Boat Stability] Update exception prevented: " + ex));
+					logger.LogError("[Boat Stability] Update exception prevented: " + ex);
 				}
 			}
 		}
@@ -400,10 +400,10 @@ namespace Syrolor.Boats
 			}
 			catch (Exception ex)
 			{
-				ManualLogSource logger = ((BaseUnityPlugin)this).Logger;
+				ManualLogSource logger = Logger;
 				if (logger != null)
 				{
-					logger.LogError((object)("[Boat Stability] LateUpdate exception prevented: " + ex));
+					logger.LogError("[Boat Stability] LateUpdate exception prevented: " + ex);
 				}
 			}
 		}
@@ -423,10 +423,10 @@ namespace Syrolor.Boats
 			}
 			catch (Exception ex)
 			{
-				ManualLogSource logger = ((BaseUnityPlugin)this).Logger;
+				ManualLogSource logger = Logger;
 				if (logger != null)
 				{
-					logger.LogError((object)("[Boat Stability] FixedUpdate exception prevented: " + ex));
+					logger.LogError("[Boat Stability] FixedUpdate exception prevented: " + ex);
 				}
 			}
 		}
@@ -438,7 +438,7 @@ namespace Syrolor.Boats
 			BoatManager instance = BoatManager.Instance;
 			// A different BoatManager instance means a map or island load; all per-scene restore
 			// flags must reset so restores run again for the new scene.
-			bool flag = (Object)(object)instance != (Object)(object)_knownBoatManager;
+			bool flag = instance != _knownBoatManager;
 			if (flag)
 			{
 				// Persist the boats of the outgoing scene before the list is cleared below,
@@ -457,7 +457,7 @@ namespace Syrolor.Boats
 				_selectedMotorMountRestoredBoat = null;
 				if (_selectedControlSkinRestoreRoutine != null)
 				{
-					((MonoBehaviour)this).StopCoroutine(_selectedControlSkinRestoreRoutine);
+					StopCoroutine(_selectedControlSkinRestoreRoutine);
 					_selectedControlSkinRestoreRoutine = null;
 				}
 				_selectedRadarPositionRestored = false;
@@ -469,18 +469,18 @@ namespace Syrolor.Boats
 				_savedBoats.Clear();
 				_restoringCustomBoats.Clear();
 				// With no manager at all there is no scene to reuse the radar position cache for.
-				if ((Object)instance == (Object)null)
+				if (instance == null)
 				{
 					BoatGpsRouting.ClearRadarPositionRuntimeCache();
 				}
 				if (_originalMaterialFinishRestoreRoutine != null)
 				{
-					((MonoBehaviour)this).StopCoroutine(_originalMaterialFinishRestoreRoutine);
+					StopCoroutine(_originalMaterialFinishRestoreRoutine);
 					_originalMaterialFinishRestoreRoutine = null;
 				}
-				if ((Object)instance != (Object)null && InstanceFinder.IsServerStarted)
+				if (instance != null && InstanceFinder.IsServerStarted)
 				{
-					_originalMaterialFinishRestoreRoutine = ((MonoBehaviour)this).StartCoroutine(RestoreOriginalMaterialFinishesAfterMapLoad());
+					_originalMaterialFinishRestoreRoutine = StartCoroutine(RestoreOriginalMaterialFinishesAfterMapLoad());
 				}
 				if (InstanceFinder.IsServerStarted)
 				{
@@ -489,7 +489,7 @@ namespace Syrolor.Boats
 				Boat locallyDrivenBoat = GetLocallyDrivenBoat();
 				// After a scene switch the player may lose the driver seat; re-seat them in the
 				// last boat they drove if it still exists on the network.
-				if ((Object)locallyDrivenBoat == (Object)null && (Object)_lastLocallyDrivenBoat != (Object)null && ((NetworkBehaviour)_lastLocallyDrivenBoat).IsSpawned && (Object)Player.LocalPlayer != (Object)null && InstanceFinder.IsServerStarted)
+				if (locallyDrivenBoat == null && _lastLocallyDrivenBoat != null && _lastLocallyDrivenBoat.IsSpawned && Player.LocalPlayer != null && InstanceFinder.IsServerStarted)
 				{
 					BoatManager.SetBoat(BoatInteractionRouting.GetManagerColliders(_lastLocallyDrivenBoat), _lastLocallyDrivenBoat);
 					_lastLocallyDrivenBoat.TrySetDriver(Player.LocalPlayer);
@@ -549,7 +549,7 @@ namespace Syrolor.Boats
 			Boat locallyDrivenBoat2 = GetLocallyDrivenBoat();
 			// Radar edit: Left Alt plus arrows moves the radar by 0.025 per step; adding Left
 			// Shift turns Left/Right into 5 degree rotations and Up/Down into vertical moves.
-			if ((Object)locallyDrivenBoat2 != (Object)null && Input.GetKey(KeyCode.LeftAlt))
+			if (locallyDrivenBoat2 != null && Input.GetKey(KeyCode.LeftAlt))
 			{
 				bool flag2 = Input.GetKey(KeyCode.LeftShift);
 				KeyCode val = KeyCode.None;
@@ -620,7 +620,7 @@ namespace Syrolor.Boats
 				_radarHeldDirection = KeyCode.None;
 				_radarHoldNextTime = 0f;
 			}
-			if ((Object)locallyDrivenBoat2 != (Object)null)
+			if (locallyDrivenBoat2 != null)
 			{
 				_lastLocallyDrivenBoat = locallyDrivenBoat2;
 			}
@@ -653,7 +653,7 @@ namespace Syrolor.Boats
 				// Holding Left/A or Right/D while buying picks the spawn side: +1, -1, or 0 for
 				// the default.
 				int spawnXDirection = ((Input.GetKey(KeyCode.LeftArrow) || Input.GetKey(KeyCode.A)) ? 1 : ((Input.GetKey(KeyCode.RightArrow) || Input.GetKey(KeyCode.D)) ? (-1) : 0));
-				((MonoBehaviour)this).StartCoroutine(TryPurchaseBoat(spawnXDirection));
+				StartCoroutine(TryPurchaseBoat(spawnXDirection));
 			}
 			// Destructive keys need a 0.3 s hold so an accidental tap does not delete boats.
 			if (IsHoldKeyTriggered(_removeAllKey.Value.MainKey, ref _removeAllKeyHoldStart, ref _removeAllKeyHoldTriggered, 0.3f))
@@ -671,16 +671,16 @@ namespace Syrolor.Boats
 			UpdateHomeFuelBuySellControl();
 			// Keep the game's BoatManager pointed at the boat actually being driven, since several
 			// boats can exist.
-			if ((Object)locallyDrivenBoat2 != (Object)null && (Object)BoatManager.Instance != (Object)null && (Object)BoatManager.Boat != (Object)locallyDrivenBoat2)
+			if (locallyDrivenBoat2 != null && BoatManager.Instance != null && BoatManager.Boat != locallyDrivenBoat2)
 			{
 				BoatManager.SetBoat(BoatInteractionRouting.GetManagerColliders(locallyDrivenBoat2), locallyDrivenBoat2);
 			}
 			// Saved boats are restored once per manager instance, only after a per-game save key
 			// exists.
-			if (!_restoreStarted && !string.IsNullOrEmpty(_saveContextKey) && !string.IsNullOrEmpty(_savePath) && InstanceFinder.IsServerStarted && (Object)BoatManager.Instance != (Object)null)
+			if (!_restoreStarted && !string.IsNullOrEmpty(_saveContextKey) && !string.IsNullOrEmpty(_savePath) && InstanceFinder.IsServerStarted && BoatManager.Instance != null)
 			{
 				_restoreStarted = true;
-				((MonoBehaviour)this).StartCoroutine(RestoreSavedBoats());
+				StartCoroutine(RestoreSavedBoats());
 			}
 			if (InstanceFinder.IsServerStarted && Time.unscaledTime >= _nextAutoSave)
 			{
@@ -743,13 +743,13 @@ namespace Syrolor.Boats
 				return;
 			}
 			Boat val = GetLocallyDrivenBoat();
-			if ((Object)val == (Object)null)
+			if (val == null)
 			{
 				val = GetCachedNearbyBoat();
 			}
-			if ((Object)val == (Object)null || !((NetworkBehaviour)val).IsSpawned)
+			if (val == null || !val.IsSpawned)
 			{
-				((BaseUnityPlugin)this).Logger.LogInfo((object)"Move close to a boat before holding Home to sell fuel.");
+				Logger.LogInfo("Move close to a boat before holding Home to sell fuel.");
 				return;
 			}
 			float fuel = BoatFuelRouting.GetFuel(val);
@@ -757,19 +757,19 @@ namespace Syrolor.Boats
 			float num = Mathf.Round(fuel * 100f) / 100f;
 			if (num < 0.5f)
 			{
-				((BaseUnityPlugin)this).Logger.LogInfo((object)string.Format("Boat needs at least {0:0.00} Liter of fuel to sell. Fuel: {1:0.00} / 5 Liter.", 0.5f, num));
+				Logger.LogInfo(string.Format("Boat needs at least {0:0.00} Liter of fuel to sell. Fuel: {1:0.00} / 5 Liter.", 0.5f, num));
 				return;
 			}
 			// Each sale removes 0.5 litre and pays 1 money; the clamp keeps fuel from going
 			// negative.
 			float num2 = Mathf.Max(0f, num - 0.5f);
 			BoatFuelRouting.SetFuel(val, num2);
-			if ((Object)MoneyManager.Instance != (Object)null)
+			if (MoneyManager.Instance != null)
 			{
 				MoneyManager.AddMoney(1, Player.LocalPlayer);
 			}
 			SaveBoats();
-			((BaseUnityPlugin)this).Logger.LogInfo((object)string.Format("Sold {0:0.00} Liter of boat fuel for {1} game money. Fuel: {2:0.##} / 5 Liter.", 0.5f, 1, BoatFuelRouting.GetFuel(val)));
+			Logger.LogInfo(string.Format("Sold {0:0.00} Liter of boat fuel for {1} game money. Fuel: {2:0.##} / 5 Liter.", 0.5f, 1, BoatFuelRouting.GetFuel(val)));
 		}
 
 		private void TryBuyFuelNearbyBoat()
@@ -779,13 +779,13 @@ namespace Syrolor.Boats
 				return;
 			}
 			Boat val = GetLocallyDrivenBoat();
-			if ((Object)val == (Object)null)
+			if (val == null)
 			{
 				val = GetCachedNearbyBoat();
 			}
-			if ((Object)val == (Object)null || !((NetworkBehaviour)val).IsSpawned)
+			if (val == null || !val.IsSpawned)
 			{
-				((BaseUnityPlugin)this).Logger.LogInfo((object)"Move close to a boat before tapping Home to buy fuel.");
+				Logger.LogInfo("Move close to a boat before tapping Home to buy fuel.");
 				return;
 			}
 			float fuel = BoatFuelRouting.GetFuel(val);
@@ -794,17 +794,17 @@ namespace Syrolor.Boats
 			// full-tank check below is then never reached.
 			if (num > 4.5f)
 			{
-				((BaseUnityPlugin)this).Logger.LogInfo((object)"Boat fuel is above 4.50 Liter, so no more fuel can be purchased.");
+				Logger.LogInfo("Boat fuel is above 4.50 Liter, so no more fuel can be purchased.");
 				return;
 			}
 			if (num >= 5f)
 			{
-				((BaseUnityPlugin)this).Logger.LogInfo((object)"Boat fuel tank is already full at 5 Liter.");
+				Logger.LogInfo("Boat fuel tank is already full at 5 Liter.");
 				return;
 			}
-			if ((Object)MoneyManager.Instance == (Object)null || !MoneyManager.CanAfford(1))
+			if (MoneyManager.Instance == null || !MoneyManager.CanAfford(1))
 			{
-				((BaseUnityPlugin)this).Logger.LogInfo((object)"You need 1 game money to buy 0.50 Liter of boat fuel.");
+				Logger.LogInfo("You need 1 game money to buy 0.50 Liter of boat fuel.");
 				return;
 			}
 			// The balance is checked after RemoveMoney; if more than the price was taken, the
@@ -820,7 +820,7 @@ namespace Syrolor.Boats
 			// Clamped at 5 litres, e.g. 4.5 + 0.5 = 5.0.
 			BoatFuelRouting.SetFuel(val, Mathf.Min(5f, num + 0.5f));
 			SaveBoats();
-			((BaseUnityPlugin)this).Logger.LogInfo((object)string.Format("Bought {0:0.##} Liter of boat fuel for {1} game money. Fuel: {2:0.##} / 5 Liter.", 0.5f, 1, BoatFuelRouting.GetFuel(val)));
+			Logger.LogInfo(string.Format("Bought {0:0.##} Liter of boat fuel for {1} game money. Fuel: {2:0.##} / 5 Liter.", 0.5f, 1, BoatFuelRouting.GetFuel(val)));
 		}
 
 		private void TryRepairNearbyBoat()
@@ -830,18 +830,18 @@ namespace Syrolor.Boats
 				return;
 			}
 			Boat val = GetLocallyDrivenBoat();
-			if ((Object)val == (Object)null)
+			if (val == null)
 			{
 				val = GetCachedNearbyBoat();
 			}
-			if ((Object)val == (Object)null || !((NetworkBehaviour)val).IsSpawned)
+			if (val == null || !val.IsSpawned)
 			{
-				((BaseUnityPlugin)this).Logger.LogInfo((object)"Move close to a boat before pressing Insert to repair it.");
+				Logger.LogInfo("Move close to a boat before pressing Insert to repair it.");
 				return;
 			}
 			if (BoatDamageRouting.IsSinking(val))
 			{
-				((BaseUnityPlugin)this).Logger.LogInfo((object)"This boat is already sinking and cannot be repaired.");
+				Logger.LogInfo("This boat is already sinking and cannot be repaired.");
 				return;
 			}
 			float health = BoatDamageRouting.GetHealth(val);
@@ -849,13 +849,13 @@ namespace Syrolor.Boats
 			float num = Mathf.Max(0f, 7500f - health);
 			if (num <= 0.01f)
 			{
-				((BaseUnityPlugin)this).Logger.LogInfo((object)"Boat health is already 7500. No repair needed and no money was charged.");
+				Logger.LogInfo("Boat health is already 7500. No repair needed and no money was charged.");
 				return;
 			}
 			int boatRepairCost = GetBoatRepairCost(val);
-			if ((Object)MoneyManager.Instance == (Object)null || !MoneyManager.CanAfford(boatRepairCost))
+			if (MoneyManager.Instance == null || !MoneyManager.CanAfford(boatRepairCost))
 			{
-				((BaseUnityPlugin)this).Logger.LogInfo((object)string.Format("You need {0:N0} game money to repair this boat.", boatRepairCost));
+				Logger.LogInfo(string.Format("You need {0:N0} game money to repair this boat.", boatRepairCost));
 				return;
 			}
 			int money = MoneyManager.Money;
@@ -869,13 +869,13 @@ namespace Syrolor.Boats
 			// Repair always sets health straight to full, whatever the cost covered.
 			BoatDamageRouting.SetSavedHealth(val, 7500f);
 			SaveBoats();
-			((BaseUnityPlugin)this).Logger.LogInfo((object)string.Format("Boat repaired to 7500 health for {0:N0} game money.", boatRepairCost));
+			Logger.LogInfo(string.Format("Boat repaired to 7500 health for {0:N0} game money.", boatRepairCost));
 		}
 
 		private static bool IsBaseGameBoatUnlocked()
 		{
 			Boat boat = BoatManager.Boat;
-			if ((Object)boat != (Object)null && boat.BoatUnlocked)
+			if (boat != null && boat.BoatUnlocked)
 			{
 				return true;
 			}
