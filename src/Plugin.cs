@@ -438,8 +438,8 @@ namespace Syrolor.Boats
 			BoatManager instance = BoatManager.Instance;
 			// A different BoatManager instance means a map or island load; all per-scene restore
 			// flags must reset so restores run again for the new scene.
-			bool flag = instance != _knownBoatManager;
-			if (flag)
+			bool managerChanged = instance != _knownBoatManager;
+			if (managerChanged)
 			{
 				// Persist the boats of the outgoing scene before the list is cleared below,
 				// otherwise they would be lost on the switch.
@@ -546,68 +546,68 @@ namespace Syrolor.Boats
 			BoatInteractionRouting.Update();
 			BoatClosestPhysicsRouting.Update();
 			UpdateInteractionRecoveryHold();
-			Boat locallyDrivenBoat2 = GetLocallyDrivenBoat();
+			Boat drivenBoat = GetLocallyDrivenBoat();
 			// Radar edit: Left Alt plus arrows moves the radar by 0.025 per step; adding Left
 			// Shift turns Left/Right into 5 degree rotations and Up/Down into vertical moves.
-			if (locallyDrivenBoat2 != null && Input.GetKey(KeyCode.LeftAlt))
+			if (drivenBoat != null && Input.GetKey(KeyCode.LeftAlt))
 			{
-				bool flag2 = Input.GetKey(KeyCode.LeftShift);
-				KeyCode val = KeyCode.None;
+				bool shiftHeld = Input.GetKey(KeyCode.LeftShift);
+				KeyCode pressedArrow = KeyCode.None;
 				if (Input.GetKey(KeyCode.LeftArrow))
 				{
-					val = KeyCode.LeftArrow;
+					pressedArrow = KeyCode.LeftArrow;
 				}
 				else if (Input.GetKey(KeyCode.RightArrow))
 				{
-					val = KeyCode.RightArrow;
+					pressedArrow = KeyCode.RightArrow;
 				}
 				else if (Input.GetKey(KeyCode.UpArrow))
 				{
-					val = KeyCode.UpArrow;
+					pressedArrow = KeyCode.UpArrow;
 				}
 				else if (Input.GetKey(KeyCode.DownArrow))
 				{
-					val = KeyCode.DownArrow;
+					pressedArrow = KeyCode.DownArrow;
 				}
-				if (val != KeyCode.None)
+				if (pressedArrow != KeyCode.None)
 				{
 					// A new arrow or toggling Shift counts as a fresh press, so it acts at once
 					// and restarts the initial delay.
-					bool num = val != _radarHeldDirection || flag2 != _radarHeldVerticalAxis;
-					bool flag3 = Input.GetKeyDown(val);
-					bool num2 = !flag3 && !num && Time.unscaledTime >= _radarHoldNextTime;
-					if (flag3 || num || num2)
+					bool arrowOrShiftChanged = pressedArrow != _radarHeldDirection || shiftHeld != _radarHeldVerticalAxis;
+					bool pressedThisFrame = Input.GetKeyDown(pressedArrow);
+					bool repeatDue = !pressedThisFrame && !arrowOrShiftChanged && Time.unscaledTime >= _radarHoldNextTime;
+					if (pressedThisFrame || arrowOrShiftChanged || repeatDue)
 					{
-						if (flag2 && val == KeyCode.LeftArrow)
+						if (shiftHeld && pressedArrow == KeyCode.LeftArrow)
 						{
-							RotateRadarAndSave(locallyDrivenBoat2, -5f);
+							RotateRadarAndSave(drivenBoat, -5f);
 						}
-						else if (flag2 && val == KeyCode.RightArrow)
+						else if (shiftHeld && pressedArrow == KeyCode.RightArrow)
 						{
-							RotateRadarAndSave(locallyDrivenBoat2, 5f);
+							RotateRadarAndSave(drivenBoat, 5f);
 						}
-						else if (val == KeyCode.LeftArrow)
+						else if (pressedArrow == KeyCode.LeftArrow)
 						{
-							MoveRadarAndSave(locallyDrivenBoat2, new Vector3(0f, 0f, -0.025f));
+							MoveRadarAndSave(drivenBoat, new Vector3(0f, 0f, -0.025f));
 						}
-						else if (val == KeyCode.RightArrow)
+						else if (pressedArrow == KeyCode.RightArrow)
 						{
-							MoveRadarAndSave(locallyDrivenBoat2, new Vector3(0f, 0f, 0.025f));
+							MoveRadarAndSave(drivenBoat, new Vector3(0f, 0f, 0.025f));
 						}
-						else if (val == KeyCode.UpArrow)
+						else if (pressedArrow == KeyCode.UpArrow)
 						{
-							MoveRadarAndSave(locallyDrivenBoat2, flag2 ? new Vector3(0f, 0.025f, 0f) : new Vector3(-0.025f, 0f, 0f));
+							MoveRadarAndSave(drivenBoat, shiftHeld ? new Vector3(0f, 0.025f, 0f) : new Vector3(-0.025f, 0f, 0f));
 						}
-						else if (val == KeyCode.DownArrow)
+						else if (pressedArrow == KeyCode.DownArrow)
 						{
-							MoveRadarAndSave(locallyDrivenBoat2, flag2 ? new Vector3(0f, -0.025f, 0f) : new Vector3(0.025f, 0f, 0f));
+							MoveRadarAndSave(drivenBoat, shiftHeld ? new Vector3(0f, -0.025f, 0f) : new Vector3(0.025f, 0f, 0f));
 						}
 						// First step waits 0.3 s before repeating, then repeats every 0.1 s; e.g.
 						// holding 1 s gives about 1 + (0.7 / 0.1) steps.
-						_radarHoldNextTime = Time.unscaledTime + ((flag3 || num) ? RadarHoldInitialDelay : RadarHoldRepeatInterval);
+						_radarHoldNextTime = Time.unscaledTime + ((pressedThisFrame || arrowOrShiftChanged) ? RadarHoldInitialDelay : RadarHoldRepeatInterval);
 					}
-					_radarHeldDirection = val;
-					_radarHeldVerticalAxis = flag2;
+					_radarHeldDirection = pressedArrow;
+					_radarHeldVerticalAxis = shiftHeld;
 				}
 				else
 				{
@@ -620,11 +620,11 @@ namespace Syrolor.Boats
 				_radarHeldDirection = KeyCode.None;
 				_radarHoldNextTime = 0f;
 			}
-			if (locallyDrivenBoat2 != null)
+			if (drivenBoat != null)
 			{
-				_lastLocallyDrivenBoat = locallyDrivenBoat2;
+				_lastLocallyDrivenBoat = drivenBoat;
 			}
-			else if (!flag && !_isIslandTransition)
+			else if (!managerChanged && !_isIslandTransition)
 			{
 				_lastLocallyDrivenBoat = null;
 			}
@@ -671,9 +671,9 @@ namespace Syrolor.Boats
 			UpdateHomeFuelBuySellControl();
 			// Keep the game's BoatManager pointed at the boat actually being driven, since several
 			// boats can exist.
-			if (locallyDrivenBoat2 != null && BoatManager.Instance != null && BoatManager.Boat != locallyDrivenBoat2)
+			if (drivenBoat != null && BoatManager.Instance != null && BoatManager.Boat != drivenBoat)
 			{
-				BoatManager.SetBoat(BoatInteractionRouting.GetManagerColliders(locallyDrivenBoat2), locallyDrivenBoat2);
+				BoatManager.SetBoat(BoatInteractionRouting.GetManagerColliders(drivenBoat), drivenBoat);
 			}
 			// Saved boats are restored once per manager instance, only after a per-game save key
 			// exists.
@@ -716,9 +716,9 @@ namespace Syrolor.Boats
 			// long, e.g. 1.3 s held gives 3 sales.
 			if (Input.GetKey(KeyCode.Home) && _homeFuelHoldStart >= 0f)
 			{
-				float num = Mathf.Max(0f, Time.unscaledTime - _homeFuelHoldStart);
-				int num2 = Mathf.FloorToInt(num / 0.4f);
-				while (_homeFuelSellSteps < num2)
+				float heldSeconds = Mathf.Max(0f, Time.unscaledTime - _homeFuelHoldStart);
+				int dueSellSteps = Mathf.FloorToInt(heldSeconds / 0.4f);
+				while (_homeFuelSellSteps < dueSellSteps)
 				{
 					_homeFuelSellSteps++;
 					TrySellFuelNearbyBoat();
@@ -742,34 +742,34 @@ namespace Syrolor.Boats
 			{
 				return;
 			}
-			Boat val = GetLocallyDrivenBoat();
-			if (val == null)
+			Boat boat = GetLocallyDrivenBoat();
+			if (boat == null)
 			{
-				val = GetCachedNearbyBoat();
+				boat = GetCachedNearbyBoat();
 			}
-			if (val == null || !val.IsSpawned)
+			if (boat == null || !boat.IsSpawned)
 			{
 				Logger.LogInfo("Move close to a boat before holding Home to sell fuel.");
 				return;
 			}
-			float fuel = BoatFuelRouting.GetFuel(val);
+			float fuel = BoatFuelRouting.GetFuel(boat);
 			// Fuel is rounded to hundredths so float drift like 0.4999 still counts as 0.50.
-			float num = Mathf.Round(fuel * 100f) / 100f;
-			if (num < 0.5f)
+			float roundedFuel = Mathf.Round(fuel * 100f) / 100f;
+			if (roundedFuel < 0.5f)
 			{
-				Logger.LogInfo(string.Format("Boat needs at least {0:0.00} Liter of fuel to sell. Fuel: {1:0.00} / 5 Liter.", 0.5f, num));
+				Logger.LogInfo(string.Format("Boat needs at least {0:0.00} Liter of fuel to sell. Fuel: {1:0.00} / 5 Liter.", 0.5f, roundedFuel));
 				return;
 			}
 			// Each sale removes 0.5 litre and pays 1 money; the clamp keeps fuel from going
 			// negative.
-			float num2 = Mathf.Max(0f, num - 0.5f);
-			BoatFuelRouting.SetFuel(val, num2);
+			float remainingFuel = Mathf.Max(0f, roundedFuel - 0.5f);
+			BoatFuelRouting.SetFuel(boat, remainingFuel);
 			if (MoneyManager.Instance != null)
 			{
 				MoneyManager.AddMoney(1, Player.LocalPlayer);
 			}
 			SaveBoats();
-			Logger.LogInfo(string.Format("Sold {0:0.00} Liter of boat fuel for {1} game money. Fuel: {2:0.##} / 5 Liter.", 0.5f, 1, BoatFuelRouting.GetFuel(val)));
+			Logger.LogInfo(string.Format("Sold {0:0.00} Liter of boat fuel for {1} game money. Fuel: {2:0.##} / 5 Liter.", 0.5f, 1, BoatFuelRouting.GetFuel(boat)));
 		}
 
 		private void TryBuyFuelNearbyBoat()
@@ -778,26 +778,26 @@ namespace Syrolor.Boats
 			{
 				return;
 			}
-			Boat val = GetLocallyDrivenBoat();
-			if (val == null)
+			Boat boat = GetLocallyDrivenBoat();
+			if (boat == null)
 			{
-				val = GetCachedNearbyBoat();
+				boat = GetCachedNearbyBoat();
 			}
-			if (val == null || !val.IsSpawned)
+			if (boat == null || !boat.IsSpawned)
 			{
 				Logger.LogInfo("Move close to a boat before tapping Home to buy fuel.");
 				return;
 			}
-			float fuel = BoatFuelRouting.GetFuel(val);
-			float num = Mathf.Round(fuel * 100f) / 100f;
+			float fuel = BoatFuelRouting.GetFuel(boat);
+			float roundedFuel = Mathf.Round(fuel * 100f) / 100f;
 			// Buying is refused above 4.5 so one 0.5 step can never exceed the 5 litre tank; the
 			// full-tank check below is then never reached.
-			if (num > 4.5f)
+			if (roundedFuel > 4.5f)
 			{
 				Logger.LogInfo("Boat fuel is above 4.50 Liter, so no more fuel can be purchased.");
 				return;
 			}
-			if (num >= 5f)
+			if (roundedFuel >= 5f)
 			{
 				Logger.LogInfo("Boat fuel tank is already full at 5 Liter.");
 				return;
@@ -811,16 +811,16 @@ namespace Syrolor.Boats
 			// difference is added back so exactly the price is charged.
 			int money = MoneyManager.Money;
 			MoneyManager.RemoveMoney(1, Player.LocalPlayer);
-			int num2 = money - 1;
-			if (MoneyManager.Money < num2)
+			int expectedMoney = money - 1;
+			if (MoneyManager.Money < expectedMoney)
 			{
-				int num3 = num2 - MoneyManager.Money;
-				MoneyManager.AddMoney(num3, null);
+				int restoreAmount = expectedMoney - MoneyManager.Money;
+				MoneyManager.AddMoney(restoreAmount, null);
 			}
 			// Clamped at 5 litres, e.g. 4.5 + 0.5 = 5.0.
-			BoatFuelRouting.SetFuel(val, Mathf.Min(5f, num + 0.5f));
+			BoatFuelRouting.SetFuel(boat, Mathf.Min(5f, roundedFuel + 0.5f));
 			SaveBoats();
-			Logger.LogInfo(string.Format("Bought {0:0.##} Liter of boat fuel for {1} game money. Fuel: {2:0.##} / 5 Liter.", 0.5f, 1, BoatFuelRouting.GetFuel(val)));
+			Logger.LogInfo(string.Format("Bought {0:0.##} Liter of boat fuel for {1} game money. Fuel: {2:0.##} / 5 Liter.", 0.5f, 1, BoatFuelRouting.GetFuel(boat)));
 		}
 
 		private void TryRepairNearbyBoat()
@@ -829,30 +829,30 @@ namespace Syrolor.Boats
 			{
 				return;
 			}
-			Boat val = GetLocallyDrivenBoat();
-			if (val == null)
+			Boat boat = GetLocallyDrivenBoat();
+			if (boat == null)
 			{
-				val = GetCachedNearbyBoat();
+				boat = GetCachedNearbyBoat();
 			}
-			if (val == null || !val.IsSpawned)
+			if (boat == null || !boat.IsSpawned)
 			{
 				Logger.LogInfo("Move close to a boat before pressing Insert to repair it.");
 				return;
 			}
-			if (BoatDamageRouting.IsSinking(val))
+			if (BoatDamageRouting.IsSinking(boat))
 			{
 				Logger.LogInfo("This boat is already sinking and cannot be repaired.");
 				return;
 			}
-			float health = BoatDamageRouting.GetHealth(val);
+			float health = BoatDamageRouting.GetHealth(boat);
 			// Full health is 7500; within 0.01 of it, nothing is charged.
-			float num = Mathf.Max(0f, 7500f - health);
-			if (num <= 0.01f)
+			float missingHealth = Mathf.Max(0f, 7500f - health);
+			if (missingHealth <= 0.01f)
 			{
 				Logger.LogInfo("Boat health is already 7500. No repair needed and no money was charged.");
 				return;
 			}
-			int boatRepairCost = GetBoatRepairCost(val);
+			int boatRepairCost = GetBoatRepairCost(boat);
 			if (MoneyManager.Instance == null || !MoneyManager.CanAfford(boatRepairCost))
 			{
 				Logger.LogInfo(string.Format("You need {0:N0} game money to repair this boat.", boatRepairCost));
@@ -860,14 +860,14 @@ namespace Syrolor.Boats
 			}
 			int money = MoneyManager.Money;
 			MoneyManager.RemoveMoney(boatRepairCost, Player.LocalPlayer);
-			int num2 = money - boatRepairCost;
-			if (MoneyManager.Money < num2)
+			int expectedMoney = money - boatRepairCost;
+			if (MoneyManager.Money < expectedMoney)
 			{
-				int num3 = num2 - MoneyManager.Money;
-				MoneyManager.AddMoney(num3, null);
+				int restoreAmount = expectedMoney - MoneyManager.Money;
+				MoneyManager.AddMoney(restoreAmount, null);
 			}
 			// Repair always sets health straight to full, whatever the cost covered.
-			BoatDamageRouting.SetSavedHealth(val, 7500f);
+			BoatDamageRouting.SetSavedHealth(boat, 7500f);
 			SaveBoats();
 			Logger.LogInfo(string.Format("Boat repaired to 7500 health for {0:N0} game money.", boatRepairCost));
 		}
@@ -882,15 +882,14 @@ namespace Syrolor.Boats
 			// Read through reflection because the save type's member is not reachable directly; if
 			// any lookup fails the boat is treated as locked.
 			PropertyInfo propertyInfo = AccessTools.Property(typeof(SaveManager), "CurServerSave");
-			object obj = ((propertyInfo != null) ? propertyInfo.GetValue(null, null) : null);
-			if (obj != null)
+			object serverSave = ((propertyInfo != null) ? propertyInfo.GetValue(null, null) : null);
+			if (serverSave != null)
 			{
-				FieldInfo field = obj.GetType().GetField("UnlockedBoat", BindingFlags.Instance | BindingFlags.NonPublic | BindingFlags.Public);
-				object obj2 = ((field != null) ? field.GetValue(obj) : null);
-				if (obj2 is bool)
+				FieldInfo field = serverSave.GetType().GetField("UnlockedBoat", BindingFlags.Instance | BindingFlags.NonPublic | BindingFlags.Public);
+				object unlockedValue = ((field != null) ? field.GetValue(serverSave) : null);
+				if (unlockedValue is bool)
 				{
-					bool result = (bool)obj2;
-					return result;
+					return (bool)unlockedValue;
 				}
 			}
 			return false;
