@@ -13,7 +13,7 @@ using UnityEngine;
 using Object = UnityEngine.Object;
 namespace Syrolor.Boats
 {
-	[BepInPlugin("Syrolor.Boats", "Syrolor.Boats", "1.0.11")]
+	[BepInPlugin(PluginGuid, PluginName, PluginVersion)]
 	public sealed partial class Plugin : BaseUnityPlugin
 	{
 		public const string PluginGuid = "Syrolor.Boats";
@@ -319,14 +319,14 @@ namespace Syrolor.Boats
 				// restore anything.
 				_previousUnityLogHandler = null;
 			}
-			_harmony = new Harmony("Syrolor.Boats");
+			_harmony = new Harmony(PluginGuid);
 			_harmony.PatchAll();
 			BoatNativeAttackBridge.Install(_harmony, Logger);
 			BoatF10Mouse1BlockBridge.Install(_harmony, Logger);
 			BoatAdditionalDamageBridge.Install(_harmony, Logger);
 			BoatExactMeleeHitBridge.Install(_harmony, Logger);
 			BoatExactFistHitBridge.Install(_harmony, Logger);
-			Logger.LogInfo(string.Format("{0} {1} loaded. Press F8 to buy a boat for {2:N0}.", "Syrolor.Boats", "1.0.11", 250));
+			Logger.LogInfo(string.Format("{0} {1} loaded. Press F8 to buy a boat for {2:N0}.", PluginName, PluginVersion, BoatCost));
 			Logger.LogInfo("1024-color 32x32 screenshot palette enabled.");
 			Logger.LogInfo("Press F10 to open the Boat Color Editor.");
 		}
@@ -529,7 +529,7 @@ namespace Syrolor.Boats
 			// code can overwrite the materials.
 			if (_palette1024Selections.Count > 0 && Time.unscaledTime >= _nextPalette1024RepairAt)
 			{
-				_nextPalette1024RepairAt = Time.unscaledTime + 0.5f;
+				_nextPalette1024RepairAt = Time.unscaledTime + Palette1024RepairIntervalSeconds;
 				ApplyPalette1024Selections();
 			}
 			// Saving is debounced inside SavePalette1024(false), so calling it every frame while
@@ -656,11 +656,11 @@ namespace Syrolor.Boats
 				StartCoroutine(TryPurchaseBoat(spawnXDirection));
 			}
 			// Destructive keys need a 0.3 s hold so an accidental tap does not delete boats.
-			if (IsHoldKeyTriggered(_removeAllKey.Value.MainKey, ref _removeAllKeyHoldStart, ref _removeAllKeyHoldTriggered, 0.3f))
+			if (IsHoldKeyTriggered(_removeAllKey.Value.MainKey, ref _removeAllKeyHoldStart, ref _removeAllKeyHoldTriggered, DestructiveKeyHoldSeconds))
 			{
 				RemoveAllBoats();
 			}
-			if (IsHoldKeyTriggered(KeyCode.Delete, ref _deleteKeyHoldStart, ref _deleteKeyHoldTriggered, 0.3f))
+			if (IsHoldKeyTriggered(KeyCode.Delete, ref _deleteKeyHoldStart, ref _deleteKeyHoldTriggered, DestructiveKeyHoldSeconds))
 			{
 				RemoveCurrentBoat();
 			}
@@ -717,7 +717,7 @@ namespace Syrolor.Boats
 			if (Input.GetKey(KeyCode.Home) && _homeFuelHoldStart >= 0f)
 			{
 				float heldSeconds = Mathf.Max(0f, Time.unscaledTime - _homeFuelHoldStart);
-				int dueSellSteps = Mathf.FloorToInt(heldSeconds / 0.4f);
+				int dueSellSteps = Mathf.FloorToInt(heldSeconds / FuelSellHoldStepSeconds);
 				while (_homeFuelSellSteps < dueSellSteps)
 				{
 					_homeFuelSellSteps++;
