@@ -61,8 +61,8 @@ public sealed partial class Plugin : BaseUnityPlugin
             {
                 Color.RGBToHSV(color, out float floatHue, out float floatSaturation, out float floatValue);
                 hue = Mathf.Clamp(Mathf.RoundToInt(floatHue * HsbHueMaximum), 0, HsbHueMaximum);
-                saturation = Mathf.Clamp(Mathf.RoundToInt(floatSaturation * 100f), 0, 100);
-                brightness = Mathf.Clamp(Mathf.RoundToInt(floatValue * 100f), 0, 100);
+                saturation = Mathf.Clamp(Mathf.RoundToInt(floatSaturation * HsbSaturationMaximum), 0, HsbSaturationMaximum);
+                brightness = Mathf.Clamp(Mathf.RoundToInt(floatValue * HsbBrightnessMaximum), 0, HsbBrightnessMaximum);
                 return string.Format("{0}° {1}% {2}%", hue, saturation, brightness);
             }
         }
@@ -320,7 +320,7 @@ public sealed partial class Plugin : BaseUnityPlugin
                 "RADAR_PEARLSECONDARY"
             };
 
-            HashSet<string> originalIds = new HashSet<string>(System.StringComparer.Ordinal);
+            HashSet<string> boatIdsWithEntries = new HashSet<string>(System.StringComparer.Ordinal);
             foreach (KeyValuePair<string, int> entry in _palette1024Selections)
             {
                 int separator = entry.Key.LastIndexOf('|');
@@ -336,19 +336,19 @@ public sealed partial class Plugin : BaseUnityPlugin
                 {
                     continue;
                 }
-                originalIds.Add(entry.Key.Substring(0, separator));
+                boatIdsWithEntries.Add(entry.Key.Substring(0, separator));
             }
 
             List<string> boatIds = new List<string>();
             // ORIGINAL is always written first, then the other boat ids in ordinal order, so the
             // file keeps a stable order between saves.
-            if (originalIds.Remove("ORIGINAL"))
+            if (boatIdsWithEntries.Remove("ORIGINAL"))
             {
                 boatIds.Add("ORIGINAL");
             }
-            List<string> serialNumbers = new List<string>(originalIds);
-            serialNumbers.Sort(System.StringComparer.Ordinal);
-            boatIds.AddRange(serialNumbers);
+            List<string> customBoatIds = new List<string>(boatIdsWithEntries);
+            customBoatIds.Sort(System.StringComparer.Ordinal);
+            boatIds.AddRange(customBoatIds);
 
             for (int boatIndex = 0; boatIndex < boatIds.Count; boatIndex++)
             {
@@ -476,7 +476,7 @@ public sealed partial class Plugin : BaseUnityPlugin
         }
 
         _boatColorEditorHeldArrow = pressedArrow;
-        _boatColorEditorArrowRepeatAt = Time.unscaledTime + ((pressedThisFrame || arrowChanged) ? 0.30f : ColorHoldRepeatInterval);
+        _boatColorEditorArrowRepeatAt = Time.unscaledTime + ((pressedThisFrame || arrowChanged) ? ColorHoldInitialDelay : ColorHoldRepeatInterval);
 
         int currentSelection = -1;
         // The out value is reset by the call, so the -1 initializer is not what reaches the check
