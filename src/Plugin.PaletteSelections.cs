@@ -73,11 +73,11 @@ namespace Syrolor.Boats
 
             // The manager's boat is checked first so the scene-wide search below only runs when
             // the local player drives some other boat.
-            var manager = BoatManager.Instance == null ? null : BoatManager.Boat;
-            if (manager != null && manager.Driver == player)
+            var managerBoat = BoatManager.Instance == null ? null : BoatManager.Boat;
+            if (managerBoat != null && managerBoat.Driver == player)
             {
-                _cachedLocallyDrivenBoat = manager;
-                return manager;
+                _cachedLocallyDrivenBoat = managerBoat;
+                return managerBoat;
             }
 
             var boats = FindObjectsByType<Boat>(FindObjectsSortMode.None);
@@ -593,8 +593,8 @@ namespace Syrolor.Boats
         private static int EncodeHsbSelection(int hue, int saturation, int brightness)
         {
             hue = Mathf.Clamp(hue, 0, HsbHueMaximum);
-            saturation = Mathf.Clamp(saturation, 0, 100);
-            brightness = Mathf.Clamp(brightness, 0, 100);
+            saturation = Mathf.Clamp(saturation, 0, HsbSaturationMaximum);
+            brightness = Mathf.Clamp(brightness, 0, HsbBrightnessMaximum);
             // Packs three clamped values as base + (hue * A + saturation) * A + brightness, where
             // A is HsbAxisSize. For example, hue 10, saturation 50 and brightness 75 give base +
             // (10 * A + 50) * A + 75. Decoding depends on this exact nesting.
@@ -606,8 +606,8 @@ namespace Syrolor.Boats
             // On failure the outputs default to hue 0, full saturation and full brightness.
             // Callers must check the return value and not use these.
             hue = 0;
-            saturation = 100;
-            brightness = 100;
+            saturation = HsbSaturationMaximum;
+            brightness = HsbBrightnessMaximum;
             if (!IsHsbSelection(value))
             {
                 return false;
@@ -621,8 +621,8 @@ namespace Syrolor.Boats
             // A value inside the HSB range can still decode to an axis above 100 or a hue above
             // the maximum when A is larger than the axis needs, so each part is range-checked.
             return hue >= 0 && hue <= HsbHueMaximum
-                && saturation >= 0 && saturation <= 100
-                && brightness >= 0 && brightness <= 100;
+                && saturation >= 0 && saturation <= HsbSaturationMaximum
+                && brightness >= 0 && brightness <= HsbBrightnessMaximum;
         }
 
         private static bool IsRgbSelection(int value)
