@@ -640,9 +640,9 @@ namespace Syrolor.Boats
 
             // The keys are copied before Clear, because palette cleanup needs every id.
             List<string> savedBoatIds = new List<string>(_savedBoats.Keys);
-            for (int id = 0; id < savedBoatIds.Count; id++)
+            for (int i = 0; i < savedBoatIds.Count; i++)
             {
-                RemovePalette1024ForBoatId(savedBoatIds[id]);
+                RemovePalette1024ForBoatId(savedBoatIds[i]);
             }
             _savedBoats.Clear();
             _save.boats.Clear();
