@@ -904,7 +904,7 @@ public sealed partial class Plugin : BaseUnityPlugin
         }
 
         bool selected = style == _boatColorEditorSelectedTabStyle
-            || style == _boatColorEditorOrangeSelectedModeStyle;
+            || style == _boatColorEditorRandomSelectedModeStyle;
         try
         {
             // The native overlay owns the visible label; IMGUI still owns the click control.

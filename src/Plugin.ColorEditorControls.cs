@@ -336,7 +336,7 @@ public sealed partial class Plugin : BaseUnityPlugin
     }
 
     /// <summary>
-    /// The left group sets the slider tab (0 HSB, 1 RGB, 2 HEX). The right, orange group sets the
+    /// The left group sets the slider tab (0 HSB, 1 RGB, 2 HEX). The right group sets the
     /// random mode (0 1024, 1 RGB, 2 HSB, 3 HEX), and these numbers must match
     /// CreateBoatColorEditorRandomSelection.
     /// </summary>
@@ -366,28 +366,28 @@ public sealed partial class Plugin : BaseUnityPlugin
         }
 
         GUILayout.Space(18f);
-        var paletteStyle = _boatColorEditorRandomMode == 0 ? _boatColorEditorOrangeSelectedModeStyle : _boatColorEditorOrangeModeStyle;
+        var paletteStyle = _boatColorEditorRandomMode == 0 ? _boatColorEditorRandomSelectedModeStyle : _boatColorEditorRandomModeStyle;
         if (BoatEditorButton("1024", paletteStyle!, GUILayout.Width(64f)))
         {
             _boatColorEditorRandomMode = 0;
         }
 
         GUILayout.Space(4f);
-        var rgbModeStyle = _boatColorEditorRandomMode == 1 ? _boatColorEditorOrangeSelectedModeStyle : _boatColorEditorOrangeModeStyle;
+        var rgbModeStyle = _boatColorEditorRandomMode == 1 ? _boatColorEditorRandomSelectedModeStyle : _boatColorEditorRandomModeStyle;
         if (BoatEditorButton("RGB", rgbModeStyle!, GUILayout.Width(64f)))
         {
             _boatColorEditorRandomMode = 1;
         }
 
         GUILayout.Space(4f);
-        var hueModeStyle = _boatColorEditorRandomMode == 2 ? _boatColorEditorOrangeSelectedModeStyle : _boatColorEditorOrangeModeStyle;
+        var hueModeStyle = _boatColorEditorRandomMode == 2 ? _boatColorEditorRandomSelectedModeStyle : _boatColorEditorRandomModeStyle;
         if (BoatEditorButton("HSB", hueModeStyle!, GUILayout.Width(64f)))
         {
             _boatColorEditorRandomMode = 2;
         }
 
         GUILayout.Space(4f);
-        var hexModeStyle = _boatColorEditorRandomMode == 3 ? _boatColorEditorOrangeSelectedModeStyle : _boatColorEditorOrangeModeStyle;
+        var hexModeStyle = _boatColorEditorRandomMode == 3 ? _boatColorEditorRandomSelectedModeStyle : _boatColorEditorRandomModeStyle;
         if (BoatEditorButton("HEX", hexModeStyle!, GUILayout.Width(64f)))
         {
             _boatColorEditorRandomMode = 3;

@@ -77,17 +77,17 @@ namespace Syrolor.Boats
             _boatColorEditorButtonStyle.active.background = _boatColorEditorInspectSelectedTexture;
             
             Color randomModeTextColor = Color.white;
-            _boatColorEditorOrangeModeStyle = new GUIStyle(_boatColorEditorButtonStyle);
-            _boatColorEditorOrangeModeStyle.normal.textColor = randomModeTextColor;
-            _boatColorEditorOrangeModeStyle.hover.textColor = randomModeTextColor;
-            _boatColorEditorOrangeModeStyle.active.textColor = randomModeTextColor;
-            _boatColorEditorOrangeModeStyle.focused.textColor = randomModeTextColor;
+            _boatColorEditorRandomModeStyle = new GUIStyle(_boatColorEditorButtonStyle);
+            _boatColorEditorRandomModeStyle.normal.textColor = randomModeTextColor;
+            _boatColorEditorRandomModeStyle.hover.textColor = randomModeTextColor;
+            _boatColorEditorRandomModeStyle.active.textColor = randomModeTextColor;
+            _boatColorEditorRandomModeStyle.focused.textColor = randomModeTextColor;
 
-            _boatColorEditorOrangeSelectedModeStyle = new GUIStyle(_boatColorEditorSelectedTabStyle);
-            _boatColorEditorOrangeSelectedModeStyle.normal.textColor = randomModeTextColor;
-            _boatColorEditorOrangeSelectedModeStyle.hover.textColor = randomModeTextColor;
-            _boatColorEditorOrangeSelectedModeStyle.active.textColor = randomModeTextColor;
-            _boatColorEditorOrangeSelectedModeStyle.focused.textColor = randomModeTextColor;
+            _boatColorEditorRandomSelectedModeStyle = new GUIStyle(_boatColorEditorSelectedTabStyle);
+            _boatColorEditorRandomSelectedModeStyle.normal.textColor = randomModeTextColor;
+            _boatColorEditorRandomSelectedModeStyle.hover.textColor = randomModeTextColor;
+            _boatColorEditorRandomSelectedModeStyle.active.textColor = randomModeTextColor;
+            _boatColorEditorRandomSelectedModeStyle.focused.textColor = randomModeTextColor;
             _boatColorEditorSmallStyle = new GUIStyle(GUI.skin.label)
             {
                 font = hudFont,

@@ -170,9 +170,9 @@ namespace Syrolor.Boats
 
 		private GUIStyle _boatColorEditorButtonStyle;
 
-		private GUIStyle _boatColorEditorOrangeModeStyle;
+		private GUIStyle _boatColorEditorRandomModeStyle;
 
-		private GUIStyle _boatColorEditorOrangeSelectedModeStyle;
+		private GUIStyle _boatColorEditorRandomSelectedModeStyle;
 
 		private GUIStyle _boatColorEditorSmallStyle;
 
