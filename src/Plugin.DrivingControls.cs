@@ -420,8 +420,8 @@ namespace Syrolor.Boats
             }
 
             // Unmodified PageUp/PageDown adjust cruise throttle, while Ctrl and Alt with
-            // PageUp/PageDown are kept for steering-wheel and radar scale below. The step reuses
-            // RadarHoldRepeatInterval as the throttle delta.
+            // PageUp/PageDown are kept for steering-wheel and radar scale below. Each press moves
+            // the throttle by 0.1.
             if (Cursor.lockState == CursorLockMode.Locked &&
                 !Input.GetKey(KeyCode.LeftAlt) &&
                 !Input.GetKey(KeyCode.RightAlt) &&
@@ -431,9 +431,9 @@ namespace Syrolor.Boats
                 BoatCruiseRouting.EnabledFor(motorControlTarget))
             {
                 if (Input.GetKeyDown(KeyCode.PageUp))
-                    BoatCruiseRouting.AdjustThrottle(motorControlTarget, RadarHoldRepeatInterval);
+                    BoatCruiseRouting.AdjustThrottle(motorControlTarget, 0.1f);
                 else if (Input.GetKeyDown(KeyCode.PageDown))
-                    BoatCruiseRouting.AdjustThrottle(motorControlTarget, -RadarHoldRepeatInterval);
+                    BoatCruiseRouting.AdjustThrottle(motorControlTarget, -0.1f);
             }
 
             if (Cursor.lockState == CursorLockMode.Locked && Input.GetKeyDown(KeyCode.P))

@@ -415,7 +415,7 @@ namespace Syrolor.Boats
             float health = BoatDamageRouting.GetHealth(boat);
             // Full health is taken to be 7500. Health above that gives zero remaining after the
             // Max, so it costs nothing to repair.
-            float remaining = Mathf.Max(0f, 7500f - health);
+            float remaining = Mathf.Max(0f, BoatDamageRouting.MaximumHealth - health);
             // The small tolerance keeps float noise just under full health from being charged the
             // minimum of 1.
             if (remaining <= 0.01f) return 0;
@@ -438,7 +438,7 @@ namespace Syrolor.Boats
             // damage above the 0.01 tolerance costs something. For example, health 3750 leaves
             // 3750 missing, and 3750 / 7500 * 190 = 95 for the original boat or 120 for a
             // purchased one.
-            return Mathf.Clamp(Mathf.CeilToInt(remaining / 7500f * fullCost), 1, fullCost);
+            return Mathf.Clamp(Mathf.CeilToInt(remaining / BoatDamageRouting.MaximumHealth * fullCost), 1, fullCost);
         }
 
         internal int GetBoatSellValue(Boat boat)
@@ -460,7 +460,7 @@ namespace Syrolor.Boats
 
             // Sale value is based on boat health only: 225 at full health down to 1.
             // If the boat is 0 HP, it still returns at least 1 money.
-            float health = Mathf.Clamp(BoatDamageRouting.GetHealth(boat), 0f, 7500f);
+            float health = Mathf.Clamp(BoatDamageRouting.GetHealth(boat), 0f, BoatDamageRouting.MaximumHealth);
             // Zero health would otherwise reach the Clamp minimum anyway. The early return makes
             // the 1-money floor explicit.
             if (health <= 0f) return 1;
@@ -468,7 +468,7 @@ namespace Syrolor.Boats
             int fullSaleValue = 225;
             // The value scales with clamped health and is rounded up. For example, health 3750
             // gives 3750 / 7500 * 225 = 112.5, which becomes 113; full health gives exactly 225.
-            return Mathf.Clamp(Mathf.CeilToInt(health / 7500f * fullSaleValue), 1, fullSaleValue);
+            return Mathf.Clamp(Mathf.CeilToInt(health / BoatDamageRouting.MaximumHealth * fullSaleValue), 1, fullSaleValue);
         }
 
 

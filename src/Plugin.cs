@@ -797,7 +797,7 @@ namespace Syrolor.Boats
 				Logger.LogInfo("Boat fuel is above 4.50 Liter, so no more fuel can be purchased.");
 				return;
 			}
-			if (roundedFuel >= 5f)
+			if (roundedFuel >= BoatFuelRouting.MaximumFuel)
 			{
 				Logger.LogInfo("Boat fuel tank is already full at 5 Liter.");
 				return;
@@ -818,7 +818,7 @@ namespace Syrolor.Boats
 				MoneyManager.AddMoney(restoreAmount, null);
 			}
 			// Clamped at 5 litres, e.g. 4.5 + 0.5 = 5.0.
-			BoatFuelRouting.SetFuel(boat, Mathf.Min(5f, roundedFuel + 0.5f));
+			BoatFuelRouting.SetFuel(boat, Mathf.Min(BoatFuelRouting.MaximumFuel, roundedFuel + 0.5f));
 			SaveBoats();
 			Logger.LogInfo(string.Format("Bought {0:0.##} Liter of boat fuel for {1} game money. Fuel: {2:0.##} / 5 Liter.", 0.5f, 1, BoatFuelRouting.GetFuel(boat)));
 		}
@@ -846,7 +846,7 @@ namespace Syrolor.Boats
 			}
 			float health = BoatDamageRouting.GetHealth(boat);
 			// Full health is 7500; within 0.01 of it, nothing is charged.
-			float missingHealth = Mathf.Max(0f, 7500f - health);
+			float missingHealth = Mathf.Max(0f, BoatDamageRouting.MaximumHealth - health);
 			if (missingHealth <= 0.01f)
 			{
 				Logger.LogInfo("Boat health is already 7500. No repair needed and no money was charged.");
@@ -867,7 +867,7 @@ namespace Syrolor.Boats
 				MoneyManager.AddMoney(restoreAmount, null);
 			}
 			// Repair always sets health straight to full, whatever the cost covered.
-			BoatDamageRouting.SetSavedHealth(boat, 7500f);
+			BoatDamageRouting.SetSavedHealth(boat, BoatDamageRouting.MaximumHealth);
 			SaveBoats();
 			Logger.LogInfo(string.Format("Boat repaired to 7500 health for {0:N0} game money.", boatRepairCost));
 		}
