@@ -2946,7 +2946,7 @@ namespace Syrolor.Boats
                 }
                 else if (IsBlackColorFadeStyle(styleMode))
                 {
-                    changedTexture |= NeutralizeStripesShaderColorProperties(result);
+                    changedTexture |= NeutralizeFadeShaderColorProperties(result);
                 }
                 else
                 {
@@ -4055,7 +4055,7 @@ namespace Syrolor.Boats
         /// Fade styles: non-emissive colour properties go to white (alpha kept), but emission is
         /// left as authored.
         /// </summary>
-        private static bool NeutralizeStripesShaderColorProperties(Material material)
+        private static bool NeutralizeFadeShaderColorProperties(Material material)
         {
             if (material == null || material.shader == null)
             {
@@ -4846,14 +4846,14 @@ namespace Syrolor.Boats
             }
 
             Color lastAppliedColor;
-                byte lastAppliedStyle;
-                bool sameAppliedState = ScreenshotPaletteStripeAppliedColors.TryGetValue(boat, out lastAppliedColor) &&
-                                        Mathf.Abs(lastAppliedColor.r - color.r) < 0.0001f &&
-                                        Mathf.Abs(lastAppliedColor.g - color.g) < 0.0001f &&
-                                        Mathf.Abs(lastAppliedColor.b - color.b) < 0.0001f &&
-                                        Mathf.Abs(lastAppliedColor.a - color.a) < 0.0001f;
-                bool sameAppliedStyle = ScreenshotPaletteStripeAppliedStyles.TryGetValue(boat, out lastAppliedStyle) && lastAppliedStyle == styleMode;
-                byte skinIndex = GetSkinIndex(boat);
+            byte lastAppliedStyle;
+            bool sameAppliedState = ScreenshotPaletteStripeAppliedColors.TryGetValue(boat, out lastAppliedColor) &&
+                                    Mathf.Abs(lastAppliedColor.r - color.r) < 0.0001f &&
+                                    Mathf.Abs(lastAppliedColor.g - color.g) < 0.0001f &&
+                                    Mathf.Abs(lastAppliedColor.b - color.b) < 0.0001f &&
+                                    Mathf.Abs(lastAppliedColor.a - color.a) < 0.0001f;
+            bool sameAppliedStyle = ScreenshotPaletteStripeAppliedStyles.TryGetValue(boat, out lastAppliedStyle) && lastAppliedStyle == styleMode;
+            byte skinIndex = GetSkinIndex(boat);
             // The palette works only on custom slots, so a boat on a native skin is moved onto Red
             // (14) to carry it.
             if (skinIndex <= MaximumGameSkinIndex || skinIndex > MaximumSkinIndex)

@@ -449,8 +449,8 @@ namespace Syrolor.Boats
 
             // Shortly after ORIGINAL appears, do not trust its native skin index. It can already be
             // named ORIGINAL while the previous boat's radar/hull native state is still being applied.
-           if (string.Equals(boatKey, "ORIGINAL", System.StringComparison.Ordinal)
-               && Time.unscaledTime < _suppressOriginalNativeHullDetectionUntil)
+            if (string.Equals(boatKey, "ORIGINAL", System.StringComparison.Ordinal)
+                && Time.unscaledTime < _suppressOriginalNativeHullDetectionUntil)
             {
                 return;
             }
