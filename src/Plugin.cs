@@ -293,10 +293,10 @@ namespace Syrolor.Boats
 			Instance = this;
 			// The description text says up to four boats, but the shown limit constant
 			// MaximumBoats is 10; go by the constant when changing behaviour.
-			_purchaseKey = Config.Bind<KeyboardShortcut>("Controls", "PurchaseBoatKey", new KeyboardShortcut(KeyCode.F8, Array.Empty<KeyCode>()), "Buys and spawns a boat for 250. Up to four boats may exist.");
-			_removeAllKey = Config.Bind<KeyboardShortcut>("Controls", "RemoveAllBoatsKey", new KeyboardShortcut(KeyCode.F9, Array.Empty<KeyCode>()), "Despawns every boat and clears all saved purchased boats.");
-			_boatColorEditorPositionX = Config.Bind<float>("Boat Color Editor", "PositionX", 120f, "Remembered horizontal position of the F10 Boat Color Editor.");
-			_boatColorEditorPositionY = Config.Bind<float>("Boat Color Editor", "PositionY", 30f, "Remembered vertical position of the F10 Boat Color Editor.");
+			_purchaseKey = Config.Bind("Controls", "PurchaseBoatKey", new KeyboardShortcut(KeyCode.F8), "Buys and spawns a boat for 250. Up to four boats may exist.");
+			_removeAllKey = Config.Bind("Controls", "RemoveAllBoatsKey", new KeyboardShortcut(KeyCode.F9), "Despawns every boat and clears all saved purchased boats.");
+			_boatColorEditorPositionX = Config.Bind("Boat Color Editor", "PositionX", 120f, "Remembered horizontal position of the F10 Boat Color Editor.");
+			_boatColorEditorPositionY = Config.Bind("Boat Color Editor", "PositionY", 30f, "Remembered vertical position of the F10 Boat Color Editor.");
 			_boatColorEditorRect.x = _boatColorEditorPositionX.Value;
 			_boatColorEditorRect.y = _boatColorEditorPositionY.Value;
 			_saveContextKey = null;
@@ -380,11 +380,7 @@ namespace Syrolor.Boats
 			}
 			catch (Exception ex)
 			{
-				ManualLogSource logger = Logger;
-				if (logger != null)
-				{
-					logger.LogError("[Boat Stability] Update exception prevented: " + ex);
-				}
+				Logger?.LogError("[Boat Stability] Update exception prevented: " + ex);
 			}
 		}
 
@@ -400,11 +396,7 @@ namespace Syrolor.Boats
 			}
 			catch (Exception ex)
 			{
-				ManualLogSource logger = Logger;
-				if (logger != null)
-				{
-					logger.LogError("[Boat Stability] LateUpdate exception prevented: " + ex);
-				}
+				Logger?.LogError("[Boat Stability] LateUpdate exception prevented: " + ex);
 			}
 		}
 
@@ -423,11 +415,7 @@ namespace Syrolor.Boats
 			}
 			catch (Exception ex)
 			{
-				ManualLogSource logger = Logger;
-				if (logger != null)
-				{
-					logger.LogError("[Boat Stability] FixedUpdate exception prevented: " + ex);
-				}
+				Logger?.LogError("[Boat Stability] FixedUpdate exception prevented: " + ex);
 			}
 		}
 
